@@ -1,0 +1,18 @@
+using VikingMushrooms.Model;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace VikingMushrooms.Systems;
+
+internal static class HudSystem
+{
+    internal static void Fill(Rect r, Color color) { var old = GUI.color; GUI.color = color; GUI.DrawTexture(r, Texture2D.whiteTexture); GUI.color = old; }
+    internal static void Outline(Rect r, Color c) { Fill(new Rect(r.x, r.y, r.width, 2), c); Fill(new Rect(r.x, r.yMax - 2, r.width, 2), c); Fill(new Rect(r.x, r.y, 2, r.height), c); Fill(new Rect(r.xMax - 2, r.y, 2, r.height), c); }
+
+    internal static void Draw()
+    {
+        if (Event.current.type != EventType.Repaint || !MushroomEffectManager.TryGet(Player.m_localPlayer, out var state)) return;
+        HallucinationSystem.Draw(state);
+        HelVisionSystem.Draw();
+    }
+}
