@@ -170,7 +170,7 @@ namespace VikingMushrooms.Systems
             // Maps each attack item name to the Bjorn animation clip name; any other name falls
             // through to Attack Claws.
             string clipName = source == "bjorn_slam" ? "Attack Slam" : source == "bjorn_swipe_l" ? "Attack Swipe L" : source == "bjorn_swipe_r" ? "Attack Swipe R" : source == "bjorn_bite" ? "Attack Bite" : "Attack Claws";
-            if (Spirit == null || Spirit.Renderers.Count == 0 || !Spirit.PlayClip(clipName, loop: true))
+            if (Spirit == null || Spirit.Renderers.Count == 0 || !Spirit.PlayClip(clipName, once: false))
             {
                 if (!ReportedMissing) { Plugin.Log.LogWarning("Berserk spirit could not play native clip: " + clipName + "; renderers=" + (Spirit?.Renderers.Count ?? 0)); ReportedMissing = true; }
                 Spirit?.Dispose(); Spirit = null; return false;

@@ -557,7 +557,7 @@ internal static class DeliriumWorldDirector
     Vector3 forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized * 5f + Vector3.up * 3f, origin = player.GetCenterPoint();
     visual.Root.transform.SetParent(Root.transform, false); visual.Root.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(-forward));
     Things.Add(new() { Visual = visual, Mat = mat, Origin = origin, Velocity = forward, Start = Time.time, End = Time.time + 4.5f, Echo = true, Crow = true });
-    TranceAudio.OneShot("VM_Hel_Crow", .18f, spatial: true);
+    TranceAudio.OneShot("VM_Hel_Crow", .18f, native: true);
   }
   /// <summary>
   /// When the astral state ends, the orbiters and body fog are removed. On the first active tick,

@@ -118,7 +118,7 @@ namespace VikingMushrooms.Systems
                 ParticleSystem drips = forge.transform.Find("Effects/drips")?.GetComponent<ParticleSystem>();
                 if (drips)
                 {
-                    Leak = HelNativeVisual.CopyParticles(drips, Root.transform);
+                    Leak = HelNativeVisual.CopyParticles(drips, Root.transform, false);
                     ParticleSystem.MainModule main = Leak.main;
                     main.maxParticles = 48; main.startSize = .16f; main.startLifetime = 1.3f;
                     ParticleSystem.ShapeModule shape = Leak.shape; shape.scale = new Vector3(.6f, 1.4f, .6f);
@@ -131,7 +131,7 @@ namespace VikingMushrooms.Systems
                 {
                     for (int i = 0; i < 3; i++)
                     {
-                        ParticleSystem motes = HelNativeVisual.CopyParticles(flame, Root.transform);
+                        ParticleSystem motes = HelNativeVisual.CopyParticles(flame, Root.transform, false);
                         ParticleSystem.MainModule main = motes.main;
                         main.maxParticles = 40; main.startLifetime = new ParticleSystem.MinMaxCurve(2f, 4f);
                         main.startSize = new ParticleSystem.MinMaxCurve(.07f, .2f);
@@ -145,7 +145,7 @@ namespace VikingMushrooms.Systems
                 {
                     ParticleSystem source = slam.transform.Find(branch)?.GetComponent<ParticleSystem>();
                     if (!source) continue;
-                    ParticleSystem mist = HelNativeVisual.CopyParticles(source, Root.transform);
+                    ParticleSystem mist = HelNativeVisual.CopyParticles(source, Root.transform, false);
                     ParticleSystem.MainModule main = mist.main;
                     main.maxParticles = 32; main.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4); main.startSize = new ParticleSystem.MinMaxCurve(.08f, .25f);
                     ParticleSystem.ShapeModule shape = mist.shape; shape.scale = new Vector3(18, 6, 18);
@@ -176,7 +176,7 @@ namespace VikingMushrooms.Systems
             if (!Sources.TryGetValue(prefabName, out GameObject prefab)) return;
             ParticleSystem source = prefab.transform.Find(branch)?.GetComponent<ParticleSystem>();
             if (!source) return;
-            ParticleSystem particles = HelNativeVisual.CopyParticles(source, Root.transform);
+            ParticleSystem particles = HelNativeVisual.CopyParticles(source, Root.transform, false);
             particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = particles.main;
             main.loop = false;

@@ -14,7 +14,6 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using VikingMushrooms.Data;
 using VikingMushrooms.Model;
 
 namespace VikingMushrooms.Systems;

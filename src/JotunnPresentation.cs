@@ -13,7 +13,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using SoftReferenceableAssets;
 using UnityEngine;
-using VikingMushrooms.Core;
 
 namespace VikingMushrooms.Systems;
 
@@ -288,7 +287,7 @@ internal static class JotunnPresentation
         {
             return null;
         }
-        ParticleSystem particleSystem = HelNativeVisual.CopyParticles(component, Root.transform, local: false);
+        ParticleSystem particleSystem = HelNativeVisual.CopyParticles(component, Root.transform, fog: false);
         particleSystem.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmittingAndClear);
         ParticleSystem.MainModule main = particleSystem.main;
         main.loop = false;

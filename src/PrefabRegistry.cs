@@ -48,5 +48,19 @@ internal static class PrefabRegistry
         trance = TranceType.None; Resolve(ObjectDB.instance); return item?.m_dropPrefab && Map.TryGetValue(item.m_dropPrefab.name, out trance);
     }
 
+    /// <summary>
+    /// A raw mushroom gives its trance at full potency. The Delirium soup rolls its trance through
+    /// DeliriumRules, also at full potency. With CookedFood.Enabled, any other food picks a trance
+    /// from its recipe ancestry at the cooked potency; a food that maps to nothing returns false.
+    /// </summary>
+    internal static bool TryChooseFood(ItemDrop.ItemData item, out TranceType trance, out float potency)
+    {
+        potency = 1f;
+        if (TryGet(item, out trance)) return true;
+        if (DeliriumFood.Is(item)) { trance = DeliriumRules.Choose(UnityEngine.Random.value); return true; }
+        potency = FoodPotency.Cooked;
+        return ModConfig.B("CookedFood.Enabled") && CookedFoodRegistry.TryChoose(item, Map, out trance);
+    }
+
     internal static void Clear() { Map.Clear(); Last = null; LastSettings = null; }
 }

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using VikingMushrooms.Systems;
 
 namespace VikingMushrooms {
     internal static class ModConfig {

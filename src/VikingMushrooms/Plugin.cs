@@ -30,7 +30,7 @@ namespace VikingMushrooms {
             try {
                 harmony.PatchAll(typeof(Plugin).Assembly); 
             }
-            catch (System.Exception error) { harmony.UnpatchSelf(); enabled = false; Log.LogError("Patch installation failed; rolled back: " + error); return; }
+            catch (System.Exception error) { harmony.UnpatchAll(harmony.Id); enabled = false; Log.LogError("Patch installation failed; rolled back: " + error); return; }
             PrefabRegistry.Resolve(ObjectDB.instance, false); Log.LogInfo("Viking mushrooms 1.0.0 loaded. Owner-authoritative gameplay; client-local presentation.");
         }
         private void Update() {
@@ -49,6 +49,6 @@ namespace VikingMushrooms {
         /// Patches are removed only on destruction, not on disable; the null check covers an Awake
         /// that failed before the Harmony instance was created.
         /// </summary>
-        private void OnDestroy() { MushroomEffectManager.Clear(); BloodDebtHud.Clear(); harmony?.UnpatchSelf(); }
+        private void OnDestroy() { MushroomEffectManager.Clear(); BloodDebtHud.Clear(); harmony?.UnpatchAll(harmony.Id); }
     }
 }
