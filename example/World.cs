@@ -33,8 +33,14 @@ namespace Example
             GameObject main = new GameObject("_GameMain"); main.SetActive(false);
             Db = main.AddComponent<ObjectDB>();
             Items(); Creatures(); Effects();
+            BerserkAssets(); HelAssets(); EitrAssets(); JotunnAssets(); AshAssets(); DeliriumAssets(); InterfaceAssets();
             main.SetActive(true);
         }
+
+        // Each trance's part of the world, in World.<Trance>.cs: its prefabs and items (before the
+        // plug-in loads) and its objects in the scene (after the world is entered).
+        partial void BerserkAssets(); partial void HelAssets(); partial void EitrAssets(); partial void JotunnAssets(); partial void AshAssets(); partial void DeliriumAssets(); partial void InterfaceAssets();
+        partial void BerserkScene(); partial void HelScene(); partial void EitrScene(); partial void JotunnScene(); partial void AshScene(); partial void DeliriumScene(); partial void InterfaceScene();
 
         /// <summary>Entering the world: the database registers again, then the scene's services, the ground and the player appear.</summary>
         public void Enter()
@@ -45,6 +51,7 @@ namespace Example
             ZNetScene scene = sceneGo.AddComponent<ZNetScene>(); scene.m_prefabs.AddRange(prefabs); scene.m_prefabs.AddRange(Db.m_items);
             sceneGo.SetActive(true);
             Environment(); Ground(); CameraRig(); Interface();
+            BerserkScene(); HelScene(); EitrScene(); JotunnScene(); AshScene(); DeliriumScene(); InterfaceScene();
             Player = Instantiate("Player", new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = Player;
             Player.name = "Player";
