@@ -312,7 +312,7 @@ namespace Example
             Hud hud = hudGo.AddComponent<Hud>();
             hud.m_healthBarRoot = Bar(hudGo, "HealthBar", new Vector2(-300, 80), new Color(.8f, .1f, .1f), out hud.m_healthBarFast, out hud.m_healthBarSlow, out hud.m_healthText);
             hud.m_staminaBar2Root = Bar(hudGo, "StaminaBar2", new Vector2(0, 80), new Color(1f, .8f, .1f), out hud.m_staminaBar2Fast, out _, out hud.m_staminaText);
-            hud.m_eitrBarRoot = Bar(hudGo, "EitrBar", new Vector2(300, 80), new Color(.5f, .4f, 1f), out hud.m_eitrBarFast, out _, out hud.m_eitrText);
+            hud.m_eitrBarRoot = Bar(hudGo, "EitrBar", new Vector2(-300, 108), new Color(.5f, .4f, 1f), out hud.m_eitrBarFast, out _, out hud.m_eitrText);
             hud.m_adrenalineBarRoot = Bar(hudGo, "AdrenalineBar", new Vector2(0, 40), Color.white, out _, out _, out _);
             hud.m_adrenalineBarRoot.gameObject.SetActive(false);
             RectTransform list = Child(hudGo, "StatusEffects", typeof(RectTransform)).GetComponent<RectTransform>();

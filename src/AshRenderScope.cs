@@ -265,6 +265,16 @@ namespace VikingMushrooms.Systems
         private void OnPostRender() => End();
 
         /// <summary>
+        /// The Ash Body heat pass runs as this camera's image effect; the sky camera only passes
+        /// its image through.
+        /// </summary>
+        private void OnRenderImage(RenderTexture source, RenderTexture destination)
+        {
+            if (IsMain) AshPresentation.RenderHeat(AttachedCamera, source, destination);
+            else Graphics.Blit(source, destination);
+        }
+
+        /// <summary>
         /// Can run many times: swapped renderers get their originals back and the pool records are
         /// emptied, and the settings restore is guarded by Applied.
         /// </summary>

@@ -120,7 +120,7 @@ internal sealed class AshWorldEffects
     if(Cinders!=null){ Cinders.Root.transform.position=player.transform.position+Vector3.up*8f; Cinders.Strength(intensity); Cinders.Root.SetActive(ash); }
     // One low plume from the center point only while active, independent of human player height.
     if(Smoke!=null){ Smoke.Root.transform.position=player.GetCenterPoint(); Smoke.Strength(form*ModConfig.F("AshBody.SmokeIntensity"),true); }
-    if(Embers!=null){Embers.ScaleEmission(.25f); Embers.Root.transform.position=player.GetCenterPoint(); Embers.Strength(form);}
+    if(Embers!=null){Embers.Root.transform.position=player.GetCenterPoint(); Embers.Strength(form);}
     // The lava setting only gates the feature here; when off, pools are hidden and the splash
     // stops.
     bool lava=ash&&intensity>.01f&&ModConfig.F("AshBody.WaterLavaIntensity")>0;

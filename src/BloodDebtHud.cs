@@ -298,6 +298,7 @@ internal static class BloodDebtHud
         // Shifts the clone so its lowest visible graphic touches the top of the real bar's highest
         // one. For example, an original top of 20 and a copy bottom of -20 give a lift of 40.
         Root.anchoredPosition += new Vector2(0, original.max.y - copy.min.y);
+        if (ModConfig.B("Hud.DebtAvoidOverlap") && Hud.instance) AvoidBars(Hud.instance);
     }
 
     private static void AvoidBars(Hud hud)

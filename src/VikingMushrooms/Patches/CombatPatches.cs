@@ -589,7 +589,7 @@ namespace VikingMushrooms.Patches
         /// <summary>
         /// Every camera update is bracketed: both Restore calls run before the game's update, and
         /// both Apply calls run after it on the main camera (the psychedelic one also gets the sky
-        /// camera).
+        /// camera). The Ash Body and Delirium render scopes are then put on the same cameras.
         /// </summary>
         private static void Prefix()
         {
@@ -601,6 +601,8 @@ namespace VikingMushrooms.Patches
         {
             JotunnCamera.Apply(___m_camera);
             PsychedelicCameraController.Apply(___m_camera, ___m_skyCamera);
+            AshRenderScope.Attach(___m_camera, ___m_skyCamera);
+            DeliriumBodyScope.Attach(___m_camera);
         }
     }
 }
