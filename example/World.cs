@@ -185,7 +185,7 @@ namespace Example
             go.layer = LayerMask.NameToLayer("character");
             var capsule = go.GetComponent<CapsuleCollider>(); capsule.height = height; capsule.radius = height * .2f; capsule.center = new Vector3(0, height * .5f, 0);
             go.GetComponent<Rigidbody>().mass = 50f * height / 1.8f;
-            var c = go.GetComponent<T>(); c.m_name = name; c.m_faction = faction; c.m_health = health;
+            var c = go.GetComponent<T>(); c.m_name = name; c.m_faction = faction; c.m_health = health; c.SetHealth(health);
             Visual(go, height, clips);
             c.m_eye = Child(go, "EyePos").transform; c.m_eye.localPosition = new Vector3(0, height * .9f, height * .05f);
             prefabs.Add(go); creatures[name] = go;

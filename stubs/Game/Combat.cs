@@ -107,7 +107,7 @@ public class Attack
     public EffectList m_hitEffect = new EffectList(), m_startEffect = new EffectList(), m_triggerEffect = new EffectList(), m_trailStartEffect = new EffectList();
 
     Humanoid m_character; ItemDrop.ItemData m_weapon; Rigidbody m_body; ZSyncAnimation m_zanim; CharacterAnimEvent m_animEvent; VisEquipment m_visEquipment;
-    bool m_wasInAttack, m_abort; float m_time, m_attackDrawPercentage; int m_burstsFired;
+    bool m_wasInAttack, m_abort, m_animated; float m_time, m_attackDrawPercentage; int m_burstsFired;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
@@ -122,7 +122,11 @@ public class Attack
         if (stamina > 0f && !character.HaveStamina(stamina)) return false;
         if (eitr > 0f && !character.HaveEitr(eitr)) return false;
         if (!m_perBurstResourceUsage) { character.UseStamina(stamina); character.UseEitr(eitr); }
+        // The hit moment comes from the swing the trigger starts; a trigger that never reached the animator
+        // leaves the hit to whoever calls OnAttackTrigger.
+        int sent = m_zanim ? m_zanim.m_triggers.Count : 0;
         if (m_zanim) m_zanim.SetTrigger(m_attackAnimation);
+        m_animated = !m_zanim || m_zanim.m_triggers.Count > sent;
         m_time = 0f; m_wasInAttack = false; m_abort = false; m_burstsFired = 0;
         return true;
     }
@@ -135,7 +139,7 @@ public class Attack
         float speed = m_animEvent ? m_animEvent.m_speed : 1f;
         float before = m_time; m_time += dt * speed;
         if (m_character.InAttack()) m_wasInAttack = true;
-        if (before < m_hitTime && m_time >= m_hitTime) OnAttackTrigger();
+        if (m_animated && before < m_hitTime && m_time >= m_hitTime) OnAttackTrigger();
         while (m_attackType == AttackType.Projectile && m_burstsFired > 0 && m_burstsFired < m_projectileBursts && m_time >= m_hitTime + m_burstsFired * m_burstInterval) FireProjectileBurst();
     }
 
