@@ -207,12 +207,21 @@ namespace UnityEngine
 
         internal static IEnumerable<T> FindAll<T>(bool includeInactive)
         {
-            foreach (GameObject g in scene.ToArray())
+            // By index rather than over copies: objects and components added meanwhile are found too. Whether an
+            // object is active is only worked out for objects that have something to hand back.
+            for (int i = 0; i < scene.Count; i++)
             {
-                if (!g || (!includeInactive && !g.activeInHierarchy)) continue;
-                if (g is T t) { yield return t; continue; }
-                foreach (Component c in g.components.ToArray())
-                    if (!c.destroyed && c is T tc && (includeInactive || !(c is Behaviour b) || b.enabledFlag)) yield return tc;
+                GameObject g = scene[i];
+                if (!g) continue;
+                if (g is T t) { if (includeInactive || g.activeInHierarchy) yield return t; continue; }
+                bool? active = includeInactive ? true : null;
+                for (int k = 0; k < g.components.Count; k++)
+                {
+                    Component c = g.components[k];
+                    if (c.destroyed || !(c is T tc) || (!includeInactive && c is Behaviour b && !b.enabledFlag)) continue;
+                    active ??= g.activeInHierarchy;
+                    if (active == true) yield return tc;
+                }
             }
         }
 
@@ -232,7 +241,8 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        static int Order(Component c) => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(Component c) { Type t = c.GetType(); if (!orders.TryGetValue(t, out int o)) orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0; return o; }
         static List<MonoBehaviour> Live() => FindAll<MonoBehaviour>(false).Where(b => b.isActiveAndEnabled).OrderBy(Order).ToList();
 
         /// <summary>Runs one frame of the given length.</summary>
@@ -241,10 +251,12 @@ namespace UnityEngine
             Time.Advance(seconds);
             foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             fixedAccumulator += seconds;
+            // The behaviours live at the frame's first physics step take all of this frame's steps.
+            List<MonoBehaviour> physics = null;
             while (fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime; Time.inFixed = true;
-                foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) Send(b, "FixedUpdate");
+                foreach (MonoBehaviour b in physics ??= Live()) if (b.isActiveAndEnabled) Send(b, "FixedUpdate");
                 Time.inFixed = false;
             }
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) Send(b, "Update");
