@@ -18,9 +18,9 @@ namespace Example
     public sealed class Host : IDisposable
     {
         public const float Frame = 1f / 30f;
-        public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
+        public const string Help = "commands: eat <item> | wait <seconds> [fps] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | help | quit";
+            + " | set <Section.Key> <value> | status | look | gui | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -39,8 +39,8 @@ namespace Example
 
         public void Dispose() => Engine.Reset();
 
-        /// <summary>Runs frames for the given time.</summary>
-        public void Wait(float seconds) { for (float t = 0f; t < seconds - 1e-4f; t += Frame) Step(); }
+        /// <summary>Runs frames for the given time, 30 a second unless another frame rate is given.</summary>
+        public void Wait(float seconds, float fps = 1f / Frame) { for (float t = 0f; t < seconds - 1e-4f; t += 1f / fps) Engine.Step(1f / fps); }
         public void Step() => Engine.Step(Frame);
 
         /// <summary>One command; returns what it prints, or null for quit.</summary>
@@ -56,7 +56,7 @@ namespace Example
                 {
                     case "quit": case "exit": return null;
                     case "help": return Help;
-                    case "wait": Wait(Number(a, 1)); return "";
+                    case "wait": Wait(Number(a, 1), a.Length > 2 ? Number(a, 2) : 1f / Frame); return "";
                     case "eat": return Use(rest, "ate");
                     case "equip": return Use(rest, "equipped");
                     case "hit": return Hit(Number(a, 1), a.Length > 2 ? a[2] : "Greydwarf");
@@ -75,6 +75,7 @@ namespace Example
                     case "slide": GuiHost.Slide(string.Join(" ", a.Skip(1).Take(a.Length - 2)), Number(a, a.Length - 1)); Step(); return GuiHost.Found ? "slid" : "no slider";
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));
                     case "status": return Status();
+                    case "look": return World.Look();
                     case "gui": return string.Join("\n", GuiHost.Lines);
                     default: return "unknown command; " + Help;
                 }
