@@ -35,10 +35,10 @@ namespace Example
             puke.name = "Puke"; puke.m_name = "$se_puke_name"; puke.m_ttl = 60f;
             Db.m_StatusEffects.Add(puke);
 
-            // The spirit starts its attacks from the Movement state, on the weapon's trigger.
+            // The spirit starts its attacks from the Movement state, on the weapon's trigger, and aims a bow in "bow aim".
             RuntimeAnimatorController body = creatures["Player"].GetComponentInChildren<Animator>(true).runtimeAnimatorController;
-            body.animationClips = body.animationClips.Append(Anim("Movement", 1f)).ToArray();
-            body.AddTransition("swing_longsword", "swing_longsword");
+            body.animationClips = body.animationClips.Concat(new[] { Anim("Movement", 1f), Anim("bow aim", 1f), Anim("swing_sledge", 1.2f, "OnAttackTrigger"), Anim("bow_fire", .6f, "OnAttackTrigger"), Anim("staff_fireball", 1f, "OnAttackTrigger") }).ToArray();
+            foreach (string attack in new[] { "swing_longsword", "swing_sledge", "bow_fire", "staff_fireball" }) body.AddTransition(attack, attack);
 
             if (!Have("vfx_ground_fog")) { GameObject fog = Asset("vfx_ground_fog"); Particles(fog, "fog", 4f); prefabs.Add(fog); }
             foreach (string pickable in new[] { "Pickable_Mushroom_Magecap", "Pickable_Mushroom_JotunPuffs", "Pickable_SmokePuff" })
