@@ -53,7 +53,9 @@ namespace VikingMushrooms.Tests
             Assert.Contains("message: El mundo se abre", t.Run("look"));
             GameObject spirit = Named("VM.Hel.Visual");
             Assert.False(spirit.activeSelf);
-            t.Run("wait 8.2");
+            t.Run("wait 7.5");
+            Assert.False(spirit.activeSelf);
+            t.Run("wait 0.7");
             Assert.True(spirit.activeSelf);
             t.Run("wait 3");
             Vector3 body = p.transform.position, camera = t.Host.World.Camera.transform.position;
@@ -104,6 +106,8 @@ namespace VikingMushrooms.Tests
             Assert.False(DeliriumAstral.Active);
             Assert.False(t.Player.IsAttached());
             Assert.False(Held(target));
+            t.Run("wait 2");
+            Assert.False(DeliriumAstral.Active);
         }
 
         [Fact]
