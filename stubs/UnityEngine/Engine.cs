@@ -34,7 +34,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject g in scene.Where(g => g && g.transform.parent == null).ToList()) DestroyNow(g);
-            scene.Clear(); doomed.Clear(); awake.Clear(); assets = null;
+            scene.Clear(); doomed.Clear(); awake.Clear(); assets = null; byType.Clear(); matching.Clear();
         }
 
         internal static Component AddComponent(GameObject go, Type type)
@@ -48,7 +48,7 @@ namespace UnityEngine
                 return ReplaceTransform(go, (Transform)Activator.CreateInstance(type, true));
             }
             var c = (Component)Activator.CreateInstance(type, true);
-            c.go = go; go.components.Add(c);
+            c.go = go; go.components.Add(c); Track(c);
             if (go.activeInHierarchy) { Wake(c); if (c is Behaviour b && b.enabledFlag) Send(c, "OnEnable"); }
             return c;
         }
@@ -60,7 +60,7 @@ namespace UnityEngine
             t.localPosition = old.localPosition; t.localRotation = old.localRotation; t.localScale = old.localScale;
             if (old.parentT != null) old.parentT.children[old.parentT.children.IndexOf(old)] = t;
             foreach (Transform c in t.children) c.parentT = t;
-            go.components[0] = t; old.destroyed = true;
+            go.components[0] = t; old.destroyed = true; Untrack(old); Track(t);
             return t;
         }
 
@@ -132,7 +132,7 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c.destroyed) continue;
-                var copy = (Component)c.CloneObject(); copy.go = go; go.components.Add(copy); map[c] = copy;
+                var copy = (Component)c.CloneObject(); copy.go = go; go.components.Add(copy); map[c] = copy; Track(copy);
                 if (copy is Transform t) t.children = new List<Transform>();
                 if (copy is MonoBehaviour m) m.started = false;
             }
@@ -202,18 +202,31 @@ namespace UnityEngine
             if (c.destroyed) return;
             if (active && c is Behaviour b && b.enabledFlag) Send(c, "OnDisable");
             if (awake.Remove(c)) Send(c, "OnDestroy");
-            c.destroyed = true;
+            c.destroyed = true; Untrack(c);
         }
+
+        static readonly Dictionary<Type, List<Component>> byType = new Dictionary<Type, List<Component>>();
+        static readonly Dictionary<Type, Type[]> matching = new Dictionary<Type, Type[]>();
+
+        /// <summary>Live components are kept by their exact type, so finding those of a type visits only them.</summary>
+        internal static void Track(Component c)
+        {
+            if (!byType.TryGetValue(c.GetType(), out var list)) { byType[c.GetType()] = list = new List<Component>(); matching.Clear(); }
+            list.Add(c);
+        }
+        static void Untrack(Component c) { if (byType.TryGetValue(c.GetType(), out var list)) list.Remove(c); }
 
         internal static IEnumerable<T> FindAll<T>(bool includeInactive)
         {
-            foreach (GameObject g in scene.ToArray())
+            if (typeof(T) == typeof(GameObject))
             {
-                if (!g || (!includeInactive && !g.activeInHierarchy)) continue;
-                if (g is T t) { yield return t; continue; }
-                foreach (Component c in g.components.ToArray())
-                    if (!c.destroyed && c is T tc && (includeInactive || !(c is Behaviour b) || b.enabledFlag)) yield return tc;
+                foreach (GameObject g in scene.ToArray()) if (g && (includeInactive || g.activeInHierarchy)) yield return (T)(object)g;
+                yield break;
             }
+            if (!matching.TryGetValue(typeof(T), out Type[] types)) matching[typeof(T)] = types = byType.Keys.Where(typeof(T).IsAssignableFrom).ToArray();
+            foreach (Type type in types)
+                foreach (Component c in byType[type].ToArray())
+                    if (!c.destroyed && c.go && (includeInactive || (c.go.activeInHierarchy && (!(c is Behaviour b) || b.enabledFlag)))) yield return (T)(object)c;
         }
 
         static MethodInfo Message(Type type, string name)
@@ -232,7 +245,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        static int Order(Component c) => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(Component c)
+        {
+            if (!orders.TryGetValue(c.GetType(), out int order)) orders[c.GetType()] = order = c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
         static List<MonoBehaviour> Live() => FindAll<MonoBehaviour>(false).Where(b => b.isActiveAndEnabled).OrderBy(Order).ToList();
 
         /// <summary>Runs one frame of the given length.</summary>
