@@ -18,7 +18,7 @@ namespace Example
     public sealed class Host : IDisposable
     {
         public const float Frame = 1f / 30f;
-        public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
+        public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
             + " | set <Section.Key> <value> | status | gui | help | quit";
 
@@ -39,8 +39,8 @@ namespace Example
 
         public void Dispose() => Engine.Reset();
 
-        /// <summary>Runs frames for the given time.</summary>
-        public void Wait(float seconds) { for (float t = 0f; t < seconds - 1e-4f; t += Frame) Step(); }
+        /// <summary>Runs frames for the given time (30 a second unless told otherwise).</summary>
+        public void Wait(float seconds, float fps = 1f / Frame) { for (float t = 0f; t < seconds - 1e-4f; t += 1f / fps) Engine.Step(1f / fps); }
         public void Step() => Engine.Step(Frame);
 
         /// <summary>One command; returns what it prints, or null for quit.</summary>
@@ -56,7 +56,7 @@ namespace Example
                 {
                     case "quit": case "exit": return null;
                     case "help": return Help;
-                    case "wait": Wait(Number(a, 1)); return "";
+                    case "wait": Wait(Number(a, 1), a.Length > 2 ? Number(a, 2) : 1f / Frame); return "";
                     case "eat": return Use(rest, "ate");
                     case "equip": return Use(rest, "equipped");
                     case "hit": return Hit(Number(a, 1), a.Length > 2 ? a[2] : "Greydwarf");
