@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | help | quit";
+            + " | set <Section.Key> <value> | status | gui | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -76,6 +76,11 @@ namespace Example
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));
                     case "status": return Status();
                     case "gui": return string.Join("\n", GuiHost.Lines);
+                    case "camera": return World.CameraReport();
+                    case "audio": return World.AudioReport();
+                    case "despawn": return World.Despawn();
+                    case "logout": return World.Logout(a.Length < 2 || a[1] != "nosave");
+                    case "plugin": if (a[1] == "destroy") UnityEngine.Object.Destroy(Plugin); else Plugin.enabled = a[1] == "enable"; Step(); Step(); return "plug-in " + a[1] + (a[1].EndsWith("e") ? "d" : "ed");
                     default: return "unknown command; " + Help;
                 }
             }

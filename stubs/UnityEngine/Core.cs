@@ -35,12 +35,12 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>(), next = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
         /// <summary>True during the frame after the host pressed the key (stand-in: the host calls Press).</summary>
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
         /// <summary>Stand-in only: the host presses a key; GetKeyDown answers true for the whole next frame.</summary>
-        public static void Press(KeyCode key) => next.Add(key);
-        internal static void EndFrame() { pressed.Clear(); pressed.UnionWith(next); next.Clear(); }
+        public static void Press(KeyCode key) => pressed.Add(key);
+        internal static void EndFrame() => pressed.Clear();
     }
 
     public static class Application

@@ -567,11 +567,13 @@ namespace UnityEngine
         public static int blitCount { get; private set; }
         public static int materialBlitCount { get; private set; }
         public static Material lastBlitMaterial { get; private set; }
+        /// <summary>Stand-in only: the frame (Time.frameCount) of the last Blit through a material.</summary>
+        public static int lastMaterialBlitFrame { get; private set; }
         public static void Blit(Texture source, RenderTexture dest) => blitCount++;
         public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
             blitCount++;
-            if (mat) { materialBlitCount++; lastBlitMaterial = mat; }
+            if (mat) { materialBlitCount++; lastBlitMaterial = mat; lastMaterialBlitFrame = Time.frameCount; }
         }
     }
 
