@@ -36,9 +36,9 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        /// <summary>True during the frame after the host pressed the key (stand-in: the host calls Press).</summary>
+        /// <summary>True during the frame in which the host pressed the key (stand-in: the host calls Press).</summary>
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-        /// <summary>Stand-in only: the host presses a key; GetKeyDown answers true for the whole next frame.</summary>
+        /// <summary>Stand-in only: the host presses a key; GetKeyDown answers true until the end of the next frame stepped.</summary>
         public static void Press(KeyCode key) => pressed.Add(key);
         internal static void EndFrame() => pressed.Clear();
     }
