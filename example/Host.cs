@@ -108,9 +108,10 @@ namespace Example
             hit.m_damage.m_slash = damage;
             hit.SetAttacker(attacker);
             float before = Player.GetHealth();
+            Player.m_lastPush = Vector3.zero; Player.m_lastStagger = 0f;
             Player.Damage(hit);
             Step();
-            return $"hit by {creature} for {damage:0.#}: health {before:0.#} -> {Player.GetHealth():0.#}";
+            return $"hit by {creature} for {damage:0.#}: health {before:0.#} -> {Player.GetHealth():0.#}, pushed {Player.m_lastPush.magnitude:0.##}, stagger {Player.m_lastStagger:0.#}";
         }
 
         string Set(string key, string value)
@@ -147,6 +148,15 @@ namespace Example
             if (!p) return "no player";
             s.AppendLine($"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#} stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#} eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}{(p.IsDead() ? " dead" : "")}");
             s.AppendLine("state: " + p.GetComponent<ZNetView>().GetZDO()?.GetString("VikingMushrooms.State.v1"));
+            Vector3 velocity = p.GetVelocity(); velocity.y = 0f;
+            s.AppendLine($"motion: {velocity.magnitude:0.##} m/s{(p.IsOnGround() ? " on the ground" : " in the air")}{(p.IsRunning() ? ", running" : "")}; camera at {p.transform.InverseTransformPoint(World.Camera.transform.position)} from the player");
+            var others = Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).ToList();
+            if (others.Count > 0) s.AppendLine("creatures: " + string.Join(", ", others.Select(c => $"{Utils.GetPrefabName(c.gameObject)} at {Vector3.Distance(c.transform.position, p.transform.position):0.#} m {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")} pushed {c.m_lastPush.magnitude:0.##} stagger {c.m_lastStagger:0.#}")));
+            var effects = Engine.Objects.Where(g => g.transform.parent == null && (g.name.StartsWith("VM.") || g.name.StartsWith("VikingMushrooms.")))
+                .Select(g => (g.name, particles: g.GetComponentsInChildren<ParticleSystem>(true).Sum(ps => ps.particleCount),
+                    sounds: g.GetComponentsInChildren<AudioSource>(true).SelectMany(a => a.oneShotsInFlight.Concat(a.isPlaying ? new[] { a.clip } : new AudioClip[0])).Select(c => c.name).ToList()))
+                .Where(e => e.particles > 0 || e.sounds.Count > 0).ToList();
+            if (effects.Count > 0) s.AppendLine("effects: " + string.Join(", ", effects.Select(e => e.name + (e.particles > 0 ? $" {e.particles} particles" : "") + (e.sounds.Count > 0 ? " sounding " + string.Join("+", e.sounds) : ""))));
             foreach (GameObject go in Engine.Objects.Where(g => g.name.StartsWith("VikingMushrooms.") && g.activeInHierarchy))
             {
                 var texts = go.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)).Select(t => t.text);

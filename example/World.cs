@@ -74,10 +74,12 @@ namespace Example
 
         // ---- building blocks ----
 
+        /// <summary>A prefab under the inactive assets root; its components are added there, so none of them wakes (as a prefab's never do).</summary>
         static GameObject Asset(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(Engine.Assets.transform, false);
+            foreach (Type type in components) go.AddComponent(type);
             return go;
         }
 

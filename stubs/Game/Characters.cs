@@ -34,9 +34,10 @@ public class Character : MonoBehaviour
     protected bool m_dead, m_running, m_swimming, m_debugFly, m_teleporting, m_inCutscene, m_pvp, m_groundContact = true;
     protected Vector3 m_moveDir, m_currentVel, m_pushForce;
     protected float m_staggerDamage, m_dodgeTimer, m_fallStart = float.NaN;
-    /// <summary>Stand-in only: how often this character was staggered and the last push it took.</summary>
+    /// <summary>Stand-in only: how often this character was staggered, the last push and the last stagger damage it took.</summary>
     public int m_staggerCount;
     public Vector3 m_lastPush;
+    public float m_lastStagger;
 
     protected virtual void Awake()
     {
@@ -131,6 +132,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit)
     {
+        m_lastStagger = damage;
         if (damage <= 0f) return;
         m_staggerDamage += damage;
         if (m_staggerDamage >= GetMaxHealth() * .4f) { m_staggerDamage = 0f; m_staggerCount++; }
@@ -138,11 +140,12 @@ public class Character : MonoBehaviour
 
     void ApplyPushback(HitData hit) => ApplyPushback(hit.m_dir, hit.m_pushForce);
 
+    /// <summary>A push slides the character at pushForce × 2.5 / mass metres a second (so a force of mass × speed / 2.5 gives that speed).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyPushback(Vector3 dir, float pushForce)
     {
         if (pushForce == 0f) return;
-        Vector3 push = new Vector3(dir.x, 0f, dir.z).normalized * pushForce / Mathf.Max(1f, GetMass() / 50f);
+        Vector3 push = new Vector3(dir.x, 0f, dir.z).normalized * pushForce * 2.5f / Mathf.Max(.1f, GetMass());
         m_lastPush = push; m_pushForce += push;
     }
 

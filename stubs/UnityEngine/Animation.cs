@@ -1,13 +1,15 @@
 /*
  * Stand-in for Unity's animation system (not Unity): Animator, controllers, clips and events, and the Playables API
- * (UnityEngine.Playables, UnityEngine.Animations), written from what the plug-in calls. Only time is kept, no pose is
- * computed. A controller is a list of clips whose names are its states ("X" or "Base Layer.X"), one layer, plus the
+ * (UnityEngine.Playables, UnityEngine.Animations), written from what the plug-in calls. Mostly time is kept: only a
+ * clip's transform curves (SetCurve) pose bones, when a graph plays the clip or through SampleAnimation. A controller
+ * is a list of clips whose names are its states ("X" or "Base Layer.X"), one layer, plus the
  * parameters and trigger transitions the host gives it. An Animator advances its state each frame through
  * Engine.Ticked; a PlayableGraph in Manual mode advances only through Evaluate(dt). An Animator that a valid graph
  * output drives reports that graph's state from its state queries.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine.Playables;
 
@@ -28,6 +30,29 @@ namespace UnityEngine
         /// <summary>Length in seconds; settable in the stand-in (Unity derives it from the curves).</summary>
         public float length { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])clipEvents.Clone(); set => clipEvents = value == null ? new AnimationEvent[0] : (AnimationEvent[])value.Clone(); }
+
+        readonly List<(string path, string property, AnimationCurve curve)> curves = new List<(string, string, AnimationCurve)>();
+        /// <summary>Animates one Transform property ("localPosition.x", "localScale.y", "localEulerAnglesRaw.z" ...) of the object at relativePath; null removes it.</summary>
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            curves.RemoveAll(c => c.path == (relativePath ?? "") && c.property == propertyName);
+            if (curve != null && type == typeof(Transform)) curves.Add((relativePath ?? "", propertyName, curve));
+        }
+
+        /// <summary>Poses the transforms under go at the given time from the clip's curves; Euler components without a curve are 0.</summary>
+        public void SampleAnimation(GameObject go, float time)
+        {
+            if (!go) return;
+            foreach (var group in curves.GroupBy(c => (c.path, kind: c.property.Substring(0, c.property.LastIndexOf('.')))))
+            {
+                Transform t = group.Key.path.Length == 0 ? go.transform : go.transform.Find(group.Key.path);
+                if (!t) continue;
+                bool euler = group.Key.kind.StartsWith("localEulerAngles");
+                Vector3 v = euler ? Vector3.zero : group.Key.kind == "localScale" ? t.localScale : t.localPosition;
+                foreach (var c in group) v["xyz".IndexOf(c.property[c.property.Length - 1])] = c.curve.Evaluate(time);
+                if (euler) t.localRotation = Quaternion.Euler(v); else if (group.Key.kind == "localScale") t.localScale = v; else t.localPosition = v;
+            }
+        }
     }
 
     public class Avatar : Object { }
@@ -357,12 +382,14 @@ namespace UnityEngine.Playables
         public void SetTimeUpdateMode(DirectorUpdateMode value) => Checked.mode = value;
         public PlayableOutput GetOutput(int index) => new PlayableOutput { handle = new PlayableOutputHandle { data = Checked.outputs[index] } };
 
-        /// <summary>Moves every playable that feeds an output on by deltaTime (times its speed); nothing is posed.</summary>
+        /// <summary>Moves every playable that feeds an output on by deltaTime (times its speed); a clip then poses the output's animator.</summary>
         public void Evaluate(float deltaTime = 0f)
         {
             var done = new HashSet<PlayableNode>();
             foreach (PlayableOutputData o in Checked.outputs)
                 if (o.source != null && o.source.Alive && done.Add(o.source)) o.source.Advance(deltaTime);
+            foreach (PlayableOutputData o in Checked.outputs)
+                if (o.source != null && o.source.Alive && o.source.clip && o.target) o.source.clip.SampleAnimation(o.target.gameObject, (float)o.source.time);
         }
 
         /// <summary>Playing graphs that are not in Manual mode advance by the frame time.</summary>
