@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | help | quit";
+            + " | set <Section.Key> <value> | status | gui | find <name> | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -76,6 +76,7 @@ namespace Example
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));
                     case "status": return Status();
                     case "gui": return string.Join("\n", GuiHost.Lines);
+                    case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
                     default: return "unknown command; " + Help;
                 }
             }

@@ -319,7 +319,7 @@ public class Player : Humanoid
     Transform m_attachPoint;
     readonly Dictionary<Skills.SkillType, float> m_skills = new Dictionary<Skills.SkillType, float>();
 
-    protected override void Awake() { base.Awake(); s_players.Add(this); m_faction = Faction.Players; }
+    protected override void Awake() { base.Awake(); s_players.Add(this); m_faction = Faction.Players; if (m_nview) m_nview.Register<float>("UseEitr", RPC_UseEitr); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 

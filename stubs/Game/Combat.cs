@@ -87,8 +87,9 @@ public class SEMan
 }
 
 /// <summary>
-/// One use of a weapon. Start pays stamina and eitr and triggers the animation; Update advances the swing at the
-/// animation's speed; at the hit moment OnAttackTrigger lands it; the attack is done a little after.
+/// One use of a weapon. Start checks stamina and eitr and triggers the animation; the first Update in the attack
+/// pays them, then Update advances the swing at the animation's speed; at the hit moment OnAttackTrigger lands it;
+/// the attack is done a little after.
 /// </summary>
 public class Attack
 {
@@ -121,7 +122,6 @@ public class Attack
         float stamina = GetAttackStamina(), eitr = GetAttackEitr();
         if (stamina > 0f && !character.HaveStamina(stamina)) return false;
         if (eitr > 0f && !character.HaveEitr(eitr)) return false;
-        if (!m_perBurstResourceUsage) { character.UseStamina(stamina); character.UseEitr(eitr); }
         if (m_zanim) m_zanim.SetTrigger(m_attackAnimation);
         m_time = 0f; m_wasInAttack = false; m_abort = false; m_burstsFired = 0;
         return true;
@@ -134,7 +134,12 @@ public class Attack
         if (m_animEvent) m_animEvent.Speed(1f);
         float speed = m_animEvent ? m_animEvent.m_speed : 1f;
         float before = m_time; m_time += dt * speed;
-        if (m_character.InAttack()) m_wasInAttack = true;
+        if (m_character.InAttack() && !m_wasInAttack)
+        {
+            // The first frame in the attack pays for it, except projectile attacks that pay per burst.
+            m_wasInAttack = true;
+            if (!(m_attackType == AttackType.Projectile && m_perBurstResourceUsage)) { m_character.UseStamina(GetAttackStamina()); m_character.UseEitr(GetAttackEitr()); }
+        }
         if (before < m_hitTime && m_time >= m_hitTime) OnAttackTrigger();
         while (m_attackType == AttackType.Projectile && m_burstsFired > 0 && m_burstsFired < m_projectileBursts && m_time >= m_hitTime + m_burstsFired * m_burstInterval) FireProjectileBurst();
     }
@@ -206,7 +211,12 @@ public class Attack
     {
         m_burstsFired++;
         if (!m_attackProjectile) return;
-        if (m_perBurstResourceUsage) { m_character.UseStamina(GetAttackStamina()); m_character.UseEitr(GetAttackEitr()); }
+        if (m_perBurstResourceUsage)
+        {
+            // Each burst pays for itself; a burst that cannot be paid ends the attack.
+            if (!m_character.HaveStamina(GetAttackStamina()) || !m_character.HaveEitr(GetAttackEitr())) { Stop(); return; }
+            m_character.UseStamina(GetAttackStamina()); m_character.UseEitr(GetAttackEitr());
+        }
         Vector3 origin = m_character.GetCenterPoint() + m_character.transform.forward * .5f, aim = m_character.GetAimDir(origin);
         float accuracy = Mathf.Lerp(m_projectileAccuracy, m_projectileAccuracyMin, m_attackDrawPercentage);
         for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
