@@ -60,7 +60,7 @@ namespace VikingMushrooms.Tests
             Projectile[] shots = Shots("staff_lightning_projectile");
             Projectile echo = shots.Single(p => p.GetComponent<EitrEchoVisual>()), shot = shots.Single(p => p != echo);
             Assert.NotNull(echo.GetComponent<TrailRenderer>());
-            Assert.Equal(3f, Vector3.Angle(shot.transform.forward, echo.transform.forward), 1);
+            Assert.Equal(3f, Vector3.Angle(Vector3.ProjectOnPlane(shot.transform.forward, Vector3.up), Vector3.ProjectOnPlane(echo.transform.forward, Vector3.up)), 2);
             Assert.Equal(60f, shot.GetHitData().m_damage.m_lightning, 2);
             Assert.Equal(60f, echo.GetHitData().m_damage.m_lightning, 2);
             Assert.NotSame(shot.GetHitData(), echo.GetHitData());
@@ -93,7 +93,11 @@ namespace VikingMushrooms.Tests
             Camera camera = t.Host.World.Camera;
             LightProbe probe = camera.gameObject.AddComponent<LightProbe>();
             Color ambient = RenderSettings.ambientLight, sun = EnvMan.instance.m_dirLight.color;
-            t.Run("eat MushroomMagecap"); t.Run("spawn Greydwarf 5"); t.Run("equip StaffLightning"); t.Run("cast"); t.Run("wait 2.5");
+            t.Run("eat MagicallyStuffedShroom"); t.Run("equip StaffLightning"); t.Run("cast"); t.Run("wait .5");
+            // A cooked meal's trance (potency .75) gives an echo that hits for .75 of the shot.
+            Projectile[] shots = Shots("staff_lightning_projectile");
+            Assert.Equal(shots.Single(p => !p.GetComponent<EitrEchoVisual>()).GetHitData().m_damage.m_lightning * .75f, shots.Single(p => p.GetComponent<EitrEchoVisual>()).GetHitData().m_damage.m_lightning, 2);
+            t.Run("spawn Greydwarf 5"); t.Run("wait 2");
             Assert.Equal(1f, EitrPresentation.Ratio);
             Transform arcanum = GameObject.Find("VM.Eitr.LocalArcanum").transform;
             string[] parts = arcanum.Cast<Transform>().Where(c => c.gameObject.activeSelf).Select(c => c.name).ToArray();
@@ -103,9 +107,9 @@ namespace VikingMushrooms.Tests
             Assert.Contains("Eitr root variants: 3 native Greydwarf_camp1 root placements", t.Log);
             Assert.Equal(8, arcanum.GetComponentsInChildren<ParticleSystem>(true).Length);
             Assert.True(camera.GetComponent<AudioEchoFilter>().wetMix > 0f);
-            // The player's and the greydwarf's bodies get contours; the seal is drawn after the sky.
+            // The player's body and staff and the greydwarf's body get contours; the seal is drawn after the sky.
             CommandBuffer contours = camera.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Single(b => b.name == "VM.Eitr.CreatureContours");
-            Assert.Equal(2, contours.drawCount);
+            Assert.Equal(3, contours.drawCount);
             CommandBuffer sky = camera.GetCommandBuffers(CameraEvent.AfterSkybox).Single(b => b.name == "VM.Eitr.CelestialBeforeClouds");
             Assert.StartsWith("DrawMesh VM.Eitr.CelestialQuad", sky.recorded.Single());
             // The light is tinted while the camera renders and given back after.
