@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
+            + " | set <Section.Key> <value> | status | gui | find <name> | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -81,6 +81,7 @@ namespace Example
                     case "despawn": return World.Despawn();
                     case "logout": return World.Logout(a.Length < 2 || a[1] != "nosave");
                     case "plugin": if (a[1] == "destroy") UnityEngine.Object.Destroy(Plugin); else Plugin.enabled = a[1] == "enable"; Step(); Step(); return "plug-in " + a[1] + (a[1].EndsWith("e") ? "d" : "ed");
+                    case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
                     default: return "unknown command; " + Help;
                 }
             }
