@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | help | quit";
+            + " | set <Section.Key> <value> | status | gui | buffers | creatures | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -76,6 +76,8 @@ namespace Example
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));
                     case "status": return Status();
                     case "gui": return string.Join("\n", GuiHost.Lines);
+                    case "buffers": return string.Join("\n", Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>().SelectMany(e => Camera.main.GetCommandBuffers(e).Select(b => $"{b.name} at {e}: {b.drawCount} draws" + string.Concat(b.recorded.Where(r => r.StartsWith("Draw")).Select(r => "\n  " + r)))));
+                    case "creatures": return string.Join("\n", Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).Select(c => $"{c.name} {Vector3.Distance(c.transform.position, Player.transform.position):0.#} m: health {c.GetHealth():0.##}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     default: return "unknown command; " + Help;
                 }
             }

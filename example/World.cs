@@ -76,15 +76,17 @@ namespace Example
 
         static GameObject Asset(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(Engine.Assets.transform, false);
+            foreach (Type t in components) go.AddComponent(t);
             return go;
         }
 
         static GameObject Child(GameObject parent, string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
+            foreach (Type t in components) go.AddComponent(t);
             return go;
         }
 

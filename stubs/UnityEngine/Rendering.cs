@@ -262,7 +262,9 @@ namespace UnityEngine
     {
         internal List<float> blendWeights = new List<float>();
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
+        Transform[] boneList = new Transform[0];
+        /// <summary>As in Unity, reading hands back a copy and writing keeps one, so changing the array changes nothing here.</summary>
+        public Transform[] bones { get => (Transform[])boneList.Clone(); set => boneList = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         internal override Bounds MeshBounds() => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
