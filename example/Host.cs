@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | find <name> | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
+            + " | set <Section.Key> <value> | status | gui | find <name> | buffers | creatures | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -82,6 +82,8 @@ namespace Example
                     case "logout": return World.Logout(a.Length < 2 || a[1] != "nosave");
                     case "plugin": if (a[1] == "destroy") UnityEngine.Object.Destroy(Plugin); else Plugin.enabled = a[1] == "enable"; Step(); Step(); return "plug-in " + a[1] + (a[1].EndsWith("e") ? "d" : "ed");
                     case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
+                    case "buffers": return string.Join("\n", Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>().SelectMany(e => Camera.main.GetCommandBuffers(e).Select(b => $"{b.name} at {e}: {b.drawCount} draws" + string.Concat(b.recorded.Where(r => r.StartsWith("Draw")).Select(r => "\n  " + r)))));
+                    case "creatures": return string.Join("\n", Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).Select(c => $"{c.name} {Vector3.Distance(c.transform.position, Player.transform.position):0.#} m: health {c.GetHealth():0.##}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     default: return "unknown command; " + Help;
                 }
             }

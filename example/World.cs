@@ -85,8 +85,9 @@ namespace Example
 
         static GameObject Child(GameObject parent, string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
+            foreach (Type t in components) go.AddComponent(t);
             return go;
         }
 
