@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | help | quit";
+            + " | set <Section.Key> <value> | status | gui | camera | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -76,6 +76,7 @@ namespace Example
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));
                     case "status": return Status();
                     case "gui": return string.Join("\n", GuiHost.Lines);
+                    case "camera": return Cameras();
                     default: return "unknown command; " + Help;
                 }
             }
@@ -137,6 +138,20 @@ namespace Example
                 "Single" => Plugin.Config.Bind(section, key, 0f),
                 _ => Plugin.Config.Bind(section, key, ""),
             };
+        }
+
+        /// <summary>Each enabled camera, by depth: its behaviours and the command buffers it draws; then the last image effect's material.</summary>
+        static string Cameras()
+        {
+            var s = new StringBuilder();
+            foreach (Camera cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth))
+            {
+                var buffers = Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>()
+                    .SelectMany(e => cam.GetCommandBuffers(e).Select(b => $"{b.name} at {e}, draws {b.drawCount}"));
+                s.AppendLine($"camera {cam.name}: {string.Join(", ", cam.GetComponents<MonoBehaviour>().Select(b => b.GetType().Name))} | buffers: {string.Join(", ", buffers.DefaultIfEmpty("none"))}");
+            }
+            s.Append("last image effect: " + (Graphics.lastBlitMaterial ? Graphics.lastBlitMaterial.name : "none"));
+            return s.ToString();
         }
 
         /// <summary>Health, stamina and eitr; the published trance state; the plug-in's HUD texts; the objects it made, with counts.</summary>

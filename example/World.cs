@@ -290,7 +290,18 @@ namespace Example
         void Ground()
         {
             GameObject terrain = new GameObject("Terrain", typeof(BoxCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
-            var box = terrain.GetComponent<BoxCollider>(); box.center = new Vector3(0, 27f, 0); box.size = new Vector3(8192f, 10f, 8192f);
+            var box = terrain.GetComponent<BoxCollider>(); box.center = new Vector3(-2046f, 27f, 0); box.size = new Vector3(4100f, 10f, 8192f);
+            // The coast: land ahead-left and behind the player, and a bay ahead-right (x and z past 4 m)
+            // whose seabed lies 6 m under the sea surface; the terrain's material is the game's heightmap one.
+            Material ground = Mat("Heightmap", "Custom/Heightmap", ("_DiffuseArrayTex", new Texture2D(4, 4) { name = "diffuse_array" }), ("_ClearedMaskTex", new Texture2D(4, 4) { name = "cleared_mask" }));
+            terrain.GetComponent<Heightmap>().m_material = ground;
+            foreach (var (name, center, size) in new[] { ("Terrain (shore)", new Vector3(2050f, 27f, -2046f), new Vector3(4092f, 10f, 4100f)), ("Terrain (seabed)", new Vector3(2050f, 19f, 2050f), new Vector3(4092f, 10f, 4092f)) })
+            {
+                GameObject part = new GameObject(name, typeof(BoxCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
+                part.GetComponent<BoxCollider>().center = center; part.GetComponent<BoxCollider>().size = size; part.GetComponent<Heightmap>().m_material = ground;
+            }
+            GameObject sea = new GameObject("WaterVolume", typeof(WaterVolume));
+            sea.GetComponent<WaterVolume>().m_waterSurface = Box(sea, "WaterSurface", new Vector3(4092f, .01f, 4092f), new Vector3(2050f, 30f, 2050f), Mat("water", "Custom/Water")).GetComponent<MeshRenderer>();
         }
 
         void CameraRig()
