@@ -20,7 +20,7 @@ namespace Example
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
             + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | gui | find <name> | buffers | creatures | camera | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
+            + " | set <Section.Key> <value> | status | gui | find <name> | buffers | creatures | camera | cameras | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -84,6 +84,7 @@ namespace Example
                     case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
                     case "buffers": return string.Join("\n", Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>().SelectMany(e => Camera.main.GetCommandBuffers(e).Select(b => $"{b.name} at {e}: {b.drawCount} draws" + string.Concat(b.recorded.Where(r => r.StartsWith("Draw")).Select(r => "\n  " + r)))));
                     case "creatures": return string.Join("\n", Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).Select(c => $"{c.name} {Vector3.Distance(c.transform.position, Player.transform.position):0.#} m: health {c.GetHealth():0.##}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
+                    case "cameras": return Cameras();
                     default: return "unknown command; " + Help;
                 }
             }
@@ -146,6 +147,20 @@ namespace Example
                 "Single" => Plugin.Config.Bind(section, key, 0f),
                 _ => Plugin.Config.Bind(section, key, ""),
             };
+        }
+
+        /// <summary>Each enabled camera, by depth: its behaviours and the command buffers it draws; then the last image effect's material.</summary>
+        static string Cameras()
+        {
+            var s = new StringBuilder();
+            foreach (Camera cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth))
+            {
+                var buffers = Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>()
+                    .SelectMany(e => cam.GetCommandBuffers(e).Select(b => $"{b.name} at {e}, draws {b.drawCount}"));
+                s.AppendLine($"camera {cam.name}: {string.Join(", ", cam.GetComponents<MonoBehaviour>().Select(b => b.GetType().Name))} | buffers: {string.Join(", ", buffers.DefaultIfEmpty("none"))}");
+            }
+            s.Append("last image effect: " + (Graphics.lastBlitMaterial ? Graphics.lastBlitMaterial.name : "none"));
+            return s.ToString();
         }
 
         /// <summary>Health, stamina and eitr; the published trance state; the plug-in's HUD texts; the objects it made, with counts.</summary>
