@@ -76,8 +76,11 @@ namespace Example
 
         static GameObject Asset(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            // Put under the inactive assets root before its components are added, so that a prefab,
+            // like the game's, is never awake (characters in it do not join the scene's list).
+            var go = new GameObject(name);
             go.transform.SetParent(Engine.Assets.transform, false);
+            foreach (Type component in components) go.AddComponent(component);
             return go;
         }
 
