@@ -160,7 +160,7 @@ namespace Example
                     .SelectMany(e => cam.GetCommandBuffers(e).Select(b => $"{b.name} at {e}, draws {b.drawCount}"));
                 s.AppendLine($"camera {cam.name}: {string.Join(", ", cam.GetComponents<MonoBehaviour>().Select(b => b.GetType().Name))} | buffers: {string.Join(", ", buffers.DefaultIfEmpty("none"))}");
             }
-            s.Append("last image effect: " + (Graphics.lastBlitMaterial ? Graphics.lastBlitMaterial.name : "none"));
+            s.Append("image effects: " + string.Join(", ", Graphics.frameMaterials.Select(m => m.shader.name).DefaultIfEmpty("none")));
             return s.ToString();
         }
 

@@ -36,8 +36,8 @@ namespace Example
             Vector3 e = Camera.transform.eulerAngles;
             string line = "camera fov " + N(Camera.fieldOfView) + " rotation (" + N(Mathf.DeltaAngle(0, e.x)) + ", " + N(Mathf.DeltaAngle(0, e.y)) + ", " + N(Mathf.DeltaAngle(0, e.z)) + ")"
                 + "; effects: " + string.Join(", ", Camera.GetComponents<MonoBehaviour>().Where(b => b && b.enabled).Select(b => b.GetType().Name));
-            Material m = Graphics.lastBlitMaterial;
-            if (!m || Graphics.lastMaterialBlitFrame != Time.frameCount) return line + "\nscreen: none";
+            Material m = Graphics.frameMaterials.FirstOrDefault(x => x.shader.name == "Assets/PsychedelicScreen.shader");
+            if (!m) return line + "\nscreen: none";
             Color tint = m.GetColor("_Tint");
             return line + "\nscreen: " + m.shader.name + " flow " + m.GetTexture("_FlowMap")?.name + " noise " + m.GetTexture("_NoiseTex")?.name
                 + string.Concat(new[] { "_Intensity", "_DistortionStrength", "_RGBSplit", "_Saturation", "_HueShift", "_Vignette", "_VeinStrength", "_Heartbeat" }.Select(p => " " + p + " " + N(m.GetFloat(p))))

@@ -124,7 +124,7 @@ namespace VikingMushrooms.Tests
             CommandBuffer lava = main.GetCommandBuffers(CameraEvent.BeforeForwardAlpha).Single(b => b.name == "VM.Ash.VanillaLava");
             Assert.Contains(lava.recorded, c => c.StartsWith("DrawMesh VM.Ash.VisualSea at (0.00, 29.20, 0.00) with VM.Ash.NativeHeightmapLava"));
             // The heat pass is the main camera's last image effect, at HeatDistortionIntensity.
-            Material heat = Graphics.lastBlitMaterial;
+            Material heat = Graphics.frameMaterials.Last();
             Assert.Equal("Assets/AshHeat.shader", heat.shader.name);
             Assert.Equal(Mathf.Clamp01(VisualFxLab.Intensity), heat.GetFloat("_Strength"), 3);
             // Everything is put back after the frame.

@@ -22,11 +22,11 @@ namespace VikingMushrooms.Tests
             Assert.Equal(TranceType.Berserksgangr, State.ActiveTrance);
             Assert.Equal(40f, State.BloodDebtMax);
             // 25 health and a hit of 30: health stops at the floor of 1, the other 6 become debt.
-            Assert.EndsWith("health 25 -> 1", t.Run("hit 30"));
+            Assert.Contains("health 25 -> 1,", t.Run("hit 30"));
             Assert.Equal(6f, State.BloodDebt, 3);
             // In debt, health is frozen and the whole hit is owed; the stagger it deals shrinks with the debt (1 - .75 * 26/40).
             int staggers = t.Player.m_staggerCount;
-            Assert.EndsWith("health 1 -> 1", t.Run("hit 20"));
+            Assert.Contains("health 1 -> 1,", t.Run("hit 20"));
             Assert.Equal(26f, State.BloodDebt, 3);
             Assert.Equal(staggers, t.Player.m_staggerCount);
             Assert.Equal(20f * (1f - .75f * 26f / 40f), (float)AccessTools.Field(typeof(Character), "m_staggerDamage").GetValue(t.Player), 3);
@@ -80,7 +80,7 @@ namespace VikingMushrooms.Tests
             using (var t = new TestHost())
             {
                 t.Run("eat Mushroom"); t.Run("hit 30");
-                Assert.EndsWith("health 1 -> 0", t.Run("hit 34"));
+                Assert.Contains("health 1 -> 0,", t.Run("hit 34"));
                 Assert.True(t.Player.IsDead());
             }
         }

@@ -115,7 +115,7 @@ namespace VikingMushrooms.Tests
             // The light is tinted while the camera renders and given back after.
             Assert.NotEqual(ambient, probe.Ambient); Assert.NotEqual(sun, probe.Sun);
             Assert.Equal(ambient, RenderSettings.ambientLight); Assert.Equal(sun, EnvMan.instance.m_dirLight.color);
-            Material screen = Graphics.lastBlitMaterial;
+            Material screen = Graphics.frameMaterials.First(m => m.shader.name == "Assets/PsychedelicScreen.shader");
             Assert.Equal(1f, screen.GetFloat("_EitrCharge"));
             Assert.StartsWith("VM_Eitr_RefractionMap", screen.GetTexture("_EitrMapA").name);
             Assert.NotEqual(screen.GetTexture("_EitrMapA"), screen.GetTexture("_EitrMapB"));

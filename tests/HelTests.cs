@@ -56,9 +56,12 @@ namespace VikingMushrooms.Tests
             t.Run("eat MushroomYellow"); t.Run("wait 0.5");
             Assert.True(HelPresentation.Pressure > 0f);
             GameObject ghost = Assert.Single(Live("VM.Hel.Ghost")), crow = Assert.Single(Live("VM.Hel.Crow"));
-            Assert.InRange(ghost.transform.position.z, 20f, 34f); Assert.Equal(32.1f, ghost.transform.position.y, 3);
+            Assert.InRange(ghost.transform.position.z, 20f, 34f);
+            Assert.True(Physics.Raycast(ghost.transform.position + Vector3.up * 50f, Vector3.down, out RaycastHit ground, 100f, LayerMask.GetMask("terrain")));
+            Assert.Equal(ground.point.y + .1f, ghost.transform.position.y, 3);
             Assert.Equal(3, ghost.GetComponentsInChildren<ParticleSystem>().Count(p => p.isPlaying));
-            Assert.InRange(crow.transform.position.y, 37f, 40f);
+            Assert.True(Physics.Raycast(crow.transform.position + Vector3.up * 50f, Vector3.down, out RaycastHit below, 100f, LayerMask.GetMask("terrain")));
+            Assert.InRange(crow.transform.position.y - below.point.y, 5f, 8f);
             Vector3 before = crow.transform.position; t.Run("wait 0.5");
             Assert.Equal(3f, Vector3.Distance(before, crow.transform.position), 1);
             Assert.Contains("Native visual: Ghost; clip=Idle", t.Log); Assert.Contains("Native visual: Crow; clip=flying", t.Log);

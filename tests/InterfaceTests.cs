@@ -19,7 +19,7 @@ namespace VikingMushrooms.Tests
         static GameObject Made(string name) => Engine.Objects.FirstOrDefault(g => g.name == name);
         static bool Shown(string name) => Made(name)?.activeInHierarchy == true;
         static string[] Texts(string name) => Made(name).GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
-        static Material Screen => Graphics.lastMaterialBlitFrame == Time.frameCount ? Graphics.lastBlitMaterial : null;
+        static Material Screen => Graphics.frameMaterials.FirstOrDefault(m => m.shader.name == "Assets/PsychedelicScreen.shader");
 
         [Fact]
         public void StatusEntryAndMeterShowTheTranceAndFollowTheirSwitches()

@@ -565,17 +565,16 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Stand-in only, so a host can see a screen effect ran: how many Blits ran, how many of them through a material, and that material for the last one.</summary>
-        public static int blitCount { get; private set; }
-        public static int materialBlitCount { get; private set; }
-        public static Material lastBlitMaterial { get; private set; }
-        /// <summary>Stand-in only: the frame (Time.frameCount) of the last Blit through a material.</summary>
-        public static int lastMaterialBlitFrame { get; private set; }
-        public static void Blit(Texture source, RenderTexture dest) => blitCount++;
+        static readonly List<Material> materials = new List<Material>();
+        static int frame = -1;
+        /// <summary>Stand-in only, so a host can see which screen effects ran: the materials blitted through in the latest frame, in order.</summary>
+        public static IReadOnlyList<Material> frameMaterials => frame == Time.frameCount ? materials : (IReadOnlyList<Material>)new Material[0];
+        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
-            blitCount++;
-            if (mat) { materialBlitCount++; lastBlitMaterial = mat; lastMaterialBlitFrame = Time.frameCount; }
+            if (!mat) return;
+            if (frame != Time.frameCount) { materials.Clear(); frame = Time.frameCount; }
+            materials.Add(mat);
         }
     }
 
