@@ -18,9 +18,9 @@ namespace Example
     public sealed class Host : IDisposable
     {
         public const float Frame = 1f / 30f;
-        public const string Help = "commands: eat <item> | wait <seconds> [fps] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
-            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | key <KeyCode> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | look | gui | help | quit";
+        public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
+            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | health <creature> | key <KeyCode> | click <text> | slide <label> <value>"
+            + " | set <Section.Key> <value> | status | look | gui | find <name> | buffers | creatures | camera | cameras | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -39,7 +39,7 @@ namespace Example
 
         public void Dispose() => Engine.Reset();
 
-        /// <summary>Runs frames for the given time, 30 a second unless another frame rate is given.</summary>
+        /// <summary>Runs frames for the given time (30 a second unless told otherwise).</summary>
         public void Wait(float seconds, float fps = 1f / Frame) { for (float t = 0f; t < seconds - 1e-4f; t += 1f / fps) Engine.Step(1f / fps); }
         public void Step() => Engine.Step(Frame);
 
@@ -70,6 +70,7 @@ namespace Example
                     case "jump": input.m_jump = true; Step(); return "jumped " + Player.m_lastJump;
                     case "fall": Player.transform.position += Vector3.up * Number(a, 1); return "falling";
                     case "spawn": return "spawned " + World.Spawn(a[1], a.Length > 2 ? Number(a, 2) : 3f).name;
+                    case "health": return string.Join("\n", Character.GetAllCharacters().Where(c => c && c != Player && Utils.GetPrefabName(c.gameObject) == a[1]).Select(c => $"{c.name}: health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Step(); return "pressed " + a[1];
                     case "click": GuiHost.Click(rest); Step(); return GuiHost.Found ? "clicked " + rest : "no control: " + rest;
                     case "slide": GuiHost.Slide(string.Join(" ", a.Skip(1).Take(a.Length - 2)), Number(a, a.Length - 1)); Step(); return GuiHost.Found ? "slid" : "no slider";
@@ -77,6 +78,15 @@ namespace Example
                     case "status": return Status();
                     case "look": return World.Look();
                     case "gui": return string.Join("\n", GuiHost.Lines);
+                    case "camera": return World.CameraReport();
+                    case "audio": return World.AudioReport();
+                    case "despawn": return World.Despawn();
+                    case "logout": return World.Logout(a.Length < 2 || a[1] != "nosave");
+                    case "plugin": if (a[1] == "destroy") UnityEngine.Object.Destroy(Plugin); else Plugin.enabled = a[1] == "enable"; Step(); Step(); return "plug-in " + a[1] + (a[1].EndsWith("e") ? "d" : "ed");
+                    case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
+                    case "buffers": return string.Join("\n", Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>().SelectMany(e => Camera.main.GetCommandBuffers(e).Select(b => $"{b.name} at {e}: {b.drawCount} draws" + string.Concat(b.recorded.Where(r => r.StartsWith("Draw")).Select(r => "\n  " + r)))));
+                    case "creatures": return string.Join("\n", Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).Select(c => $"{c.name} {Vector3.Distance(c.transform.position, Player.transform.position):0.#} m: health {c.GetHealth():0.##}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
+                    case "cameras": return Cameras();
                     default: return "unknown command; " + Help;
                 }
             }
@@ -109,9 +119,10 @@ namespace Example
             hit.m_damage.m_slash = damage;
             hit.SetAttacker(attacker);
             float before = Player.GetHealth();
+            Player.m_lastPush = Vector3.zero; Player.m_lastStagger = 0f;
             Player.Damage(hit);
             Step();
-            return $"hit by {creature} for {damage:0.#}: health {before:0.#} -> {Player.GetHealth():0.#}";
+            return $"hit by {creature} for {damage:0.#}: health {before:0.#} -> {Player.GetHealth():0.#}, pushed {Player.m_lastPush.magnitude:0.##}, stagger {Player.m_lastStagger:0.#}";
         }
 
         string Set(string key, string value)
@@ -140,6 +151,20 @@ namespace Example
             };
         }
 
+        /// <summary>Each enabled camera, by depth: its behaviours and the command buffers it draws; then the last image effect's material.</summary>
+        static string Cameras()
+        {
+            var s = new StringBuilder();
+            foreach (Camera cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth))
+            {
+                var buffers = Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>()
+                    .SelectMany(e => cam.GetCommandBuffers(e).Select(b => $"{b.name} at {e}, draws {b.drawCount}"));
+                s.AppendLine($"camera {cam.name}: {string.Join(", ", cam.GetComponents<MonoBehaviour>().Select(b => b.GetType().Name))} | buffers: {string.Join(", ", buffers.DefaultIfEmpty("none"))}");
+            }
+            s.Append("image effects: " + string.Join(", ", Graphics.frameMaterials.Select(m => m.shader.name).DefaultIfEmpty("none")));
+            return s.ToString();
+        }
+
         /// <summary>Health, stamina and eitr; the published trance state; the plug-in's HUD texts; the objects it made, with counts.</summary>
         public string Status()
         {
@@ -148,6 +173,15 @@ namespace Example
             if (!p) return "no player";
             s.AppendLine($"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#} stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#} eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}{(p.IsDead() ? " dead" : "")}");
             s.AppendLine("state: " + p.GetComponent<ZNetView>().GetZDO()?.GetString("VikingMushrooms.State.v1"));
+            Vector3 velocity = p.GetVelocity(); velocity.y = 0f;
+            s.AppendLine($"motion: {velocity.magnitude:0.##} m/s{(p.IsOnGround() ? " on the ground" : " in the air")}{(p.IsRunning() ? ", running" : "")}; camera at {p.transform.InverseTransformPoint(World.Camera.transform.position)} from the player");
+            var others = Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).ToList();
+            if (others.Count > 0) s.AppendLine("creatures: " + string.Join(", ", others.Select(c => $"{Utils.GetPrefabName(c.gameObject)} at {Vector3.Distance(c.transform.position, p.transform.position):0.#} m {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")} pushed {c.m_lastPush.magnitude:0.##} stagger {c.m_lastStagger:0.#}")));
+            var effects = Engine.Objects.Where(g => g.transform.parent == null && (g.name.StartsWith("VM.") || g.name.StartsWith("VikingMushrooms.")))
+                .Select(g => (g.name, particles: g.GetComponentsInChildren<ParticleSystem>(true).Sum(ps => ps.particleCount),
+                    sounds: g.GetComponentsInChildren<AudioSource>(true).SelectMany(a => a.oneShotsInFlight.Concat(a.isPlaying ? new[] { a.clip } : new AudioClip[0])).Select(c => c.name).ToList()))
+                .Where(e => e.particles > 0 || e.sounds.Count > 0).ToList();
+            if (effects.Count > 0) s.AppendLine("effects: " + string.Join(", ", effects.Select(e => e.name + (e.particles > 0 ? $" {e.particles} particles" : "") + (e.sounds.Count > 0 ? " sounding " + string.Join("+", e.sounds) : ""))));
             foreach (GameObject go in Engine.Objects.Where(g => g.name.StartsWith("VikingMushrooms.") && g.activeInHierarchy))
             {
                 var texts = go.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)).Select(t => t.text);

@@ -74,17 +74,20 @@ namespace Example
 
         // ---- building blocks ----
 
+        /// <summary>A prefab under the inactive assets root; its components are added there, so none of them wakes (as a prefab's never do).</summary>
         static GameObject Asset(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(Engine.Assets.transform, false);
+            foreach (Type type in components) go.AddComponent(type);
             return go;
         }
 
         static GameObject Child(GameObject parent, string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
+            foreach (Type t in components) go.AddComponent(t);
             return go;
         }
 
@@ -185,7 +188,7 @@ namespace Example
             go.layer = LayerMask.NameToLayer("character");
             var capsule = go.GetComponent<CapsuleCollider>(); capsule.height = height; capsule.radius = height * .2f; capsule.center = new Vector3(0, height * .5f, 0);
             go.GetComponent<Rigidbody>().mass = 50f * height / 1.8f;
-            var c = go.GetComponent<T>(); c.m_name = name; c.m_faction = faction; c.m_health = health; c.SetHealth(health);
+            var c = go.GetComponent<T>(); c.m_name = name; c.m_faction = faction; c.m_health = health;
             Visual(go, height, clips);
             c.m_eye = Child(go, "EyePos").transform; c.m_eye.localPosition = new Vector3(0, height * .9f, height * .05f);
             prefabs.Add(go); creatures[name] = go;
@@ -290,7 +293,18 @@ namespace Example
         void Ground()
         {
             GameObject terrain = new GameObject("Terrain", typeof(BoxCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
-            var box = terrain.GetComponent<BoxCollider>(); box.center = new Vector3(0, 27f, 0); box.size = new Vector3(8192f, 10f, 8192f);
+            var box = terrain.GetComponent<BoxCollider>(); box.center = new Vector3(-2046f, 27f, 0); box.size = new Vector3(4100f, 10f, 8192f);
+            // The coast: land ahead-left and behind the player, and a bay ahead-right (x and z past 4 m)
+            // whose seabed lies 6 m under the sea surface; the terrain's material is the game's heightmap one.
+            Material ground = Mat("Heightmap", "Custom/Heightmap", ("_DiffuseArrayTex", new Texture2D(4, 4) { name = "diffuse_array" }), ("_ClearedMaskTex", new Texture2D(4, 4) { name = "cleared_mask" }));
+            terrain.GetComponent<Heightmap>().m_material = ground;
+            foreach (var (name, center, size) in new[] { ("Terrain (shore)", new Vector3(2050f, 27f, -2046f), new Vector3(4092f, 10f, 4100f)), ("Terrain (seabed)", new Vector3(2050f, 19f, 2050f), new Vector3(4092f, 10f, 4092f)) })
+            {
+                GameObject part = new GameObject(name, typeof(BoxCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
+                part.GetComponent<BoxCollider>().center = center; part.GetComponent<BoxCollider>().size = size; part.GetComponent<Heightmap>().m_material = ground;
+            }
+            GameObject sea = new GameObject("WaterVolume", typeof(WaterVolume));
+            sea.GetComponent<WaterVolume>().m_waterSurface = Box(sea, "WaterSurface", new Vector3(4092f, .01f, 4092f), new Vector3(2050f, 30f, 2050f), Mat("water", "Custom/Water")).GetComponent<MeshRenderer>();
         }
 
         void CameraRig()

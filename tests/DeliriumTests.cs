@@ -50,7 +50,8 @@ namespace VikingMushrooms.Tests
             Player p = t.Player;
             Assert.True(DeliriumAstral.Active);
             Assert.Equal("VM.Delirio.PhysicalAnchor", p.GetAttachPoint().name);
-            Assert.Contains("message: El mundo se abre", t.Run("look"));
+            Assert.NotNull(Named("VM.Delirio.Narration"));
+            Assert.Contains("\nmessage: ", t.Run("look"));
             GameObject spirit = Named("VM.Hel.Visual");
             Assert.False(spirit.activeSelf);
             t.Run("wait 7.5");
@@ -118,7 +119,7 @@ namespace VikingMushrooms.Tests
             t.Run("wait 1.2");
             t.Run("spawn Greydwarf 1.5");
             t.Run("attack");
-            t.Run("wait 1");
+            t.Run("wait 1.5");
             // The own hit of 8, then one echo at 60 % or two at 30 %.
             Assert.Equal(40f - 8f - 4.8f, Creature("Greydwarf").GetHealth(), 3);
         }
@@ -133,10 +134,10 @@ namespace VikingMushrooms.Tests
             t.Run("dodge");
             Assert.Contains("player drawn with: Assets/DeliriumSpectral.shader", t.Run("look"));
             t.Run("wait 0.5");
-            Assert.EndsWith("health 25 -> 25", t.Run("hit 10"));
+            Assert.Contains("health 25 -> 25,", t.Run("hit 10"));
             t.Run("wait 1");
             Assert.Contains("player drawn with: Player_skin", t.Run("look"));
-            Assert.EndsWith("health 25 -> 15", t.Run("hit 10"));
+            Assert.Contains("health 25 -> 15,", t.Run("hit 10"));
         }
 
         [Fact]

@@ -262,7 +262,9 @@ namespace UnityEngine
     {
         internal List<float> blendWeights = new List<float>();
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
+        Transform[] boneList = new Transform[0];
+        /// <summary>As in Unity, reading hands back a copy and writing keeps one, so changing the array changes nothing here.</summary>
+        public Transform[] bones { get => (Transform[])boneList.Clone(); set => boneList = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         internal override Bounds MeshBounds() => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
@@ -563,15 +565,16 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Stand-in only, so a host can see a screen effect ran: how many Blits ran, how many of them through a material, and that material for the last one.</summary>
-        public static int blitCount { get; private set; }
-        public static int materialBlitCount { get; private set; }
-        public static Material lastBlitMaterial { get; private set; }
-        public static void Blit(Texture source, RenderTexture dest) => blitCount++;
+        static readonly List<Material> materials = new List<Material>();
+        static int frame = -1;
+        /// <summary>Stand-in only, so a host can see which screen effects ran: the materials blitted through in the latest frame, in order.</summary>
+        public static IReadOnlyList<Material> frameMaterials => frame == Time.frameCount ? materials : (IReadOnlyList<Material>)new Material[0];
+        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
-            blitCount++;
-            if (mat) { materialBlitCount++; lastBlitMaterial = mat; }
+            if (!mat) return;
+            if (frame != Time.frameCount) { materials.Clear(); frame = Time.frameCount; }
+            materials.Add(mat);
         }
     }
 
