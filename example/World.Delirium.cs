@@ -1,12 +1,12 @@
 /*
- * The Delirium trance's part of the stand-in world. Prefabs its hallucinations copy: the ground
- * fog, the pickable mushrooms (a "visual" child), the dvergr mage with a staff run and an idle clip,
+ * The Delirium trance's part of the stand-in world. Prefabs its hallucinations copy (each built
+ * here only if another part has not): the mushroom items' models under "attach", the ground fog,
+ * the pickable mushrooms (a "visual" child), the dvergr mage with a staff run and an idle clip,
  * its suits and beards (an "attach_skin" child), the goblin's voice and death puff, the crow
  * ("crow_anim" playing "flying"), and the spawn sound and puff of the phantom echoes. The game's
  * Puke status, which ends a projection at its deadline. The player's body animations that the
- * astral spirit replays: the Movement state and the sword swing's trigger. In the scene: an ambient
- * sound loop for the audio environment to bend. Also the host's look at what the player sees and
- * hears (the look command).
+ * astral spirit replays: the Movement state, the bow aim and the weapons' swing triggers. Also the
+ * host's look at what the player sees and hears (the look command), with its eye on the camera.
  */
 using System.Globalization;
 using System.Linq;
@@ -78,9 +78,6 @@ namespace Example
 
         partial void DeliriumScene()
         {
-            GameObject ambient = new GameObject("ambient_loop", typeof(AudioSource));
-            ambient.transform.SetParent(AudioMan.instance.transform, false);
-            AudioSource loop = ambient.GetComponent<AudioSource>(); loop.clip = Clip("ambient_meadows", 8f); loop.loop = true; loop.Play();
             Camera.gameObject.AddComponent<DrawnProbe>();
         }
 
