@@ -340,8 +340,6 @@ public class Player : Humanoid
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.TryGetValue(skill, out float v) ? v : 0f;
     public float GetSkillFactor(Skills.SkillType skill) => GetSkillLevel(skill) / 100f;
     public float GetRandomSkillFactor(Skills.SkillType skill) => Mathf.Lerp(.4f, 1f, GetSkillFactor(skill)) * Random.Range(.85f, 1f);
-    /// <summary>Stand-in only: sets a skill level.</summary>
-    public void SetSkillLevel(Skills.SkillType skill, float level) => m_skills[skill] = level;
     public float GetEquipmentAttackStaminaModifier() => 0f;
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg); }
 

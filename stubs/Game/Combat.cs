@@ -29,15 +29,13 @@ public class HitData
             m_chop += other.m_chop * multiplier; m_pickaxe += other.m_pickaxe * multiplier; m_fire += other.m_fire * multiplier; m_frost += other.m_frost * multiplier;
             m_lightning += other.m_lightning * multiplier; m_poison += other.m_poison * multiplier; m_spirit += other.m_spirit * multiplier; m_nonPlayer += other.m_nonPlayer * multiplier;
         }
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
         public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalDamage() => m_damage + GetTotalBlockableDamage();
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable, m_blockable, m_ignorePVP, m_ranged;
+    public bool m_dodgeable, m_blockable, m_ignorePVP;
     public short m_toolTier, m_itemLevel;
     public byte m_itemWorldLevel;
     public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f, m_skillLevel, m_skillRaiseAmount = 1f, m_healthReturn, m_eitrAdd;
@@ -60,7 +58,6 @@ public class SEMan
     readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public bool HaveStatusEffect(int nameHash) => m_statusEffects.Any(se => se.NameHash() == nameHash);
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         StatusEffect se = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
@@ -342,7 +339,7 @@ public class VisEquipment : MonoBehaviour
 
 public class EffectList
 {
-    public class EffectData { public GameObject m_prefab; public bool m_enabled = true; public bool m_attach; }
+    public class EffectData { public GameObject m_prefab; public bool m_enabled = true; }
     public EffectData[] m_effectPrefabs = new EffectData[0];
     /// <summary>Spawns each enabled effect at the point.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)

@@ -32,7 +32,6 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch or ItemType.Ammo;
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
         public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         /// <summary>The weapon's damage at its quality: each level above the first adds the per-level damage.</summary>
         public HitData.DamageTypes GetDamage()
         {
@@ -52,7 +51,7 @@ public class ItemDrop : MonoBehaviour
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public Sprite[] m_icons = new Sprite[0];
-            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen, m_weight = 1f;
+            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
             public int m_maxStackSize = 1, m_toolTier;
             public float m_attackForce = 30f, m_backstabBonus = 4f;
             public bool m_blockable = true, m_dodgeable = true;
@@ -88,7 +87,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject go) ? go : null;
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se && se.NameHash() == nameHash);
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : ScriptableObject
@@ -111,7 +109,7 @@ public class CraftingStation : MonoBehaviour { public string m_name = ""; }
 
 public class CookingStation : MonoBehaviour
 {
-    [Serializable] public class ItemConversion { public ItemDrop m_from, m_to; public float m_cookTime = 10f; }
+    [Serializable] public class ItemConversion { public ItemDrop m_from, m_to; }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
 
@@ -168,7 +166,6 @@ public class StatusEffect : ScriptableObject
     public float m_ttl;
     protected float m_time;
     public int NameHash() => name.GetStableHashCode();
-    public float GetRemaningTime() => m_ttl - m_time;
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() => m_time = 0f;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;

@@ -64,7 +64,6 @@ public class ZDO
     long m_owner;
     public ZDO(long owner) { m_owner = owner; }
     public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => ZNet.instance ? m_owner == ZNet.instance.GetUID() : true;
     public void Set(string name, string value) => m_values[name] = value;
     public void Set(string name, float value) => m_values[name] = value;

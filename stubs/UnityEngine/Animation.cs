@@ -67,11 +67,8 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal int fullPath, shortName; internal float normalized, seconds;
-        public int fullPathHash => fullPath;
-        public int shortNameHash => shortName;
         public float normalizedTime => normalized;
         public float length => seconds;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == fullPath || h == shortName; }
     }
 
     public struct AnimatorClipInfo
@@ -274,7 +271,6 @@ namespace UnityEngine
             if (Driver() is PlayableNode n) return n.runtime != null ? n.runtime.CurrentInfo : n.ClipState;
             return runtime.CurrentInfo;
         }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => layerIndex == 0 ? (Driver() is PlayableNode n ? n.runtime?.NextInfo ?? default : runtime.NextInfo) : default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
         {
             if (layerIndex != 0) return [];
@@ -285,8 +281,6 @@ namespace UnityEngine
 
         /// <summary>Advances the animator's own controller by deltaTime (scaled by speed) at once.</summary>
         public void Update(float deltaTime) => runtime.Advance(deltaTime * speed);
-        /// <summary>Returns the controller to its default state with parameters cleared.</summary>
-        public void Rebind() => runtime = new AnimatorRuntime(controller);
 
         /// <summary>The source playable of the graph output that drives this animator, while that graph is alive.</summary>
         PlayableNode Driver() => drivenBy != null && drivenBy.graph.Alive && drivenBy.target == this && drivenBy.source != null && drivenBy.source.Alive ? drivenBy.source : null;

@@ -66,14 +66,12 @@ namespace UnityEngine
         internal bool valid;
         public string name => valid ? "main" : "";
         public bool IsValid() => valid;
-        public bool isLoaded => valid;
     }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfFlag = true;
-        internal bool awakened;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] types)
@@ -91,7 +89,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => tag == t;
         /// <summary>Objects under Engine.Assets are assets (prefabs), outside any scene.</summary>
         public Scene scene => new Scene { valid = transform.root != Engine.Assets.transform };
-        public bool isStatic { get; set; }
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => Engine.SetActive(this, value);
@@ -108,7 +105,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => transform.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public void SendMessage(string method, object value = null) { }
         public static GameObject Find(string name) => Engine.FindAll<Transform>(false).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -182,8 +178,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
-        public bool useGUILayout { get; set; } = true;
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -211,12 +205,8 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentT != null) t = t.parentT; return t; } }
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
         public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.Remove(this); parentT.children.Insert(Math.Clamp(i, 0, parentT.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(lp, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -241,19 +231,15 @@ namespace UnityEngine
             Vector3 q = Quaternion.Inverse(lr) * ((parentT == null ? p : parentT.InverseTransformPoint(p)) - lp);
             return new Vector3(ls.x == 0 ? 0 : q.x / ls.x, ls.y == 0 ? 0 : q.y / ls.y, ls.z == 0 ? 0 : q.z / ls.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) { Vector3 q = lr * Vector3.Scale(ls, v); return parentT == null ? q : parentT.TransformVector(q); }
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void Translate(Vector3 d) => position += rotation * d;
         public void Translate(Vector3 d, Space space) => position += space == Space.World ? d : rotation * d;
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
         public void Rotate(Vector3 euler, Space space) { if (space == Space.World) rotation = Quaternion.Euler(euler) * rotation; else Rotate(euler); }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { Quaternion q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 up) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, up); }
         public void LookAt(Transform target) => LookAt(target.position);
@@ -288,8 +274,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string name) => Find(name);
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null); }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 }

@@ -61,7 +61,6 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             public ParticleSystemCurveMode mode => m_Mode;
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
             /// <summary>The module "...Multiplier" value: the constant in the constant modes, else the curve multiplier.</summary>
             internal float Scalar
@@ -92,8 +91,6 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
             public ParticleSystemGradientMode mode => m_Mode;
             public Color color => m_ColorMax;
-            public Color colorMin => m_ColorMin;
-            public Color colorMax => m_ColorMax;
             public Gradient gradient => m_GradientMax;
             internal MinMaxGradient Copied() { var c = this; c.m_GradientMin = Copy(m_GradientMin); c.m_GradientMax = Copy(m_GradientMax); return c; }
             static Gradient Copy(Gradient g)
@@ -531,9 +528,6 @@ namespace UnityEngine
 
         // ---- state ----
         public bool isPlaying { get { Settle(); return state == State.Playing; } }
-        public bool isEmitting { get { Settle(); return state == State.Playing && emitting; } }
-        public bool isStopped { get { Settle(); return state == State.Stopped; } }
-        public bool isPaused { get { Settle(); return state == State.Paused; } }
         public int particleCount { get { Settle(); return particles.Count; } }
         /// <summary>Playback position within the current cycle, in seconds.</summary>
         public float time { get { Settle(); return cycleTime; } set => cycleTime = Mathf.Clamp(value, 0f, mainData.duration); }

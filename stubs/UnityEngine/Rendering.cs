@@ -518,9 +518,7 @@ namespace UnityEngine
         }
         void Readable() { if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable."); }
         public void SetPixel(int x, int y, Color color) { Readable(); pixels[Index(x, y)] = color; }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[Index(x, y)]; }
         public void SetPixels(Color[] colors) { Readable(); if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, pixels, pixels.Length); }
-        public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }

@@ -157,7 +157,6 @@ namespace UnityEngine
         public Camera worldCamera { get => cameraValue; set { cameraValue = value; Resized(); } }
         public float scaleFactor { get => scale; set { scale = value; Resized(); } }
         public float planeDistance { get => distance; set { distance = value; Resized(); } }
-        public int sortingOrder { get; set; }
         public bool isRootCanvas => Above() == null;
         public Canvas rootCanvas { get { Canvas c = this; for (Canvas p = Above(); p != null; p = p.Above()) c = p; return c; } }
 
