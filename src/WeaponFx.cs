@@ -122,12 +122,17 @@ namespace VikingMushrooms.Systems
             return new WeaponFxSettings { enabled = !part.deleted, width = profile.width * part.width, opacity = part.opacity };
         }
 
-        /// <summary>Keeps a copy of the edited profile among the local ones, writes them and bumps Revision.</summary>
+        /// <summary>Keeps a copy of the edited profile among the local ones, then saves.</summary>
         static void Edited(WeaponFxProfile profile)
         {
-            WeaponFxFile copy = WeaponFxCodec.Decode(WeaponFxCodec.Encode(new WeaponFxFile { profiles = { profile } }));
-            WeaponFxDefaults.Merge(Local ??= ReadLocal(), copy);
-            try { Directory.CreateDirectory(Path.GetDirectoryName(LocalPath)); File.WriteAllText(LocalPath, WeaponFxCodec.Encode(Local)); }
+            WeaponFxDefaults.Merge(Local ??= ReadLocal(), WeaponFxCodec.Decode(WeaponFxCodec.Encode(new WeaponFxFile { profiles = { profile } })));
+            Save();
+        }
+
+        /// <summary>Writes the local profiles and bumps Revision, so everything that follows the profiles reads them again.</summary>
+        static void Save()
+        {
+            try { Directory.CreateDirectory(Path.GetDirectoryName(LocalPath)); File.WriteAllText(LocalPath, WeaponFxCodec.Encode(Local ??= ReadLocal())); }
             catch (Exception e) { Plugin.Log.LogWarning("Weapon effect profiles not saved: " + e.Message); }
             Revision++;
         }
@@ -169,8 +174,8 @@ namespace VikingMushrooms.Systems
                 }
                 if (GUILayout.Button("Restablecer " + effect))
                 {
-                    Local?.profiles.RemoveAll(x => x.weapon == weapon && x.effect == effect);
-                    Profiles.profiles.Remove(profile); Edited(Get(weapon, effect));
+                    (Local ??= ReadLocal()).profiles.RemoveAll(x => x.weapon == weapon && x.effect == effect);
+                    Profiles.profiles.Remove(profile); Save();
                 }
             }
             GUILayout.EndScrollView();
