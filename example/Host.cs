@@ -19,7 +19,7 @@ namespace Example
     {
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
-            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | spawn <creature> [metres] | health <creature> | key <KeyCode> | click <text> | slide <label> <value>"
+            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | teleport <x> <z> | spawn <creature> [metres] | health <creature> | key <KeyCode> | hotbar <1-8> | click <text> | slide <label> <value>"
             + " | set <Section.Key> <value> | status | look | gui | find <name> | buffers | creatures | camera | cameras | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
@@ -68,10 +68,12 @@ namespace Example
                     case "dodge": input.m_dodge = true; Step(); return "dodged";
                     case "crouch": input.m_crouch = true; Step(); return Player.IsCrouching() ? "crouching" : "standing";
                     case "jump": input.m_jump = true; Step(); return "jumped " + Player.m_lastJump;
+                    case "teleport": return Player.TeleportTo(new Vector3(Number(a, 1), Player.transform.position.y, Number(a, 2)), Player.transform.rotation, false) ? "teleporting" : "already teleporting";
                     case "fall": Player.transform.position += Vector3.up * Number(a, 1); return "falling";
                     case "spawn": return "spawned " + World.Spawn(a[1], a.Length > 2 ? Number(a, 2) : 3f).name;
                     case "health": return string.Join("\n", Character.GetAllCharacters().Where(c => c && c != Player && Utils.GetPrefabName(c.gameObject) == a[1]).Select(c => $"{c.name}: health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Step(); return "pressed " + a[1];
+                    case "hotbar": ZInput.Press("Hotbar" + a[1]); Step(); return "hotbar " + a[1];
                     case "click": GuiHost.Click(rest); Step(); return GuiHost.Found ? "clicked " + rest : "no control: " + rest;
                     case "slide": GuiHost.Slide(string.Join(" ", a.Skip(1).Take(a.Length - 2)), Number(a, a.Length - 1)); Step(); return GuiHost.Found ? "slid" : "no slider";
                     case "set": return Set(a[1], string.Join(" ", a.Skip(2)));

@@ -78,6 +78,26 @@ namespace VikingMushrooms.Tests
         }
 
         [Fact]
+        public void HotbarSwapsTheSpiritsWeaponAndTeleportingEndsTheProjection()
+        {
+            using var t = Host();
+            t.Run("equip SledgeIron"); t.Run("equip SwordIron");
+            t.Run("eat VM_DeliriumSoup");
+            t.Run("wait 1.2");
+            t.Run("wait 900 1");
+            t.Run("wait 12");
+            Assert.True(DeliriumAstral.Active);
+            t.Run("hotbar 1");
+            Assert.Equal("SledgeIron", t.Player.GetCurrentWeapon().m_dropPrefab.name);
+            t.Run("teleport 0 -20");
+            t.Run("wait 0.2");
+            Assert.False(DeliriumAstral.Active);
+            Assert.False(t.Player.IsAttached());
+            t.Run("wait 1");
+            Assert.Equal(-20f, t.Player.transform.position.z, 3);
+        }
+
+        [Fact]
         public void SpiritStrikeCommitsTheEchoRingOnAHeldTarget()
         {
             using var t = Host();
@@ -101,8 +121,8 @@ namespace VikingMushrooms.Tests
             Assert.True(Vector3.Angle(view.forward, target.GetCenterPoint() - view.position) < 30f);
             Assert.True(Count("VM.Hel.Visual") > 1);
             t.Run("wait 10");
-            // Seven ring strikes, each a quarter of the triggering hit.
-            Assert.Equal(32f - 7 * 2f, target.GetHealth(), 3);
+            // Seven ring strikes, each a quarter of the triggering hit, then the spirit's final attack.
+            Assert.Equal(32f - 7 * 2f - 8f, target.GetHealth(), 3);
             Assert.Equal(held, target.transform.position);
             Assert.False(DeliriumAstral.Active);
             Assert.False(t.Player.IsAttached());

@@ -242,6 +242,7 @@ public class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable()) return false;
+        ItemDrop.ItemData[] before = { m_rightItem, m_leftItem, m_chestItem };
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; break;
@@ -252,6 +253,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon: m_rightItem = item; m_leftItem = null; break;
             default: m_rightItem = item; break;
         }
+        foreach (ItemDrop.ItemData replaced in before) if (replaced != null && replaced != m_rightItem && replaced != m_leftItem && replaced != m_chestItem) replaced.m_equipped = false;
         item.m_equipped = true;
         if (m_visEquipment) m_visEquipment.SetItems(m_rightItem, m_leftItem);
         return true;
@@ -464,9 +466,19 @@ public class Player : Humanoid
         if (item != null) UseItem(m_inventory, item, false);
     }
 
+    /// <summary>Goes through a portal: the player is teleporting for a moment, then stands at the destination.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        m_teleporting = true; m_teleportTarget = pos; m_teleportRotation = rot; m_teleportTimer = distantTeleport ? 2f : .5f;
+        return true;
+    }
+    Vector3 m_teleportTarget; Quaternion m_teleportRotation; float m_teleportTimer;
+
     protected override void Update()
     {
         if (m_dead) return;
+        if (m_teleporting && (m_teleportTimer -= Time.deltaTime) <= 0f) { transform.SetPositionAndRotation(m_teleportTarget, m_teleportRotation); m_teleporting = false; }
         if (m_attached && m_attachPoint) transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
         if (this == m_localPlayer)
         {

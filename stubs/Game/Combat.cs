@@ -194,7 +194,9 @@ public class Attack
     {
         Vector3 from = m_character.transform.position, forward = m_character.transform.forward;
         float reach = m_attackRange + m_attackOffset + .5f;
-        Hit(Character.GetAllCharacters().Where(c => c != m_character && !c.IsDead() && (c.transform.position - from).magnitude <= reach && Vector3.Dot((c.transform.position - from).normalized, forward) > 0f));
+        // Reach is measured to the target's body (its collider), not to its centre.
+        float Distance(Character c) => c.GetCollider() ? Mathf.Sqrt(c.GetCollider().bounds.SqrDistance(new Vector3(from.x, c.GetCollider().bounds.center.y, from.z))) : (c.transform.position - from).magnitude;
+        Hit(Character.GetAllCharacters().Where(c => c != m_character && !c.IsDead() && Distance(c) <= reach && Vector3.Dot((c.transform.position - from).normalized, forward) > 0f));
     }
 
     /// <summary>Hits the living characters within the attack's reach around the point ahead.</summary>
