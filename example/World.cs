@@ -220,7 +220,7 @@ namespace Example
             {
                 s.m_skillType = skill; s.m_attack = attack; s.m_secondaryAttack = secondary ?? attack.Clone();
                 s.m_animationState = type == ItemType.Bow ? ItemDrop.ItemData.AnimationState.Bow : skill == SkillType.ElementalMagic ? ItemDrop.ItemData.AnimationState.Staves : ItemDrop.ItemData.AnimationState.OneHanded;
-                if (skill == SkillType.ElementalMagic) s.m_damages.m_fire = damage; else if (skill == SkillType.Clubs) s.m_damages.m_blunt = damage; else s.m_damages.m_slash = damage;
+                if (skill == SkillType.ElementalMagic) s.m_damages.m_fire = damage; else if (skill == SkillType.Clubs || skill == SkillType.Unarmed) s.m_damages.m_blunt = damage; else s.m_damages.m_slash = damage;
             });
             GameObject attach = Child(go, "attach");
             Box(attach, "default", new Vector3(.06f, length, .02f), new Vector3(0, length * .5f, 0));
@@ -247,6 +247,7 @@ namespace Example
             Weapon("SwordIron", "$item_sword_iron", ItemType.OneHandedWeapon, SkillType.Swords, 49, Swing("swing_longsword"), Swing("sword_secondary", Attack.AttackType.Horizontal));
             Weapon("SledgeIron", "$item_sledge_iron", ItemType.TwoHandedWeapon, SkillType.Clubs, 60, Swing("swing_sledge", Attack.AttackType.Area, 3f), length: 1.4f);
             Weapon("SwordWood", "$item_sword_wood", ItemType.OneHandedWeapon, SkillType.Swords, 8, Swing("swing_longsword"));
+            Weapon("PlayerUnarmed", "$item_unarmed", ItemType.OneHandedWeapon, SkillType.Unarmed, 8, Swing("swing_longsword"));
             Weapon("BowHuntsman", "$item_bow_huntsman", ItemType.Bow, SkillType.Bows, 40,
                 new Attack { m_attackType = Attack.AttackType.Projectile, m_attackAnimation = "bow_fire", m_bowDraw = true, m_drawDurationMin = 1f, m_drawAnimationState = "bow_aim", m_attackStamina = 0f, m_projectileVel = 60f, m_attackProjectile = Projectile("bow_projectile") });
             Weapon("StaffFireball", "$item_stafffireball", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, 60,
@@ -386,7 +387,7 @@ namespace Example
             vis.m_rightHand = player.transform.Find("Visual/Armature/Hips/Spine/Spine1/Spine2/RightArm/RightForeArm/RightHand");
             vis.m_leftHand = player.transform.Find("Visual/Armature/Hips/Spine/Spine1/Spine2/LeftArm/LeftForeArm/LeftHand");
             vis.m_bodyModel = player.transform.Find("Visual/body").gameObject;
-            player.GetComponent<Player>().m_unarmedWeapon = Db.m_items.First(i => i.name == "SwordWood").GetComponent<ItemDrop>();
+            player.GetComponent<Player>().m_unarmedWeapon = Db.m_items.First(i => i.name == "PlayerUnarmed").GetComponent<ItemDrop>();
 
             Creature<Humanoid>("Greydwarf", Character.Faction.ForestMonsters, 40f, 1.6f, Anim("Idle", 2f), Anim("Attack", 1f, "Hit"));
             Creature<Character>("Boar", Character.Faction.ForestMonsters, 10f, .8f, Anim("Idle", 2f), Anim("run", 1f));

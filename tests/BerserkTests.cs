@@ -104,6 +104,8 @@ namespace VikingMushrooms.Tests
             Bounds bar = Box(debt), health = Box(hud.m_healthBarRoot), eitr = Box(hud.m_eitrBarRoot);
             Assert.True(bar.min.y >= health.max.y, $"debt bar {bar} under health {health}");
             Assert.True(bar.min.y >= eitr.max.y + 10f - .01f, $"debt bar {bar} overlaps eitr {eitr}");
+            // Bare hands bleed too: one blood effect on each hand bone.
+            Assert.Equal(2, Made("VM.Berserk.BloodWeapon").Count(w => w.transform.parent.name.EndsWith("Hand")));
         }
 
         [Fact]
