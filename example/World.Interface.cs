@@ -18,16 +18,17 @@ namespace Example
             SoundPrefab("sfx_draugr_idle", "draugr_idle");
             SoundPrefab("sfx_ghosts_idle", "ghosts_idle");
             SoundPrefab("sfx_crow_idle", "crow_idle");
-            SoundPrefab("sfx_Potion_eitr_minor", "potion_eitr_minor");
+            SoundPrefab("sfx_Potion_eitr_minor", "potion_eitr_minor").GetComponent<AudioSource>().outputAudioMixerGroup = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
         }
 
         /// <summary>A sound prefab: an audio source and the ZSFX that holds its clips, on one object.</summary>
-        void SoundPrefab(string name, params string[] clips)
+        GameObject SoundPrefab(string name, params string[] clips)
         {
             GameObject go = Asset(name, typeof(AudioSource), typeof(ZSFX));
             go.GetComponent<AudioSource>().playOnAwake = false;
             go.GetComponent<ZSFX>().m_audioClips = clips.Select(c => Clip(c)).ToArray();
             prefabs.Add(go);
+            return go;
         }
 
         /// <summary>The main camera's field of view and rotation, the behaviours on it, and the screen pass last drawn through a material.</summary>
@@ -48,7 +49,7 @@ namespace Example
         public string AudioReport()
         {
             var sources = Engine.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<AudioSource>()).Where(s => s && s.clip);
-            return "audio: " + string.Join(", ", sources.Select(s => s.gameObject.name + "/" + s.clip.name + " " + N(s.volume) + (s.isPlaying ? " playing" : "")));
+            return "audio: " + string.Join(", ", sources.Select(s => s.gameObject.name + "/" + s.clip.name + " " + N(s.volume) + (s.isPlaying ? " playing" : "") + (s.outputAudioMixerGroup ? " to " + s.outputAudioMixerGroup.name : "")));
         }
 
         /// <summary>Leaving the world (ZNet.Shutdown, or ShutdownWithoutSave without saving), then what the plug-in left in the scene.</summary>

@@ -127,6 +127,7 @@ namespace VikingMushrooms.Tests
             Assert.Equal("VM_Norse_FrameDrum_Hit", drum.clip.name);
             Assert.True(drum.volume > 0f);
             Assert.Equal("draugr_idle", sources[1].clip.name);
+            Assert.All(sources.Append(drum), s => Assert.Equal("SFX", s.outputAudioMixerGroup.name));
             t.Run("set Visual.EnablePhantomAudio false");
             Assert.Null(Made("VikingMushrooms.LocalAudio"));
         }

@@ -206,5 +206,6 @@ namespace UnityEngine
 namespace UnityEngine.Audio
 {
     /// <summary>A mixer group sources are routed to; only its identity and name matter here.</summary>
-    public class AudioMixerGroup : Object { internal AudioMixerGroup() { } }
+    /// <summary>A mixer group; the host makes the game's groups (stand-in only: in Unity they come from a mixer asset).</summary>
+    public class AudioMixerGroup : Object { }
 }
