@@ -39,6 +39,8 @@ namespace Example
             RuntimeAnimatorController body = creatures["Player"].GetComponentInChildren<Animator>(true).runtimeAnimatorController;
             body.animationClips = body.animationClips.Concat(new[] { Anim("Movement", 1f), Anim("bow aim", 1f), Anim("swing_sledge", 1.2f, "OnAttackTrigger"), Anim("bow_fire", .6f, "OnAttackTrigger"), Anim("staff_fireball", 1f, "OnAttackTrigger") }).ToArray();
             foreach (string attack in new[] { "swing_longsword", "swing_sledge", "bow_fire", "staff_fireball" }) body.AddTransition(attack, attack);
+            // Lying down in a bed plays the sleeping clip.
+            body.AddTransition("attach_bed", "Laying Sleeping", .25f);
 
             if (!Have("vfx_ground_fog")) { GameObject fog = Asset("vfx_ground_fog"); Particles(fog, "fog", 4f); prefabs.Add(fog); }
             foreach (string pickable in new[] { "Pickable_Mushroom_Magecap", "Pickable_Mushroom_JotunPuffs", "Pickable_SmokePuff" })

@@ -54,9 +54,11 @@ namespace VikingMushrooms.Tests
             Assert.Contains("\nmessage: ", t.Run("look"));
             GameObject spirit = Named("VM.Hel.Visual");
             Assert.False(spirit.activeSelf);
-            t.Run("wait 7.5");
+            // The body lies down; the spirit rises once the sleeping clip (4 s) has played, before the 8 s fallback.
+            t.Run("wait 2");
+            Assert.Equal("Laying Sleeping", p.GetVisual().GetComponentInChildren<Animator>().GetCurrentAnimatorClipInfo(0)[0].clip.name);
             Assert.False(spirit.activeSelf);
-            t.Run("wait 0.7");
+            t.Run("wait 2");
             Assert.True(spirit.activeSelf);
             t.Run("wait 3");
             Vector3 body = p.transform.position, camera = t.Host.World.Camera.transform.position;

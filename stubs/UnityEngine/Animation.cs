@@ -94,8 +94,9 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters { get => (AnimatorControllerParameter[])controllerParameters.Clone(); set => controllerParameters = value == null ? new AnimatorControllerParameter[0] : (AnimatorControllerParameter[])value.Clone(); }
 
         /// <summary>
-        /// Stand-in only: when the trigger is set, the layer goes from any state to the named state over duration seconds
-        /// (0 switches at once) and the trigger is consumed. Declares the trigger parameter if it is missing.
+        /// Stand-in only: when the trigger is set (or a bool of that name turns true), the layer goes from any state to the
+        /// named state over duration seconds (0 switches at once) and the trigger is consumed. Declares the trigger
+        /// parameter if it is missing.
         /// </summary>
         public void AddTransition(string trigger, string state, float duration = 0f)
         {
@@ -154,7 +155,11 @@ namespace UnityEngine
 
         internal void SetFloat(int id, float v) => floats[id] = v;
         internal void SetInteger(int id, int v) => ints[id] = v;
-        internal void SetBool(int id, bool v) => bools[id] = v;
+        internal void SetBool(int id, bool v)
+        {
+            if (v && !GetBool(id) && controller && controller.transitions.Exists(t => t.trigger == id)) triggers.Add(id);
+            bools[id] = v;
+        }
         internal void SetTrigger(int id) => triggers.Add(id);
         internal void ResetTrigger(int id) => triggers.Remove(id);
         internal float GetFloat(int id) => floats.TryGetValue(id, out float v) ? v : 0f;
