@@ -91,7 +91,6 @@ namespace Example
             return go;
         }
 
-        static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
         static Material Mat(string name, string shader = "Standard", params (string name, object value)[] props)
         {
             var m = new Material(Shader.Find(shader)) { name = name };
