@@ -19,8 +19,8 @@ namespace Example
     {
         public const float Frame = 1f / 30f;
         public const string Help = "commands: eat <item> | wait <seconds> [frames a second] | hit <damage> [creature] | heal <hp> | equip <item> | attack [secondary] | cast"
-            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | teleport <x> <z> | spawn <creature> [metres] | health <creature> | key <KeyCode> | hotbar <1-8> | click <text> | slide <label> <value>"
-            + " | set <Section.Key> <value> | status | look | gui | find <name> | buffers | creatures | camera | cameras | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
+            + " | move <x> <z> | run on|off | dodge | crouch | jump | fall <metres> | teleport <x> <z> | spawn <creature> [metres] | key <KeyCode> | hotbar <1-8> | click <text> | slide <label> <value>"
+            + " | set <Section.Key> <value> | status | look | gui | find <name> | buffers | camera | cameras | audio | despawn | logout [nosave] | plugin disable|enable|destroy | help | quit";
 
         public World World { get; }
         public Player Player => World.Player;
@@ -71,7 +71,6 @@ namespace Example
                     case "teleport": return Player.TeleportTo(new Vector3(Number(a, 1), Player.transform.position.y, Number(a, 2)), Player.transform.rotation, false) ? "teleporting" : "already teleporting";
                     case "fall": Player.transform.position += Vector3.up * Number(a, 1); return "falling";
                     case "spawn": return "spawned " + World.Spawn(a[1], a.Length > 2 ? Number(a, 2) : 3f).name;
-                    case "health": return string.Join("\n", Character.GetAllCharacters().Where(c => c && c != Player && Utils.GetPrefabName(c.gameObject) == a[1]).Select(c => $"{c.name}: health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Step(); return "pressed " + a[1];
                     case "hotbar": ZInput.Press("Hotbar" + a[1]); Step(); return "hotbar " + a[1];
                     case "click": GuiHost.Click(rest); Step(); return GuiHost.Found ? "clicked " + rest : "no control: " + rest;
@@ -87,7 +86,6 @@ namespace Example
                     case "plugin": if (a[1] == "destroy") UnityEngine.Object.Destroy(Plugin); else Plugin.enabled = a[1] == "enable"; Step(); Step(); return "plug-in " + a[1] + (a[1].EndsWith("e") ? "d" : "ed");
                     case "find": return string.Join("\n", Engine.Objects.Where(g => g.activeInHierarchy && g.name.Contains(rest)).Select(g => $"{g.name} at {g.transform.position} facing {g.transform.forward}: {string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name))}"));
                     case "buffers": return string.Join("\n", Enum.GetValues(typeof(UnityEngine.Rendering.CameraEvent)).Cast<UnityEngine.Rendering.CameraEvent>().SelectMany(e => Camera.main.GetCommandBuffers(e).Select(b => $"{b.name} at {e}: {b.drawCount} draws" + string.Concat(b.recorded.Where(r => r.StartsWith("Draw")).Select(r => "\n  " + r)))));
-                    case "creatures": return string.Join("\n", Character.GetAllCharacters().Where(c => c && !c.IsPlayer()).Select(c => $"{c.name} {Vector3.Distance(c.transform.position, Player.transform.position):0.#} m: health {c.GetHealth():0.##}/{c.GetMaxHealth():0.#}{(c.IsDead() ? " dead" : "")}"));
                     case "cameras": return Cameras();
                     default: return "unknown command; " + Help;
                 }
