@@ -50,6 +50,7 @@ namespace Example
             if (a.Length == 0) return "";
             string rest = string.Join(" ", a.Skip(1));
             PlayerController input = Player ? Player.GetComponent<PlayerController>() : null;
+            if (!Player && PlayerCommands.Contains(a[0].ToLowerInvariant())) return "no player";
             try
             {
                 switch (a[0].ToLowerInvariant())
@@ -61,7 +62,7 @@ namespace Example
                     case "equip": return Use(rest, "equipped");
                     case "hit": return Hit(Number(a, 1), a.Length > 2 ? a[2] : "Greydwarf");
                     case "heal": Player.Heal(Number(a, 1)); Step(); return "healed";
-                    case "attack": input.m_attack = true; input.m_secondaryAttack = a.Length > 1 && a[1] == "secondary"; Step(); input.m_attack = input.m_secondaryAttack = false; return "attacking";
+                    case "attack": input.m_secondaryAttack = a.Length > 1 && a[1] == "secondary"; input.m_attack = !input.m_secondaryAttack; Step(); input.m_attack = input.m_secondaryAttack = false; return "attacking";
                     case "cast": input.m_attack = true; Step(); input.m_attack = false; return "casting";
                     case "move": input.m_move = new Vector3(Number(a, 1), 0f, Number(a, 2)); return "moving";
                     case "run": input.m_run = a.Length < 2 || a[1] != "off"; return input.m_run ? "running" : "walking";
@@ -70,7 +71,7 @@ namespace Example
                     case "jump": input.m_jump = true; Step(); return "jumped " + Player.m_lastJump;
                     case "teleport": return Player.TeleportTo(new Vector3(Number(a, 1), Player.transform.position.y, Number(a, 2)), Player.transform.rotation, false) ? "teleporting" : "already teleporting";
                     case "fall": Player.transform.position += Vector3.up * Number(a, 1); return "falling";
-                    case "spawn": return "spawned " + World.Spawn(a[1], a.Length > 2 ? Number(a, 2) : 3f).name;
+                    case "spawn": Character spawned = World.Spawn(a[1], a.Length > 2 ? Number(a, 2) : 3f); return spawned ? "spawned " + spawned.name : "no creature " + a[1];
                     case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Step(); return "pressed " + a[1];
                     case "hotbar": ZInput.Press("Hotbar" + a[1]); Step(); return "hotbar " + a[1];
                     case "click": GuiHost.Click(rest); Step(); return GuiHost.Found ? "clicked " + rest : "no control: " + rest;
@@ -96,6 +97,8 @@ namespace Example
             }
         }
 
+        static readonly string[] PlayerCommands = { "eat", "equip", "hit", "heal", "attack", "cast", "move", "run", "dodge", "crouch", "jump", "teleport", "fall", "spawn", "look", "despawn" };
+
         static float Number(string[] a, int i) => float.Parse(a[i], CultureInfo.InvariantCulture);
 
         /// <summary>Puts a copy of the item in the inventory and uses it: a food is eaten, equipment is put on.</summary>
@@ -108,13 +111,15 @@ namespace Example
             Player.GetInventory().AddItem(item);
             bool used = Player.UseItem(Player.GetInventory(), item, false);
             Step();
-            return used ? verb + " " + name : "could not use " + name;
+            // Equipping during the astral projection goes to the spirit, and the game's use then reports false.
+            return used || item.m_equipped ? verb + " " + name : "could not use " + name;
         }
 
         /// <summary>A creature next to the player strikes it.</summary>
         string Hit(float damage, string creature)
         {
             Character attacker = Character.GetAllCharacters().FirstOrDefault(c => c && !c.IsPlayer() && Utils.GetPrefabName(c.gameObject) == creature) ?? World.Spawn(creature, 2f);
+            if (!attacker) return "no creature " + creature;
             var hit = new HitData { m_point = Player.GetCenterPoint(), m_dir = (Player.transform.position - attacker.transform.position).normalized, m_dodgeable = true, m_blockable = true, m_pushForce = 10f, m_hitType = HitData.HitType.EnemyHit };
             hit.m_damage.m_slash = damage;
             hit.SetAttacker(attacker);

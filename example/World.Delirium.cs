@@ -5,8 +5,9 @@
  * its suits and beards (an "attach_skin" child), the goblin's voice and death puff, the crow
  * ("crow_anim" playing "flying"), and the spawn sound and puff of the phantom echoes. The game's
  * Puke status, which ends a projection at its deadline. The player's body animations that the
- * astral spirit replays: the Movement state, the bow aim and the weapons' swing triggers. Also the
- * host's look at what the player sees and hears (the look command), with its eye on the camera.
+ * astral spirit replays: the Movement state, the bow aim and the weapons' primary and secondary
+ * swing triggers. Also the host's look at what the player sees and hears (the look command), with
+ * its eye on the camera.
  */
 using System.Globalization;
 using System.Linq;
@@ -37,8 +38,8 @@ namespace Example
 
             // The spirit starts its attacks from the Movement state, on the weapon's trigger, and aims a bow in "bow aim".
             RuntimeAnimatorController body = creatures["Player"].GetComponentInChildren<Animator>(true).runtimeAnimatorController;
-            body.animationClips = body.animationClips.Concat(new[] { Anim("Movement", 1f), Anim("bow aim", 1f), Anim("swing_sledge", 1.2f, "OnAttackTrigger"), Anim("bow_fire", .6f, "OnAttackTrigger"), Anim("staff_fireball", 1f, "OnAttackTrigger") }).ToArray();
-            foreach (string attack in new[] { "swing_longsword", "swing_sledge", "bow_fire", "staff_fireball" }) body.AddTransition(attack, attack);
+            body.animationClips = body.animationClips.Concat(new[] { Anim("Movement", 1f), Anim("bow aim", 1f), Anim("swing_sledge", 1.2f, "OnAttackTrigger"), Anim("bow_fire", .6f, "OnAttackTrigger"), Anim("staff_fireball", 1f, "OnAttackTrigger"), Anim("sword_secondary", 1.1f, "OnAttackTrigger") }).ToArray();
+            foreach (string attack in new[] { "swing_longsword", "swing_sledge", "bow_fire", "staff_fireball", "sword_secondary" }) body.AddTransition(attack, attack);
             // Lying down in a bed plays the sleeping clip.
             body.AddTransition("attach_bed", "Laying Sleeping", .25f);
 

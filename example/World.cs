@@ -35,6 +35,8 @@ namespace Example
             Items(); Creatures(); Effects();
             BerserkAssets(); HelAssets(); EitrAssets(); JotunnAssets(); AshAssets(); DeliriumAssets(); InterfaceAssets();
             main.SetActive(true);
+            // The network scene lists the items as they are before plug-ins load.
+            prefabs.AddRange(Db.m_items);
         }
 
         // Each trance's part of the world, in World.<Trance>.cs: its prefabs and items (before the
@@ -48,7 +50,7 @@ namespace Example
             Db.UpdateRegisters();
             new GameObject("_ZNet", typeof(ZNet));
             GameObject sceneGo = new GameObject("_ZNetScene"); sceneGo.SetActive(false);
-            ZNetScene scene = sceneGo.AddComponent<ZNetScene>(); scene.m_prefabs.AddRange(prefabs); scene.m_prefabs.AddRange(Db.m_items);
+            ZNetScene scene = sceneGo.AddComponent<ZNetScene>(); scene.m_prefabs.AddRange(prefabs);
             sceneGo.SetActive(true);
             Environment(); Ground(); CameraRig(); Interface();
             BerserkScene(); HelScene(); EitrScene(); JotunnScene(); AshScene(); DeliriumScene(); InterfaceScene();
@@ -57,9 +59,11 @@ namespace Example
             Player.name = "Player";
         }
 
-        /// <summary>Places a copy of a creature the given distance in front of the player, facing it.</summary>
+        /// <summary>Places a copy of a creature the given distance in front of the player, facing it; null for a name that is no creature.</summary>
         public Character Spawn(string creature, float distance)
         {
+            GameObject prefab = ZNetScene.instance.GetPrefab(creature);
+            if (!prefab || !prefab.GetComponent<Character>()) return null;
             Transform p = Player.transform;
             Vector3 at = p.position + p.forward * distance;
             return Instantiate(creature, at, Quaternion.LookRotation(-p.forward)).GetComponent<Character>();
@@ -217,7 +221,7 @@ namespace Example
         {
             GameObject go = Item(id, name, type, s =>
             {
-                s.m_skillType = skill; s.m_attack = attack; s.m_secondaryAttack = secondary ?? attack.Clone();
+                s.m_skillType = skill; s.m_attack = attack; s.m_secondaryAttack = secondary ?? new Attack();
                 s.m_animationState = type == ItemType.Bow ? ItemDrop.ItemData.AnimationState.Bow : skill == SkillType.ElementalMagic ? ItemDrop.ItemData.AnimationState.Staves : ItemDrop.ItemData.AnimationState.OneHanded;
                 if (skill == SkillType.ElementalMagic) s.m_damages.m_fire = damage; else if (skill == SkillType.Clubs || skill == SkillType.Unarmed) s.m_damages.m_blunt = damage; else s.m_damages.m_slash = damage;
             });

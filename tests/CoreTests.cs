@@ -38,6 +38,30 @@ namespace VikingMushrooms.Tests
         }
 
         [Fact]
+        public void SecondaryAttackIsTheHeavySwingOfTheBerserkSpiritAndTheJotunnPush()
+        {
+            using (var t = new TestHost())
+            {
+                // In debt, the Bjorn spirit's slam doubles the sword's 49 (raised by .5 * the debt ratio 6/40); a light swing adds half.
+                t.Run("equip SwordIron"); t.Run("eat Mushroom"); t.Run("hit 30"); t.Run("spawn Bjorn 1");
+                Character bjorn = Character.GetAllCharacters().Last(c => Utils.GetPrefabName(c.gameObject) == "Bjorn");
+                t.Run("attack secondary"); t.Host.Wait(1f);
+                Assert.Equal(49f * (1f + .5f * 6f / 40f) * 2f, 600f - bjorn.GetHealth(), .01f);
+            }
+            using (var t = new TestHost())
+            {
+                // With momentum, a heavy swing pushes 1.8 times as hard and staggers with 1.5 times the bonus.
+                t.Run("equip SwordIron"); t.Run("eat MushroomJotunPuffs");
+                t.Run("move 0 1"); t.Run("run on"); t.Host.Wait(2f); t.Run("move 0 0"); t.Host.Wait(.2f);
+                Character greydwarf = t.Host.World.Spawn("Greydwarf", 2.6f);
+                float ratio = MushroomEffectManager.State.Momentum / 100f;
+                t.Run("attack secondary"); t.Host.Wait(.4f);
+                Assert.Equal(49f * (1f + 4f * ratio * 1.5f), greydwarf.m_lastStagger, .05f);
+                Assert.Equal(30f * (1.2f + 6f * ratio) * 1.8f * 2.5f / greydwarf.GetMass(), greydwarf.m_lastPush.magnitude, .05f);
+            }
+        }
+
+        [Fact]
         public void EatingStartsRefreshesReplacesAndEndsWithTheFood()
         {
             using var t = new TestHost();

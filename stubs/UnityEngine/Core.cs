@@ -130,11 +130,14 @@ namespace UnityEngine
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction triggers)
             => Engine.FindAll<Collider>(false).Where(c => c.enabled && ((1 << c.gameObject.layer) & mask) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
-        /// <summary>A ray against one collider's bounds grown by a radius (for sphere and capsule casts).</summary>
+        /// <summary>
+        /// A ray against one collider's bounds grown by a radius (for sphere and capsule casts); such a
+        /// cast that starts inside them or touching them (within a millimetre) misses the collider.
+        /// </summary>
         internal static bool Hit(Collider c, Ray ray, float grow, float maxDistance, out RaycastHit hit)
         {
             hit = default; Bounds b = c.bounds; if (grow > 0) b.Expand(grow * 2f);
-            if (!b.IntersectRay(ray, out float d) || d > maxDistance) return false;
+            if (grow > 0 && b.SqrDistance(ray.origin) < 1e-6f || !b.IntersectRay(ray, out float d) || d > maxDistance) return false;
             Vector3 p = ray.GetPoint(d), local = p - b.center, e = b.extents, n = Vector3.zero;
             float bx = e.x > 0 ? Math.Abs(local.x) / e.x : 0, by = e.y > 0 ? Math.Abs(local.y) / e.y : 0, bz = e.z > 0 ? Math.Abs(local.z) / e.z : 0;
             if (bx >= by && bx >= bz) n.x = Math.Sign(local.x); else if (by >= bz) n.y = Math.Sign(local.y); else n.z = Math.Sign(local.z);
