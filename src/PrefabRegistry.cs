@@ -19,7 +19,7 @@ internal static class PrefabRegistry
         if (!db || db.m_items.Count == 0) return;
         var settings = string.Join("|", Array.ConvertAll(Keys, k => ModConfig.S("Items." + k + "Prefab")));
         if (!force && Last == db && LastSettings == settings) return;
-        Last = db; LastSettings = settings; Map.Clear();
+        Last = db; LastSettings = settings; Map.Clear(); CookedFoodRegistry.Clear();
         var ambiguous = new HashSet<string>(StringComparer.Ordinal);
         for (int i = 0; i < Keys.Length; i++)
         {
@@ -62,5 +62,5 @@ internal static class PrefabRegistry
         return ModConfig.B("CookedFood.Enabled") && CookedFoodRegistry.TryChoose(item, Map, out trance);
     }
 
-    internal static void Clear() { Map.Clear(); Last = null; LastSettings = null; }
+    internal static void Clear() { Map.Clear(); Last = null; LastSettings = null; CookedFoodRegistry.Clear(); }
 }

@@ -73,6 +73,8 @@ namespace VikingMushrooms.Systems
     {
         internal static int Revision { get; private set; }
         static WeaponFxFile Local, Working;
+        /// <summary>Clones that a reset removed: weapon, effect and part id.</summary>
+        static readonly HashSet<(string, string, string)> Dropped = new();
         static bool Open; static Rect Window = new Rect(440, 40, 380, 520); static Vector2 Scroll;
         static string LocalPath => Path.Combine(BepInEx.Paths.ConfigPath, Plugin.PluginGuid + ".WeaponFx.json");
         /// <summary>The catalogue with the local profiles merged over it, read once.</summary>
@@ -116,9 +118,12 @@ namespace VikingMushrooms.Systems
             return part;
         }
 
+        /// <summary>A strand cloned before a reset stays hidden, and out of the profile, until a part of its name is made again.</summary>
         internal static WeaponFxSettings Effective(string weapon, string effect, string id)
         {
-            WeaponFxProfile profile = Get(weapon, effect); WeaponFxPart part = Part(weapon, effect, id);
+            WeaponFxProfile profile = Get(weapon, effect);
+            if (Dropped.Contains((weapon, effect, id)) && !profile.parts.Exists(x => x.id == id)) return new WeaponFxSettings { enabled = false };
+            WeaponFxPart part = Part(weapon, effect, id);
             return new WeaponFxSettings { enabled = !part.deleted, width = profile.width * part.width, opacity = part.opacity };
         }
 
@@ -141,7 +146,7 @@ namespace VikingMushrooms.Systems
 
         internal static void Draw() { if (Open) Window = GUI.Window(764220, Window, Contents, "Viking mushrooms — Weapon FX"); }
 
-        /// <summary>Edits both effects of the weapon in hand: width, grip cut, and each part's visibility, width and opacity; a part can be cloned.</summary>
+        /// <summary>Edits both effects of the weapon in hand: width, grip cut, and each part's visibility, width and opacity; a spiral strand can be cloned.</summary>
         static void Contents(int id)
         {
             ItemDrop.ItemData item = Player.m_localPlayer ? Player.m_localPlayer.GetCurrentWeapon() : null;
@@ -166,7 +171,8 @@ namespace VikingMushrooms.Systems
                     GUILayout.Label(part.id + " · opacidad " + part.opacity.ToString("0.00"));
                     float opacity = GUILayout.HorizontalSlider(part.opacity, 0f, 1f);
                     if (visible == part.deleted || partWidth != part.width || opacity != part.opacity) { part.deleted = !visible; part.width = partWidth; part.opacity = opacity; Edited(profile); }
-                    if (GUILayout.Button("Clonar " + part.id))
+                    // Only the Berserk spiral strands are drawn from a template, so only they can be cloned.
+                    if (effect == nameof(WeaponFxEffect.Berserk) && (part.template ?? part.id).Contains(" / Remolino ") && GUILayout.Button("Clonar " + part.id))
                     {
                         WeaponFxPart clone = WeaponFxCodec.ClonePart(part); clone.template = part.template ?? part.id; clone.id = part.id + " #" + profile.parts.Count;
                         profile.parts.Add(clone); Edited(profile);
@@ -174,6 +180,7 @@ namespace VikingMushrooms.Systems
                 }
                 if (GUILayout.Button("Restablecer " + effect))
                 {
+                    foreach (WeaponFxPart part in profile.parts) if (part.template != null) Dropped.Add((weapon, effect, part.id));
                     (Local ??= ReadLocal()).profiles.RemoveAll(x => x.weapon == weapon && x.effect == effect);
                     Profiles.profiles.Remove(profile); Save();
                 }
@@ -190,9 +197,11 @@ namespace VikingMushrooms.Systems
         private string Weapon, Effect; private int Seen = -1;
         private readonly List<Emitter> Emitters = new();
 
-        /// <summary>Bare hands (a null item) use the profile named after the root's parent.</summary>
+        /// <summary>Bare hands (a null item) use the profile of the owner's weapon in hand, the one the editor edits.</summary>
         internal static void Attach(GameObject root, ItemDrop.ItemData item, string effect)
         {
+            Humanoid owner = root.GetComponentInParent<Humanoid>();
+            item ??= owner ? owner.GetCurrentWeapon() : null;
             WeaponFxAdjustment adjustment = root.AddComponent<WeaponFxAdjustment>();
             adjustment.Weapon = item != null && item.m_dropPrefab ? item.m_dropPrefab.name : Utils.GetPrefabName(root.transform.parent ? root.transform.parent.name : root.name);
             adjustment.Effect = effect;

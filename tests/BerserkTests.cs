@@ -165,9 +165,24 @@ namespace VikingMushrooms.Tests
             t.Host.Step();
             Assert.Equal(3, Strands().Length);
             // Resetting restores the shipped profile (the editor's profiles outlive one host) and the editor closes.
+            // and the cloned strand is gone from the sword and the editor.
             Assert.Equal("clicked Restablecer Berserk", t.Run("click Restablecer Berserk"));
             t.Host.Step();
             Assert.All(Strands(), l => Assert.Equal(.014f * WeaponFxDefaults.SpiralWidth, l.widthMultiplier, 4));
+            Assert.Equal(2, Strands().Length);
+            Assert.DoesNotContain("Remolino 1 #", t.Run("gui"));
+
+            // Bare hands: the fists' emitters are parts of the unarmed weapon's profile, which the editor edits; an emitter offers no clone.
+            t.Player.UnequipItem(t.Player.GetCurrentWeapon()); t.Host.Wait(.5f);
+            string gui = t.Run("gui");
+            Assert.Contains("PlayerUnarmed · Berserk", gui);
+            Assert.DoesNotContain("Clonar", gui);
+            ParticleSystem[] swirls = Made("VM.Berserk.BloodWeapon").SelectMany(w => w.GetComponentsInChildren<ParticleSystem>()).Where(p => Utils.GetPrefabName(p.name) == "Swirls").ToArray();
+            Assert.Equal(2, swirls.Length);
+            Assert.Equal("clicked VM.Berserk.BloodWeapon/Swirls", t.Run("click VM.Berserk.BloodWeapon/Swirls"));
+            t.Host.Step();
+            Assert.All(swirls, p => Assert.False(p.emission.enabled));
+            t.Run("click Restablecer Berserk");
             t.Run("click Cerrar editor de efectos de arma");
         }
 

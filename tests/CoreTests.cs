@@ -89,6 +89,10 @@ namespace VikingMushrooms.Tests
             t.Run("eat MagicallyStuffedShroom");
             Assert.Equal((TranceType.EitrOverload, .75f), (MushroomEffectManager.State.ActiveTrance, MushroomEffectManager.State.Potency));
             Assert.Contains("Eitr Overload (75%)", t.Host.Status());
+            // An item setting changes the mushrooms behind the cooked foods: with Carrot as the red mushroom, the seal soup is Berserk.
+            t.Run("set Items.RedMushroomPrefab Carrot");
+            t.Run("eat SealSoup");
+            Assert.Equal((TranceType.Berserksgangr, .75f), (MushroomEffectManager.State.ActiveTrance, MushroomEffectManager.State.Potency));
             t.Run("set CookedFood.Enabled false");
             t.Run("wait 1");
             Assert.StartsWith("0|", State(t));
