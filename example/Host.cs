@@ -50,10 +50,11 @@ namespace Example
             if (a.Length == 0) return "";
             string rest = string.Join(" ", a.Skip(1));
             PlayerController input = Player ? Player.GetComponent<PlayerController>() : null;
-            if (!Player && PlayerCommands.Contains(a[0].ToLowerInvariant())) return "no player";
+            string command = a[0].ToLowerInvariant();
+            if (!Player && PlayerCommands.Contains(command)) return "no player";
             try
             {
-                switch (a[0].ToLowerInvariant())
+                switch (command)
                 {
                     case "quit": case "exit": return null;
                     case "help": return Help;

@@ -172,7 +172,7 @@ namespace VikingMushrooms.Systems
                     float opacity = GUILayout.HorizontalSlider(part.opacity, 0f, 1f);
                     if (visible == part.deleted || partWidth != part.width || opacity != part.opacity) { part.deleted = !visible; part.width = partWidth; part.opacity = opacity; Edited(profile); }
                     // Only the Berserk spiral strands are drawn from a template, so only they can be cloned.
-                    if (effect == nameof(WeaponFxEffect.Berserk) && (part.template ?? part.id).Contains(" / Remolino ") && GUILayout.Button("Clonar " + part.id))
+                    if (WeaponFxDefaults.IsSpiral(effect, part.template ?? part.id) && GUILayout.Button("Clonar " + part.id))
                     {
                         WeaponFxPart clone = WeaponFxCodec.ClonePart(part); clone.template = part.template ?? part.id; clone.id = part.id + " #" + profile.parts.Count;
                         profile.parts.Add(clone); Edited(profile);

@@ -143,8 +143,7 @@ namespace VikingMushrooms.Systems
             // Berserk spiral parts, those whose id contains " / Remolino ", get width 1,
             // SpiralOpacity and independent opacity, even over values cloned from a catalogue
             // match.
-            if (p.effect == nameof(WeaponFxEffect.Berserk)
-                && id.Contains(" / Remolino "))
+            if (IsSpiral(p.effect, id))
             {
                 part.width = 1f;
                 part.opacity = SpiralOpacity;
@@ -152,6 +151,9 @@ namespace VikingMushrooms.Systems
             }
             return part;
         }
+        /// <summary>A Berserk spiral strand's part: its id contains " / Remolino ".</summary>
+        internal static bool IsSpiral(string effect, string id)
+            => effect == nameof(WeaponFxEffect.Berserk) && id.Contains(" / Remolino ");
         // Round-trip copy; lists live inside the clone only
         static WeaponFxProfile Copy(WeaponFxProfile p)
             => WeaponFxCodec.Decode(WeaponFxCodec.Encode(new WeaponFxFile

@@ -43,8 +43,8 @@ namespace VikingMushrooms.Tests
             using (var t = new TestHost())
             {
                 // In debt, the Bjorn spirit's slam doubles the sword's 49 (raised by .5 * the debt ratio 6/40); a light swing adds half.
-                t.Run("equip SwordIron"); t.Run("eat Mushroom"); t.Run("hit 30"); t.Run("spawn Bjorn 1");
-                Character bjorn = Character.GetAllCharacters().Last(c => Utils.GetPrefabName(c.gameObject) == "Bjorn");
+                t.Run("equip SwordIron"); t.Run("eat Mushroom"); t.Run("hit 30");
+                Character bjorn = t.Host.World.Spawn("Bjorn", 1f);
                 t.Run("attack secondary"); t.Host.Wait(1f);
                 Assert.Equal(49f * (1f + .5f * 6f / 40f) * 2f, 600f - bjorn.GetHealth(), .01f);
             }
