@@ -283,9 +283,9 @@ internal sealed class AshNativeLava
 
         try
         {
-            // The buffer belongs to one camera, so a different camera means tearing everything
-            // down and rebuilding on the new one.
-            if (Camera && Camera != camera)
+            // The buffer belongs to one camera, so a different (or destroyed) camera means tearing
+            // everything down and rebuilding on the new one.
+            if (Buffer != null && Camera != camera)
             {
                 Dispose();
             }

@@ -46,7 +46,7 @@ namespace VikingMushrooms.Systems
             float age = Time.time - Born; Transform body = Visual.Root.transform;
             if (!Stopped)
             {
-                if (Laugh && !Laughed && age >= LaughAt) { Laughed = true; Speak(NativeLaugh(), 2.3f, true); }
+                if (Laugh && !Laughed && age >= LaughAt) { Laughed = true; Voice = Speak(NativeLaugh(), 2.3f, true); }
                 Vector3 to = Vector3.ProjectOnPlane(player - body.position, Vector3.up);
                 // Distance is measured on the horizontal plane, so height differences never block
                 // stopping.

@@ -112,6 +112,8 @@ namespace VikingMushrooms.Systems {
     /// </summary>
     private static bool Ensure() {
       if(Root) return true;
+      // A root destroyed from outside (a scene unload) leaves stale slots, quad and materials.
+      if(!ReferenceEquals(Root,null)) Clear();
       Shader shader=FxBundle.Load<Shader>("Assets/EitrArcane.shader");
       if(!shader) return false;
       for(int i=0;i<4;i++) if(!FxAssets.Texture("VM_Delirio_Rune_"+i)) return false;

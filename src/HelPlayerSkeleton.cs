@@ -152,7 +152,7 @@ internal static class HelPlayerSkeleton
 
     internal static void Update(Player player, float intensity)
     {
-        if (Owner && Owner != player) Clear();
+        if (Attempted && Owner != player) Clear();
         if (!Visual && !Attempted)
         {
             Attempted = true; Owner = player;
@@ -361,5 +361,5 @@ internal sealed class HelPoseEcho
             Renderer.SetPropertyBlock(block);
         }
     }
-    internal void Dispose() { Root.SetActive(false); Object.Destroy(Root); }
+    internal void Dispose() { if (Root) { Root.SetActive(false); Object.Destroy(Root); } }
 }

@@ -29,7 +29,7 @@ internal static class HelPresentation
 
     private static void Destroy(UnityEngine.Object o)
     {
-        if (o is GameObject g) g.SetActive(false);
+        if (o is GameObject g && g) g.SetActive(false);
         if (o) UnityEngine.Object.Destroy(o);
     }
     internal static void Clear()
@@ -55,6 +55,8 @@ internal static class HelPresentation
     {
         if (Faulted) return false;
         if (Root) return true;
+        // A root destroyed from outside (a scene unload) leaves stale events, echoes and marks.
+        if (!ReferenceEquals(Root, null)) Clear();
         Shader shader = FxBundle.Load<Shader>("Assets/HelSpectral.shader");
         if (!shader || !shader.isSupported) return false;
         Root = new("VM.Hel.LocalPresentation");

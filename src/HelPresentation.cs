@@ -65,7 +65,7 @@ namespace VikingMushrooms.Systems
         /// Deactivates a GameObject before destroying it, because Object.Destroy only takes effect
         /// at the end of the frame and the object would otherwise render once more.
         /// </summary>
-        static void Destroy(UnityEngine.Object o) { if (o is GameObject g) g.SetActive(false); if (o) UnityEngine.Object.Destroy(o); }
+        static void Destroy(UnityEngine.Object o) { if (o is GameObject g && g) g.SetActive(false); if (o) UnityEngine.Object.Destroy(o); }
         internal static void Clear()
         {
             // Resetting Faulted here means a failed presentation can retry after the next Clear
@@ -95,14 +95,16 @@ namespace VikingMushrooms.Systems
             mat.SetFloat("_VMHMode", mode); mat.SetFloat("_VMHDepth", depth); mat.SetColor("_VMHColor", color); Materials.Add(mat); return mat;
         }
         /// <summary>
-        /// Builds the shared assets once per session. It returns false without side effects while
-        /// faulted or when the shader is missing or unsupported, so Tick simply does nothing that
-        /// frame.
+        /// Builds the shared assets once per session, and again after the root was destroyed from
+        /// outside. It returns false without building while faulted or when the shader is missing
+        /// or unsupported, so Tick simply does nothing that frame.
         /// </summary>
         static bool Ensure()
         {
             if (Faulted) return false;
             if (Root) return true;
+            // A root destroyed from outside (a scene unload) leaves stale events, echoes and marks.
+            if (!ReferenceEquals(Root, null)) Clear();
             var shader = FxBundle.Load<Shader>("Assets/HelSpectral.shader");
             if (!shader || !shader.isSupported) return false;
             Root = new GameObject("VM.Hel.LocalPresentation");

@@ -178,7 +178,7 @@ internal static class HelPlayerSkeleton
     }
     internal static void Update(Player player, float intensity)
     {
-        if ((bool)Owner && Owner != player) Clear();
+        if (Attempted && Owner != player) Clear();
         if (!(bool)Visual && !Attempted)
         {
             Attempted = true; Owner = player;
@@ -275,5 +275,5 @@ internal sealed class HelPoseEcho
         End = Time.time + lifetime; Root.SetActive(true); return true;
     }
     internal void Update(MaterialPropertyBlock block) { if (Time.time >= End) { Root.SetActive(false); return; } if ((bool)Renderer) Renderer.SetPropertyBlock(block); }
-    internal void Dispose() { Root.SetActive(false); UnityEngine.Object.Destroy(Root); }
+    internal void Dispose() { if (Root) { Root.SetActive(false); UnityEngine.Object.Destroy(Root); } }
 }

@@ -155,7 +155,7 @@ internal static class TranceAudio
                 if (!prefab) continue;
                 foreach (ZSFX sound in prefab.GetComponentsInChildren<ZSFX>(true))
                     foreach (AudioClip candidate in sound.m_audioClips)
-                        if (candidate) { EitrExplosionClip = candidate; break; }
+                        if (candidate && !EitrExplosionClip) { EitrExplosionClip = candidate; break; }
                 if (EitrExplosionClip) break;
             }
         AudioClip clip = EitrExplosionClip;

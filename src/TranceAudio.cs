@@ -343,7 +343,7 @@ static class TranceAudio
         if (EitrExplosionClip==null && ZNetScene.instance)
         {
             // Take a clip from the lightning staff hit, else from the fireball staff explosion.
-            foreach(var name in new[]{"fx_lightningstaffprojectile_hit","fx_fireball_staff_explosion"}) { var prefab=ZNetScene.instance.GetPrefab(name); if(!prefab)continue; foreach(var sfx in prefab.GetComponentsInChildren<ZSFX>(true)) foreach(var candidate in sfx.m_audioClips) if(candidate) { EitrExplosionClip=candidate; break; } if(EitrExplosionClip) break; }
+            foreach(var name in new[]{"fx_lightningstaffprojectile_hit","fx_fireball_staff_explosion"}) { var prefab=ZNetScene.instance.GetPrefab(name); if(!prefab)continue; foreach(var sfx in prefab.GetComponentsInChildren<ZSFX>(true)) foreach(var candidate in sfx.m_audioClips) if(candidate && !EitrExplosionClip) { EitrExplosionClip=candidate; break; } if(EitrExplosionClip) break; }
         }
         var clip=EitrExplosionClip;
         if(!clip) return;

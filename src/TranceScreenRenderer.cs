@@ -70,7 +70,7 @@ List<RectTransform> effects=Effects.GetValue(hud) as List<RectTransform>; int co
 Root.anchoredPosition=new Vector2(-4f-column*hud.m_statusEffectSpacing,-rows*hud.m_statusEffectSpacing);
 if(count>0&&column>0&&effects[count-1])Root.anchoredPosition=effects[count-1].anchoredPosition+Vector2.left*hud.m_statusEffectSpacing;
 Root.localScale=Template.localScale;
-if(Title)Title.text=trance.ActiveTrance==TranceType.Berserksgangr?"Berserksgangr":trance.ActiveTrance==TranceType.EitrOverload?"Eitr Overload":(ModConfig.S("General.Language")=="en"?"Vision of Hel":"Visión de Hel");
+if(Title)Title.text=trance.ActiveTrance==TranceType.Berserksgangr?"Berserksgangr":trance.ActiveTrance==TranceType.EitrOverload?"Eitr Overload":trance.ActiveTrance==TranceType.JotunnBlood?"Jotunn Blood":trance.ActiveTrance==TranceType.AshBody?"Ash Body":trance.ActiveTrance!=TranceType.VisionOfHel?trance.ActiveTrance.ToString():(ModConfig.S("General.Language")=="en"?"Vision of Hel":"Visión de Hel");
 int index=(int)trance.ActiveTrance-1;string prefabName=ModConfig.S("Items."+PrefabRegistry.Keys[index]+"Prefab");if(string.IsNullOrWhiteSpace(prefabName))prefabName=PrefabRegistry.Defaults[index];GameObject itemPrefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(prefabName):null;ItemDrop item=itemPrefab?itemPrefab.GetComponent<ItemDrop>():null;if(Icon&&item){Icon.sprite=item.m_itemData.GetIcon();Icon.color=Color.white;}
 int seconds=Mathf.CeilToInt(Mathf.Max(0f,trance.FoodSecondsRemaining));if(LastStart!=trance.StartedAt){LastSeconds=-1;LastStart=trance.StartedAt;}if(Timer){Timer.gameObject.SetActive(true);Timer.enableAutoSizing=false;Timer.fontSize=Mathf.Max(14f,Timer.fontSize);Timer.alpha=1f;if(seconds!=LastSeconds)Timer.text=$"{seconds/60}:{seconds%60:00}";LastSeconds=seconds;}}
 }

@@ -657,6 +657,9 @@ namespace VikingMushrooms.Systems
                 || !myVisEquipment.m_leftHand
             )
             {
+                // Nothing was cut, so the next frame tries again.
+                CutRevision = -1;
+                LastCut = float.NaN;
                 return;
             }
             // Uses Positions as left by the last NormalizeSkin or RefreshBounds.

@@ -126,7 +126,7 @@ namespace VikingMushrooms.Systems
             {
                 // Reuse a BowHuntsman part whose id ends in the same last
                 // segment (never arbitrary substrings).
-                string suffix = id[(id.LastIndexOf(" / ", StringComparison.Ordinal) + 3)..];
+                string suffix = id.Split(" / ")[^1];
                 var match = Catalog.profiles.Find(
                     x => x.weapon == "BowHuntsman"
                         && x.effect == p.effect

@@ -170,6 +170,9 @@ namespace VikingMushrooms.Tests
             t.Run("wait 10");
             // A rune every 1.8 s; the mushrooms grow one a frame up to 26, in clusters, and the fog drifts.
             Assert.InRange(Engine.Objects.Count(g => g.name == "VM.Delirio.Rune"), 5, 7);
+            // A scene unload that destroys the runes' root leaves the rest standing, and the runes start over.
+            UnityEngine.Object.Destroy(Named("VM.Delirio.Runes")); t.Run("wait 2");
+            Assert.Equal(2, Engine.Objects.Count(g => g.name == "VM.Delirio.Rune"));
             Transform root = Named("VM.Delirio.LocalVisuals").transform;
             Assert.Equal(26, root.Cast<Transform>().Count(c => c.name.StartsWith("VM.Hel.Mushroom") || c.name.StartsWith("VM.Hel.Pickable_")));
             Assert.Contains(root.Cast<Transform>(), c => c.GetComponent<ParticleSystem>());

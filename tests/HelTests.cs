@@ -144,6 +144,25 @@ namespace VikingMushrooms.Tests
         }
 
         [Fact]
+        public void PresentationOutlivesASceneUnloadAndFollowsANewPlayer()
+        {
+            using var t = new TestHost("[General]", "EnableFxLab = true");
+            t.Run("key F8"); t.Run("click VisionOfHel"); t.Run("click Vista previa"); t.Run("wait 1");
+            // A scene unload destroys the presentation's root: it is built again, whole.
+            Object.Destroy(GameObject.Find("VM.Hel.LocalPresentation")); t.Run("wait 1");
+            Assert.Single(Live("VM.Hel.LocalPresentation"));
+            // The old player goes, and a new one is the local player from the next frame: the inner skeleton moves to it.
+            Object.Destroy(t.Player.gameObject); Engine.Step(1f / 30f);
+            Player fresh = Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
+            Player.m_localPlayer = fresh; t.Run("wait 0.2");
+            Assert.Equal(fresh.transform, Assert.Single(Live("VM.Hel.InnerSkeleton")).transform.parent);
+            // Unloaded with the player, the root is already gone when the clean-up runs; nothing is left.
+            Object.Destroy(GameObject.Find("VM.Hel.LocalPresentation")); Object.Destroy(fresh.gameObject); t.Run("wait 0.2");
+            Assert.DoesNotContain(Engine.Objects, g => g.name.StartsWith("VM.Hel."));
+            Assert.DoesNotContain("Hel presentation stopped", t.Log);
+        }
+
+        [Fact]
         public void GroundFireAppearsFarAwayAndFadesAsThePlayerNears()
         {
             using var t = new TestHost();

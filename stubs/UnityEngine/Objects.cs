@@ -1,8 +1,8 @@
 /*
- * Stand-in for Unity's object model (not Unity): Object with its destroyed-equals-null semantics, GameObject,
- * Component, Behaviour, MonoBehaviour and Transform, written from what the plug-in calls. Instantiate copies a
- * hierarchy with its components and points references inside the copy at the copied objects; Destroy takes effect
- * at the end of the frame. The frame itself is stepped by Engine (Engine.cs).
+ * Stand-in for Unity's object model (not Unity): Object with its destroyed-equals-null semantics, GameObject (whose
+ * state, once destroyed, throws MissingReferenceException), Component, Behaviour, MonoBehaviour and Transform, written
+ * from what the plug-in calls. Instantiate copies a hierarchy with its components and points references inside the copy
+ * at the copied objects; Destroy takes effect at the end of the frame. The frame itself is stepped by Engine (Engine.cs).
  */
 using System;
 using System.Collections;
@@ -68,6 +68,8 @@ namespace UnityEngine
         public bool IsValid() => valid;
     }
 
+    public sealed class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
@@ -89,9 +91,11 @@ namespace UnityEngine
         public bool CompareTag(string t) => tag == t;
         /// <summary>Objects under Engine.Assets are assets (prefabs), outside any scene.</summary>
         public Scene scene => new Scene { valid = transform.root != Engine.Assets.transform };
-        public bool activeSelf => activeSelfFlag;
+        public bool activeSelf => Alive.activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => Engine.SetActive(this, value);
+        public void SetActive(bool value) => Engine.SetActive(Alive, value);
+        /// <summary>As in Unity, a destroyed game object's state can't be read or changed.</summary>
+        GameObject Alive => destroyed ? throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.") : this;
         public Component AddComponent(Type type) => Engine.AddComponent(this, type);
         public T AddComponent<T>() where T : Component => (T)Engine.AddComponent(this, typeof(T));
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
