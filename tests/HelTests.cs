@@ -152,7 +152,7 @@ namespace VikingMushrooms.Tests
             Object.Destroy(GameObject.Find("VM.Hel.LocalPresentation")); t.Run("wait 1");
             Assert.Single(Live("VM.Hel.LocalPresentation"));
             // The old player goes, and a new one is the local player from the next frame: the inner skeleton moves to it.
-            Object.Destroy(t.Player.gameObject); Engine.Step(1f / 30f);
+            Object.Destroy(t.Player.gameObject); t.Host.Step();
             Player fresh = Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
             Player.m_localPlayer = fresh; t.Run("wait 0.2");
             Assert.Equal(fresh.transform, Assert.Single(Live("VM.Hel.InnerSkeleton")).transform.parent);
