@@ -113,9 +113,9 @@ namespace VikingMushrooms.Systems
                 if (!prefab && ObjectDB.instance) prefab = ObjectDB.instance.GetItemPrefab(prefabName);
                 if (prefab) Sources[prefabName] = prefab;
             }
-            if (Sources.TryGetValue("piece_magetable", out GameObject forge))
+            if (Sources.TryGetValue("piece_magetable", out GameObject magetable))
             {
-                ParticleSystem drips = forge.transform.Find("Effects/drips")?.GetComponent<ParticleSystem>();
+                ParticleSystem drips = magetable.transform.Find("Effects/drips")?.GetComponent<ParticleSystem>();
                 if (drips)
                 {
                     Leak = HelNativeVisual.CopyParticles(drips, Root.transform, false);
@@ -124,9 +124,9 @@ namespace VikingMushrooms.Systems
                     ParticleSystem.ShapeModule shape = Leak.shape; shape.scale = new Vector3(.6f, 1.4f, .6f);
                 }
             }
-            if (Sources.TryGetValue("piece_magetable_ext2", out GameObject water))
+            if (Sources.TryGetValue("piece_magetable_ext2", out GameObject extension))
             {
-                ParticleSystem flame = water.transform.Find("new/flames/flare")?.GetComponent<ParticleSystem>();
+                ParticleSystem flame = extension.transform.Find("new/flames/flare")?.GetComponent<ParticleSystem>();
                 if (flame)
                 {
                     for (int i = 0; i < 3; i++)
@@ -140,10 +140,10 @@ namespace VikingMushrooms.Systems
                     }
                 }
             }
-            if (Sources.TryGetValue("vfx_Potion_eitr_minor", out GameObject slam))
+            if (Sources.TryGetValue("vfx_Potion_eitr_minor", out GameObject potion))
                 foreach (string branch in new[] { "trails", "flakes" })
                 {
-                    ParticleSystem source = slam.transform.Find(branch)?.GetComponent<ParticleSystem>();
+                    ParticleSystem source = potion.transform.Find(branch)?.GetComponent<ParticleSystem>();
                     if (!source) continue;
                     ParticleSystem mist = HelNativeVisual.CopyParticles(source, Root.transform, false);
                     ParticleSystem.MainModule main = mist.main;
@@ -159,9 +159,9 @@ namespace VikingMushrooms.Systems
             arcMaterial.SetColor("_EitrColor", new Color(.4f, 1.5f, 2f, .75f));
             for (int i = 0; i < 3; i++)
             {
-                GameObject obj = new GameObject("VM.Eitr.RuptureArc");
-                obj.transform.SetParent(Root.transform, false);
-                LineRenderer line = obj.AddComponent<LineRenderer>();
+                GameObject arc = new GameObject("VM.Eitr.RuptureArc");
+                arc.transform.SetParent(Root.transform, false);
+                LineRenderer line = arc.AddComponent<LineRenderer>();
                 line.sharedMaterial = arcMaterial; line.positionCount = 9; line.useWorldSpace = true;
                 line.startWidth = .075f; line.endWidth = .015f; line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; line.enabled = false;
                 Arcs.Add(line);
@@ -360,8 +360,8 @@ namespace VikingMushrooms.Systems
                         {
                             discharge.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                             discharge.transform.position = RupturePoint;
-                            ParticleSystem.MainModule discharge_main = discharge.main;
-                            discharge_main.startColor = Tint(.85f);
+                            ParticleSystem.MainModule main = discharge.main;
+                            main.startColor = Tint(.85f);
                             discharge.Play(); discharge.Emit(discharge.main.maxParticles);
                         }
                 }
@@ -370,8 +370,8 @@ namespace VikingMushrooms.Systems
                 if (visuals && Time.time >= NextWorld)
                 {
                     NextWorld = Time.time + Mathf.Lerp(4f, 1.5f, ratio);
-                    int warning = ratio >= .75f && UnityEngine.Random.value < .3f ? 5 : ratio >= .5f && UnityEngine.Random.value < .3f ? 3 : 2;
-                    if ((warning == 2 && (!VisualFxLab.Preview || PreviewMushrooms)) || warning == 3 && (!VisualFxLab.Preview || PreviewAnimals) || warning == 5) Manifest(player, warning);
+                    int kind = ratio >= .75f && UnityEngine.Random.value < .3f ? 5 : ratio >= .5f && UnityEngine.Random.value < .3f ? 3 : 2;
+                    if ((kind == 2 && (!VisualFxLab.Preview || PreviewMushrooms)) || kind == 3 && (!VisualFxLab.Preview || PreviewAnimals) || kind == 5) Manifest(player, kind);
                 }
                 if (visuals && Time.time >= NextRoot) { NextRoot = Time.time + 5; ManifestRoot(player); }
 
