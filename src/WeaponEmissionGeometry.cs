@@ -138,13 +138,13 @@ namespace VikingMushrooms.Systems
                 // not scaled twice.
                 if (geometry.Skin)
                 {
-                    var networkScale = source.transform.lossyScale;
+                    var sourceScale = source.transform.lossyScale;
                     // Example: a source lossyScale of (2, 2, 0.5) gives the owner localScale (0.5,
                     // 0.5, 2); the 1e-5 floor keeps a zero scale axis from dividing by zero.
                     owner.transform.localScale = new Vector3(
-                        1f / Mathf.Max(1e-5f, Mathf.Abs(networkScale.x)),
-                        1f / Mathf.Max(1e-5f, Mathf.Abs(networkScale.y)),
-                        1f / Mathf.Max(1e-5f, Mathf.Abs(networkScale.z))
+                        1f / Mathf.Max(1e-5f, Mathf.Abs(sourceScale.x)),
+                        1f / Mathf.Max(1e-5f, Mathf.Abs(sourceScale.y)),
+                        1f / Mathf.Max(1e-5f, Mathf.Abs(sourceScale.z))
                     );
                 }
                 string prefabName = item.m_dropPrefab ? item.m_dropPrefab.name : "";
@@ -330,24 +330,24 @@ namespace VikingMushrooms.Systems
             var vertices = new Vector3[source.vertexCount];
             using (var VB = source.GetVertexBuffer(stream))
             {
-                var VB32 = new byte[VB.count * VB.stride];
-                VB.GetData(VB32);
+                var vertexBytes = new byte[VB.count * VB.stride];
+                VB.GetData(vertexBytes);
                 for (int index = 0; index < vertices.Length; index++)
                 {
                     // Example: stride 32 and offset 0 put vertex 3 at byte 96, with X, Y and Z at
                     // bytes 96, 100 and 104.
                     int offset = index * VB.stride + positionOffset;
-                    float X = System.BitConverter.ToSingle(VB32, offset);
-                    float Y = System.BitConverter.ToSingle(VB32, offset + 4);
-                    float Z = System.BitConverter.ToSingle(VB32, offset + 8);
+                    float X = System.BitConverter.ToSingle(vertexBytes, offset);
+                    float Y = System.BitConverter.ToSingle(vertexBytes, offset + 4);
+                    float Z = System.BitConverter.ToSingle(vertexBytes, offset + 8);
                     vertices[index] = new Vector3(X, Y, Z);
                 }
             }
             var triangles = new List<int>();
             using (var IB = source.GetIndexBuffer())
             {
-                var IB32 = new byte[IB.count * IB.stride];
-                IB.GetData(IB32);
+                var indexBytes = new byte[IB.count * IB.stride];
+                IB.GetData(indexBytes);
                 bool wide = source.indexFormat == IndexFormat.UInt32;
                 // All triangle submeshes go into one list, with baseVertex added so indices
                 // address the shared vertex array.
@@ -365,8 +365,8 @@ namespace VikingMushrooms.Systems
                         int at = (descriptor.indexStart + i) * (wide ? 4 : 2);
                         triangles.Add(
                             (int)(wide
-                                ? System.BitConverter.ToUInt32(IB32, at)
-                                : System.BitConverter.ToUInt16(IB32, at))
+                                ? System.BitConverter.ToUInt32(indexBytes, at)
+                                : System.BitConverter.ToUInt16(indexBytes, at))
                             + descriptor.baseVertex
                         );
                     }
@@ -720,9 +720,9 @@ namespace VikingMushrooms.Systems
                         {
                             continue;
                         }
-                        var mesh = emitter.shape;
-                        mesh.mesh = null; // re-bind the grip-cut geometry
-                        mesh.mesh = Owned;
+                        var shape = emitter.shape;
+                        shape.mesh = null; // re-bind the grip-cut geometry
+                        shape.mesh = Owned;
                     }
                 }
                 return;
