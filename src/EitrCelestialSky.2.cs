@@ -27,15 +27,15 @@ internal sealed class EitrCelestialSky
                 Plugin.Log.LogInfo("Eitr celestial seal: AfterSkybox, before native transparent clouds and Yggdrasil (queue 2900)");
             }
             Vector3 toSun = EnvMan.instance ? -EnvMan.instance.GetSunDirection() : Vector3.up; toSun.Normalize();
-            Vector3 side = Mathf.Abs(Vector3.Dot(toSun, Vector3.up)) > .98f ? Vector3.forward : Vector3.up;
+            Vector3 up = Mathf.Abs(Vector3.Dot(toSun, Vector3.up)) > .98f ? Vector3.forward : Vector3.up;
             float distance = camera.farClipPlane * .30f, size = distance * 3f;
-            Texture left = Material.GetTexture("_Solar");
-            float aspect = left ? (float)left.width / left.height : 1f;
+            Texture texture = Material.GetTexture("_Solar");
+            float aspect = texture ? (float)texture.width / texture.height : 1f;
             Material.SetFloat("_Day", EitrPresentation.Day);
             Material.SetFloat("_Presence", Mathf.Clamp01(VisualFxLab.Intensity * 3f) * (VisualFxLab.Preview ? EitrPresentation.PreviewSkyOpacity : 1f));
             Material.SetFloat("_Energy", 1.5f + EitrPresentation.Ratio * .4f + EitrPresentation.Burst);
             Buffer.Clear();
-            Buffer.DrawMesh(Quad, Matrix4x4.TRS(camera.transform.position + toSun * distance, Quaternion.LookRotation(-toSun, side) * Quaternion.AngleAxis(Time.time * 1.5f, Vector3.forward), new Vector3(size * aspect, size, 1f)), Material);
+            Buffer.DrawMesh(Quad, Matrix4x4.TRS(camera.transform.position + toSun * distance, Quaternion.LookRotation(-toSun, up) * Quaternion.AngleAxis(Time.time * 1.5f, Vector3.forward), new Vector3(size * aspect, size, 1f)), Material);
         }
         catch (System.Exception ex) { Clear(); Failed = true; Plugin.Log.LogWarning("Eitr celestial rendering disabled until reset: " + ex.Message); }
     }
