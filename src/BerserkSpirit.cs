@@ -480,9 +480,9 @@ namespace VikingMushrooms.Systems
                     }
                 }
                 // Edit only its centroid, never a shared source spine.
-                Quaternion transform = t.rotation * Quaternion.Euler(settings.rotation) * Quaternion.Inverse(t.rotation);
+                Quaternion rotation = t.rotation * Quaternion.Euler(settings.rotation) * Quaternion.Inverse(t.rotation);
                 Vector3 shifted = t.rotation * settings.position;
-                for (int i = 0; i < Points.Length; i++) Points[i] = center + shifted + transform * ((Points[i] - center) * settings.scale);
+                for (int i = 0; i < Points.Length; i++) Points[i] = center + shifted + rotation * ((Points[i] - center) * settings.scale);
                 // Base width is 0.014 m times the width setting.
                 line.widthMultiplier = .014f * settings.width; line.SetPositions(Points);
             }
