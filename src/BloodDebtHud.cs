@@ -116,11 +116,11 @@ internal static class BloodDebtHud
         }
         if (from.TryGetComponent(out Mask mask))
             copy.gameObject.AddComponent<Mask>().showMaskGraphic = mask.showMaskGraphic;
-        if (from.TryGetComponent(out RectMask2D mask2))
+        if (from.TryGetComponent(out RectMask2D rectMask))
         {
             RectMask2D target = copy.gameObject.AddComponent<RectMask2D>();
-            target.padding = mask2.padding;
-            target.softness = mask2.softness;
+            target.padding = rectMask.padding;
+            target.softness = rectMask.softness;
         }
         foreach (Transform child in from)
             if (child is RectTransform childRect)
