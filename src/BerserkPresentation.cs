@@ -255,8 +255,8 @@ namespace VikingMushrooms.Systems
                 if(part.EyeSubmeshes.Count==mesh.subMeshCount)
                 {
                     Transform glow=new GameObject("VM.NativeEyeTrail").transform;glow.SetParent(aura.Root.transform,false);glow.position=renderer.bounds.center;
-                    TrailRenderer native=AddTrail(glow.gameObject,.42f,.045f);
-                    aura.Eyes.Add(new EyeBinding{Native=renderer,Glow=glow,Trail=native,Renderers=glow.GetComponentsInChildren<Renderer>()});
+                    TrailRenderer trail=AddTrail(glow.gameObject,.42f,.045f);
+                    aura.Eyes.Add(new EyeBinding{Native=renderer,Glow=glow,Trail=trail,Renderers=glow.GetComponentsInChildren<Renderer>()});
                 }
             }
             if(!aura.Parts.Exists(p=>p.EyeSubmeshes.Count>0))
