@@ -220,8 +220,8 @@ internal static class BerserkPresentation
         foreach (Aura aura in Auras.Values)
         {
             if (!aura.Source || aura.Source.IsDead()) { aura.Root.SetActive(false); continue; }
-            float distance = 1f - Mathf.Clamp01(Vector3.Distance(player.transform.position, aura.Source.transform.position) / 26f);
-            Block.Clear(); Block.SetColor("_Color", new Color(2.8f, .035f, .008f, intensity * (.36f + .4f * distance) * (.8f + .2f * TranceAudio.BerserkPulse)));
+            float near = 1f - Mathf.Clamp01(Vector3.Distance(player.transform.position, aura.Source.transform.position) / 26f);
+            Block.Clear(); Block.SetColor("_Color", new Color(2.8f, .035f, .008f, intensity * (.36f + .4f * near) * (.8f + .2f * TranceAudio.BerserkPulse)));
             bool drawn = false;
             foreach (Part part in aura.Parts)
             {
@@ -280,8 +280,8 @@ internal static class BerserkPresentation
         Event e = NewEvent(false); e.Material.SetTexture("_MainTex", rune); e.Material.SetFloat("_UseTexture", 1f);
         e.Origin = player.GetCenterPoint() + Camera.main.transform.forward * UnityEngine.Random.Range(4f, 8f) + Camera.main.transform.right * UnityEngine.Random.Range(-4f, 4f) + Vector3.up * UnityEngine.Random.Range(-.2f, 1.5f);
         e.Velocity = Camera.main.transform.forward * UnityEngine.Random.Range(-.3f, .3f) + Vector3.up * .12f;
-        var mesh = new GameObject("Rune", typeof(MeshFilter), typeof(MeshRenderer)); mesh.transform.SetParent(e.Root.transform, false); mesh.transform.localScale = Vector3.one * UnityEngine.Random.Range(.9f, 1.6f);
-        mesh.GetComponent<MeshFilter>().sharedMesh = Quad; var renderer = mesh.GetComponent<MeshRenderer>(); Setup(renderer, e.Material); e.Renderers.Add(renderer);
+        var quad = new GameObject("Rune", typeof(MeshFilter), typeof(MeshRenderer)); quad.transform.SetParent(e.Root.transform, false); quad.transform.localScale = Vector3.one * UnityEngine.Random.Range(.9f, 1.6f);
+        quad.GetComponent<MeshFilter>().sharedMesh = Quad; var renderer = quad.GetComponent<MeshRenderer>(); Setup(renderer, e.Material); e.Renderers.Add(renderer);
     }
     private static Transform CopyRig(Transform source, Transform parent, Dictionary<Transform, Transform> map)
     {
