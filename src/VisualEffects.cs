@@ -61,10 +61,10 @@ internal static class BloodDebtHud
         }
         if (from.TryGetComponent(out Mask mask))
             to.gameObject.AddComponent<Mask>().showMaskGraphic = mask.showMaskGraphic;
-        if (from.TryGetComponent(out RectMask2D rect))
+        if (from.TryGetComponent(out RectMask2D rectMask))
         {
             var copy = to.gameObject.AddComponent<RectMask2D>();
-            copy.padding = rect.padding; copy.softness = rect.softness;
+            copy.padding = rectMask.padding; copy.softness = rectMask.softness;
         }
 
         foreach (Transform child in from)
@@ -288,10 +288,10 @@ internal static class DeliriumWorldDirector
             var age = Time.time - Start;
             var remaining = End - Time.time;
             if (remaining <= 0) { Dispose(); return; }
-            var fadeAge = Mathf.SmoothStep(0, 1, Mathf.Min(age / .8f, remaining / .8f));
+            var fade = Mathf.SmoothStep(0, 1, Mathf.Min(age / .8f, remaining / .8f));
             Root.transform.position = Origin + Vector3.up * Mathf.Sin(age * .7f) * (Bird ? .35f : .06f);
             if (Billboard && Camera.main) Root.transform.rotation = Quaternion.LookRotation(Root.transform.position - Camera.main.transform.position);
-            Tint.a = fadeAge * intensity * .65f;
+            Tint.a = fade * intensity * .65f;
             Properties.SetColor("_Color", Tint);
             if (Atlas)
             {
@@ -336,9 +336,9 @@ internal static class DeliriumWorldDirector
         {
             part.transform.localPosition = model.InverseTransformPoint(source.position);
             part.transform.localRotation = Quaternion.Inverse(model.rotation) * source.rotation;
-            var parent = source.lossyScale;
-            var root = model.lossyScale;
-            part.transform.localScale = new Vector3(parent.x / root.x, parent.y / root.y, parent.z / root.z);
+            var sourceScale = source.lossyScale;
+            var modelScale = model.lossyScale;
+            part.transform.localScale = new Vector3(sourceScale.x / modelScale.x, sourceScale.y / modelScale.y, sourceScale.z / modelScale.z);
         }
         part.GetComponent<MeshFilter>().sharedMesh = mesh;
         var renderer = part.GetComponent<MeshRenderer>();
@@ -375,7 +375,7 @@ internal static class DeliriumWorldDirector
             {
                 var mesh = new Mesh(); Meshes.Add(mesh); renderer.BakeMesh(mesh); Part(mesh, renderer.transform, prefab.transform);
             }
-        foreach (var mesh in prefab.GetComponentsInChildren<MeshFilter>(true))
-            if (mesh.sharedMesh && mesh.sharedMesh.vertexCount <= 100_000 && Renderers.Count < 4 && mesh.GetComponent<MeshRenderer>()) Part(mesh.sharedMesh, mesh.transform, prefab.transform);
+        foreach (var filter in prefab.GetComponentsInChildren<MeshFilter>(true))
+            if (filter.sharedMesh && filter.sharedMesh.vertexCount <= 100_000 && Renderers.Count < 4 && filter.GetComponent<MeshRenderer>()) Part(filter.sharedMesh, filter.transform, prefab.transform);
     }
 }
