@@ -246,7 +246,7 @@ namespace VikingMushrooms.Systems
                 // Height is twice the centre's lift above the feet, at least 0.4. For example, a
                 // centre 0.9 m up gives 1.8 m. The eye size limit is then min(0.25, 0.324) = 0.25,
                 // and the bounds centre must sit above 0.99 m.
-                var materials=renderer.sharedMaterials;Bounds bounds=renderer.bounds;float height=Mathf.Max(.2f,character.GetCenterPoint().y-character.transform.position.y)*2f;
+                Bounds bounds=renderer.bounds;float height=Mathf.Max(.2f,character.GetCenterPoint().y-character.transform.position.y)*2f;
                 if(bounds.size.magnitude<Mathf.Min(.25f,height*.18f)&&bounds.center.y>character.transform.position.y+height*.55f&&IsEyeName(renderer.name))
                     for(int s=0;s<mesh.subMeshCount;s++)part.EyeSubmeshes.Add(s);
                 aura.Parts.Add(part);
