@@ -38,7 +38,7 @@ namespace VikingMushrooms.Systems {
       Ambient=Source("VM.Ash.Ambient",true,0f); Ambient.clip=env.m_ambientLoop;
       Lava=Source("VM.Ash.LavaLoop",true,.75f); Lava.minDistance=40; Lava.maxDistance=128; Lava.rolloffMode=AudioRolloffMode.Linear;
       var prefab=Manager.m_lavaLoopPrefab;
-      if(prefab){ foreach(var zsfx in prefab.GetComponentsInChildren<ZSFX>(true)){ if(zsfx.m_audioClips!=null&&zsfx.m_audioClips.Length>0){Lava.clip=zsfx.m_audioClips[0];break;} }
+      if(prefab){ foreach(var sfx in prefab.GetComponentsInChildren<ZSFX>(true)){ if(sfx.m_audioClips!=null&&sfx.m_audioClips.Length>0){Lava.clip=sfx.m_audioClips[0];break;} }
         if(!Lava.clip){var source=prefab.GetComponentInChildren<AudioSource>(true); if(source)Lava.clip=source.clip;}}
       Event=Source("VM.Ash.AmbientEvent",false,1f); NextEvent=Time.time+3f; NextScan=0;
       Plugin.Log.LogInfo("Ash soundscape: environment="+(Ambient.clip?Ambient.clip.name:"unavailable")+"; native lava="+(Lava.clip?Lava.clip.name:"unavailable")); }
