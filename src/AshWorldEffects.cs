@@ -78,7 +78,7 @@ internal sealed class AshWorldEffects
     Embers=Add("Charred_Melee","fx_charred_chestglow",30);
     if(Embers!=null)
     { Embers.ScaleEmission(.25f); Embers.Root.transform.localScale=Vector3.one; Embers.Root.transform.rotation=Quaternion.identity;
-      foreach(ParticleSystem faulty in Embers.Systems){ faulty.transform.localScale=Vector3.one; var broken=faulty.main; broken.scalingMode=ParticleSystemScalingMode.Local; broken.startSize3D=false; broken.startSize=new ParticleSystem.MinMaxCurve(.015f,.04f); }
+      foreach(ParticleSystem s in Embers.Systems){ s.transform.localScale=Vector3.one; var m=s.main; m.scalingMode=ParticleSystemScalingMode.Local; m.startSize3D=false; m.startSize=new ParticleSystem.MinMaxCurve(.015f,.04f); }
       // fx_charred_chestglow is the native char/ember child.
       foreach(ParticleSystem s in Embers.Systems)
       { s.transform.localPosition=Vector3.zero; s.transform.localRotation=Quaternion.identity;
@@ -142,7 +142,7 @@ internal sealed class AshWorldEffects
       { if(slot<0){ var r=HelNativeVisual.Create(AshNativeSources.Get("cliff_ashlands4"),null,null,null,AshPresentation.IllusionMaterial); if(r!=null&&r.Renderers.Count>0){Rocks.Add(r);RockBirth.Add(0);slot=Rocks.Count-1;r.Root.transform.SetParent(Parent,false);} else r?.Dispose(); }
         if(slot>=0)
         { HelNativeVisual r=Rocks[slot]; r.Root.SetActive(true); r.Root.transform.localScale=Vector3.one; r.Root.transform.position=Vector3.zero; r.Root.transform.rotation=Quaternion.Euler(0,UnityEngine.Random.Range(0,360),0);
-          Bounds b=r.Renderers[0].bounds; foreach(Renderer R in r.Renderers)b.Encapsulate(R.bounds);
+          Bounds b=r.Renderers[0].bounds; foreach(Renderer renderer in r.Renderers)b.Encapsulate(renderer.bounds);
           // Scales the height to 16 to 24 m, so bounds 8 m tall give scale 2 to 3; the root is
           // shifted so the scaled bottom sits 3 m below the water point. Max with 1 avoids
           // dividing by a near-zero height.
