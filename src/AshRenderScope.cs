@@ -246,7 +246,7 @@ namespace VikingMushrooms.Systems
                 foreach (var water in WaterVolume.Instances)
                     if (water && water.m_waterSurface && WaterSet.Add(water.m_waterSurface)) WaterSurfaces.Add(water.m_waterSurface);
                 foreach (var water in Water.Instances)
-                    if (water && water.GetComponent<MeshRenderer>() is var terrain && terrain && WaterSet.Add(terrain)) WaterSurfaces.Add(terrain);
+                    if (water && water.GetComponent<MeshRenderer>() is var surface && surface && WaterSet.Add(surface)) WaterSurfaces.Add(surface);
                 Lava.Begin(AttachedCamera, WaterSurfaces);
             }
             catch (Exception ex)
