@@ -175,10 +175,10 @@ internal static class AshPresentation {
   if(!player||player.IsDead()||TranceScreenProfile.Current!=TranceType.AshBody||!ModConfig.B("AshBody.Enabled")){Clear();return;} if(Failed)return; if(intensity<=0){Clear();return;}
   // Strength is density × intensity × AshFormVisualIntensity, clamped to 0..1. For example, .5 ×
   // .8 × 1.5 = .6.
-  try{ if(!Ensure())return; float density=Density,strength=Mathf.Clamp01(density*Mathf.Clamp01(intensity)*ModConfig.F("AshBody.AshFormVisualIntensity")); Vector3 c=player.GetCenterPoint(); WorldEffects?.Tick(player,World,strength);
+  try{ if(!Ensure())return; float density=Density,strength=Mathf.Clamp01(density*Mathf.Clamp01(intensity)*ModConfig.F("AshBody.AshFormVisualIntensity")); Vector3 center=player.GetCenterPoint(); WorldEffects?.Tick(player,World,strength);
    // The burst of 16 dark smoke particles fires only on the tick where density falls from positive
    // to zero.
-   if(PreviousDensity>0&&density<=0&&Collapse){Collapse.transform.position=c;ParticleSystem.MainModule m=Collapse.main;m.startColor=new Color(.035f,.03f,.025f,.4f*VisualFxLab.Potency);Collapse.Emit(16);} PreviousDensity=density;
+   if(PreviousDensity>0&&density<=0&&Collapse){Collapse.transform.position=center;ParticleSystem.MainModule m=Collapse.main;m.startColor=new Color(.035f,.03f,.025f,.4f*VisualFxLab.Potency);Collapse.Emit(16);} PreviousDensity=density;
    // Every 15 s a column that has drifted beyond 140 m is moved to a new site 55–100 m away. While
    // fewer than two columns exist, a new one is created instead. The timer advances even if no
    // site is found.
