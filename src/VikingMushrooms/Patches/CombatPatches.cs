@@ -141,7 +141,7 @@ namespace VikingMushrooms.Patches
             // Berserksgangr hands the final health to BerserkerSystem.Damage. Other trances
             // subtract the loss, floored at zero: 100 minus 37.5 leaves 62.5.
             health = state.ActiveTrance == TranceType.Berserksgangr ?
-                BerserkerSystem.Damage((Player)(object)__instance, state, original) :
+                BerserkerSystem.Damage((Player)__instance, state, original) :
                 Mathf.Max(0f, current - original);
         }
     }
@@ -278,7 +278,7 @@ namespace VikingMushrooms.Patches
                 // Prefers the weapon recorded on EitrOverloadSystem.Current and falls back to the
                 // weapon in hand.
                 ItemDrop.ItemData overloadedWeapon = EitrOverloadSystem.Current?.Weapon
-                    ?? ((Humanoid)(Player)___m_character).GetCurrentWeapon();
+                    ?? ((Player)___m_character).GetCurrentWeapon();
                 // Staffs listed by EitrCompatibility get their whole damage scaled. Any other
                 // weapon scales only fire, frost, lightning, poison and spirit, which leaves
                 // physical damage unchanged.
@@ -308,7 +308,7 @@ namespace VikingMushrooms.Patches
             // used with a skill other than Unarmed. The spirit it adds is based on the blockable
             // total minus m_nonPlayer plus m_damage. That total is read after every earlier
             // multiplier, but the added spirit is not multiplied again.
-            if (state.ActiveTrance == TranceType.VisionOfHel && state.EndsAt > Time.time && ModConfig.B("General.Enabled") && skill != Skills.SkillType.Unarmed && ((Humanoid)(Player)___m_character).GetCurrentWeapon() != null)
+            if (state.ActiveTrance == TranceType.VisionOfHel && state.EndsAt > Time.time && ModConfig.B("General.Enabled") && skill != Skills.SkillType.Unarmed && ((Player)___m_character).GetCurrentWeapon() != null)
                 hitData.m_damage.m_spirit += TranceMath.HelSpiritBonus(hitData.m_damage.GetTotalBlockableDamage() - hitData.m_damage.m_nonPlayer + hitData.m_damage.m_damage) * state.Potency;
         }
     }
@@ -322,7 +322,7 @@ namespace VikingMushrooms.Patches
             // Speed is changed only while the character is mid-attack, so other animations keep
             // their normal pace.
             if (!MushroomEffectManager.TryGet(___m_character, out state) || !___m_character.InAttack()) return;
-            ItemDrop.ItemData weapon = ((Humanoid)(Player)___m_character).GetCurrentWeapon();
+            ItemDrop.ItemData weapon = ((Player)___m_character).GetCurrentWeapon();
             bool magic = weapon != null && EitrOverloadSystem.IsMagic(weapon.m_shared.m_skillType);
             bool ranged = weapon != null && (weapon.m_shared.m_skillType == Skills.SkillType.Bows || weapon.m_shared.m_skillType == Skills.SkillType.Crossbows);
             // Frenzy applies to every weapon, the berserker bonus only to melee and the Eitr bonus
