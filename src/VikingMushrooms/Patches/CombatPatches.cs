@@ -125,8 +125,8 @@ namespace VikingMushrooms.Patches
             float current = __instance.GetHealth();
             // The loss is derived from the requested health: current 100 and requested 70 give 30.
             // A rise, no change, NaN or infinity returns early without marking the frame.
-            float original = current - health;
-            if (original <= 0f || float.IsNaN(original) || float.IsInfinity(original))
+            float loss = current - health;
+            if (loss <= 0f || float.IsNaN(loss) || float.IsInfinity(loss))
                 return;
             // The frame is marked before any scaling, so the loss is rescaled once per
             // ApplyDamage.
@@ -134,15 +134,15 @@ namespace VikingMushrooms.Patches
 
             // An astral block keeps 10% of the loss: 30 becomes 3.
             if (DeliriumAstral.Blocks(__instance))
-                original *= 0.10f;
+                loss *= 0.10f;
 
             // Open Wounds raises the loss: if Drawback returns 0.25, a loss of 30 becomes 37.5.
-            original *= 1f + DeliriumSystem.Drawback(state, DeliriumDrawback.OpenWounds, 0.25f);
+            loss *= 1f + DeliriumSystem.Drawback(state, DeliriumDrawback.OpenWounds, 0.25f);
             // Berserksgangr hands the final health to BerserkerSystem.Damage. Other trances
             // subtract the loss, floored at zero: 100 minus 37.5 leaves 62.5.
             health = state.ActiveTrance == TranceType.Berserksgangr ?
-                BerserkerSystem.Damage((Player)__instance, state, original) :
-                Mathf.Max(0f, current - original);
+                BerserkerSystem.Damage((Player)__instance, state, loss) :
+                Mathf.Max(0f, current - loss);
         }
     }
 

@@ -28,12 +28,12 @@ internal sealed class DamageFrame
 internal static class HealthPatch{static void Prefix(Character __instance,ref float health){
  var frame=DamageContextPatch.Current;
  if(frame==null||frame.Target!=__instance||frame.Applied||!MushroomEffectManager.TryGet(__instance,out var p))return;
- float before=__instance.GetHealth(),raw=before-health;
- if(raw<=0||float.IsNaN(raw)||float.IsInfinity(raw))return;
+ float before=__instance.GetHealth(),loss=before-health;
+ if(loss<=0||float.IsNaN(loss)||float.IsInfinity(loss))return;
  frame.Applied=true;
- raw*=1+DeliriumSystem.Drawback(p,DeliriumDrawback.OpenWounds,.25f);
- if(p.ActiveTrance==TranceType.AshBody)raw=AshBodySystem.Damage(p,raw);
- health=p.ActiveTrance==TranceType.Berserksgangr?BerserkerSystem.Damage((Player)__instance,p,raw):Mathf.Max(0,before-raw);
+ loss*=1+DeliriumSystem.Drawback(p,DeliriumDrawback.OpenWounds,.25f);
+ if(p.ActiveTrance==TranceType.AshBody)loss=AshBodySystem.Damage(p,loss);
+ health=p.ActiveTrance==TranceType.Berserksgangr?BerserkerSystem.Damage((Player)__instance,p,loss):Mathf.Max(0,before-loss);
 }}
 [HarmonyPatch(typeof(Character),"RPC_Heal")][HarmonyPriority(Priority.Last)]
 internal static class HealPatch{static void Prefix(Character __instance,ref float hp){if(!MushroomEffectManager.TryGet(__instance,out var p))return;
