@@ -25,7 +25,7 @@ public static class TranceMath
         if(float.IsNaN(distance)||float.IsInfinity(distance)||range<=0) return 0;
         // With range 30 and distance 24 the input is .5, smoothstep gives .5, so the fade is .5;
         // at 18 or closer it is 1, and from 30 on it is 0.
-        var outer=(float)Math.Max(0,Math.Min(1,(distance-(range-12))/12)); return 1-outer*outer*(3-2*outer);
+        var outer=Math.Max(0,Math.Min(1,(distance-(range-12))/12)); return 1-outer*outer*(3-2*outer);
     }
     public static float EitrDamageBonus(float ratio,float perQuarter=.05f,float fullBonus=.5f)
     {
