@@ -21,12 +21,12 @@ public static class TranceEnvelope
     public static float Evaluate(double elapsed,double duration)
     {
         if(duration<=0||elapsed<0||elapsed>=duration) return 0;
-        var a=(float)(elapsed/duration);
-        if(a<.10f) return .12f+.18f*Smooth(a/.10f);
-        if(a<PeakStart) return .30f+.55f*Smooth((a-.10f)/.50f);
+        var progress=(float)(elapsed/duration);
+        if(progress<.10f) return .12f+.18f*Smooth(progress/.10f);
+        if(progress<PeakStart) return .30f+.55f*Smooth((progress-.10f)/.50f);
         // DescentStart also serves as the .85 floor of the peak, so peak and descent join without
         // a jump.
-        if(a<DescentStart) return DescentStart+.10f*(float)Math.Pow(Math.Sin((a-PeakStart)/.25f*Math.PI*2),2);
-        return DescentStart*(1-Smooth((a-DescentStart)/(1-DescentStart)));
+        if(progress<DescentStart) return DescentStart+.10f*(float)Math.Pow(Math.Sin((progress-PeakStart)/.25f*Math.PI*2),2);
+        return DescentStart*(1-Smooth((progress-DescentStart)/(1-DescentStart)));
     }
 }
