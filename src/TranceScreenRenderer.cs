@@ -23,8 +23,8 @@ internal static class TranceScreenProfile
             case TranceType.Delirium:tint=Color.Lerp(new Color(1.32f,.72f,1.19f),new Color(.65f,1.24f,1.25f),.5f+.5f*Mathf.Sin(Time.time*.12f));break;
         }
         float distortionGain=ModConfig.F("Visual.DistortionGain"),debtRatio=0f;
-        PlayerTranceState trance=MushroomEffectManager.State;
-        if(Current==TranceType.Berserksgangr && trance!=null && trance.BloodDebtMax>0)debtRatio=Mathf.Clamp01(trance.BloodDebt/trance.BloodDebtMax);
+        PlayerTranceState state=MushroomEffectManager.State;
+        if(Current==TranceType.Berserksgangr && state!=null && state.BloodDebtMax>0)debtRatio=Mathf.Clamp01(state.BloodDebt/state.BloodDebtMax);
         m.SetFloat("_DistortionStrength",VisualFxLab.Value("Distortion")*distortionGain*scale);
         m.SetFloat("_RadialWarp",VisualFxLab.Value("RadialWarp")*distortionGain*scale);
         m.SetFloat("_BreathingStrength",VisualFxLab.Value("RadialWarp")*distortionGain*Mathf.Max(.2f,scale));
@@ -60,7 +60,7 @@ internal static class TranceStatusHud
     internal static void Clear()
     {if(Root)Object.Destroy(Root.gameObject);Template=null;Root=null;Icon=null;Title=null;Timer=null;LastSeconds=-1;LastStart=-1;}
     internal static void Tick()
-{Hud hud=Hud.instance;if(!hud||!ModConfig.B("Hud.Enabled")||!ModConfig.B("Hud.ShowTranceStatus")||!MushroomEffectManager.TryGet(Player.m_localPlayer,out PlayerTranceState trance)||trance.ActiveTrance==TranceType.None){if(Root)Root.gameObject.SetActive(false);return;}
+{Hud hud=Hud.instance;if(!hud||!ModConfig.B("Hud.Enabled")||!ModConfig.B("Hud.ShowTranceStatus")||!MushroomEffectManager.TryGet(Player.m_localPlayer,out PlayerTranceState state)||state.ActiveTrance==TranceType.None){if(Root)Root.gameObject.SetActive(false);return;}
 if(!hud.m_statusEffectTemplate||!hud.m_statusEffectListRoot)return;
 if(Root==null||Template!=hud.m_statusEffectTemplate){Clear();Template=hud.m_statusEffectTemplate;Root=Object.Instantiate(Template,hud.m_statusEffectListRoot);Root.name="VikingMushrooms.TranceStatus";
 foreach(Animator animator in Root.GetComponentsInChildren<Animator>(true)){animator.enabled=false;Object.Destroy(animator);}foreach(Graphic graphic in Root.GetComponentsInChildren<Graphic>(true))graphic.raycastTarget=false;foreach(TMP_Text text in Root.GetComponentsInChildren<TMP_Text>(true))text.text="";Icon=Root.Find("Icon")?.GetComponent<Image>();Timer=Root.Find("TimeText")?.GetComponent<TMP_Text>();foreach(TMP_Text text in Root.GetComponentsInChildren<TMP_Text>(true))if(text!=Timer){Title=text;break;}Transform cooldown=Root.Find("Cooldown");if(cooldown)cooldown.gameObject.SetActive(false);}
@@ -70,7 +70,7 @@ List<RectTransform> effects=Effects.GetValue(hud) as List<RectTransform>; int co
 Root.anchoredPosition=new Vector2(-4f-column*hud.m_statusEffectSpacing,-rows*hud.m_statusEffectSpacing);
 if(count>0&&column>0&&effects[count-1])Root.anchoredPosition=effects[count-1].anchoredPosition+Vector2.left*hud.m_statusEffectSpacing;
 Root.localScale=Template.localScale;
-if(Title)Title.text=trance.ActiveTrance==TranceType.Berserksgangr?"Berserksgangr":trance.ActiveTrance==TranceType.EitrOverload?"Eitr Overload":trance.ActiveTrance==TranceType.JotunnBlood?"Jotunn Blood":trance.ActiveTrance==TranceType.AshBody?"Ash Body":trance.ActiveTrance!=TranceType.VisionOfHel?trance.ActiveTrance.ToString():(ModConfig.S("General.Language")=="en"?"Vision of Hel":"Visión de Hel");
-int index=(int)trance.ActiveTrance-1;string prefabName=ModConfig.S("Items."+PrefabRegistry.Keys[index]+"Prefab");if(string.IsNullOrWhiteSpace(prefabName))prefabName=PrefabRegistry.Defaults[index];GameObject itemPrefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(prefabName):null;ItemDrop item=itemPrefab?itemPrefab.GetComponent<ItemDrop>():null;if(Icon&&item){Icon.sprite=item.m_itemData.GetIcon();Icon.color=Color.white;}
-int seconds=Mathf.CeilToInt(Mathf.Max(0f,trance.FoodSecondsRemaining));if(LastStart!=trance.StartedAt){LastSeconds=-1;LastStart=trance.StartedAt;}if(Timer){Timer.gameObject.SetActive(true);Timer.enableAutoSizing=false;Timer.fontSize=Mathf.Max(14f,Timer.fontSize);Timer.alpha=1f;if(seconds!=LastSeconds)Timer.text=$"{seconds/60}:{seconds%60:00}";LastSeconds=seconds;}}
+if(Title)Title.text=state.ActiveTrance==TranceType.Berserksgangr?"Berserksgangr":state.ActiveTrance==TranceType.EitrOverload?"Eitr Overload":state.ActiveTrance==TranceType.JotunnBlood?"Jotunn Blood":state.ActiveTrance==TranceType.AshBody?"Ash Body":state.ActiveTrance!=TranceType.VisionOfHel?state.ActiveTrance.ToString():(ModConfig.S("General.Language")=="en"?"Vision of Hel":"Visión de Hel");
+int index=(int)state.ActiveTrance-1;string prefabName=ModConfig.S("Items."+PrefabRegistry.Keys[index]+"Prefab");if(string.IsNullOrWhiteSpace(prefabName))prefabName=PrefabRegistry.Defaults[index];GameObject itemPrefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(prefabName):null;ItemDrop item=itemPrefab?itemPrefab.GetComponent<ItemDrop>():null;if(Icon&&item){Icon.sprite=item.m_itemData.GetIcon();Icon.color=Color.white;}
+int seconds=Mathf.CeilToInt(Mathf.Max(0f,state.FoodSecondsRemaining));if(LastStart!=state.StartedAt){LastSeconds=-1;LastStart=state.StartedAt;}if(Timer){Timer.gameObject.SetActive(true);Timer.enableAutoSizing=false;Timer.fontSize=Mathf.Max(14f,Timer.fontSize);Timer.alpha=1f;if(seconds!=LastSeconds)Timer.text=$"{seconds/60}:{seconds%60:00}";LastSeconds=seconds;}}
 }
