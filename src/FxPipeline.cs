@@ -70,7 +70,7 @@ internal static class TranceScreenProfile
         m.SetFloat("_JotunnTiltShift", Current == TranceType.JotunnBlood && ModConfig.B("Visual.EnableScreenDistortion")
             ? ModConfig.F("Jotunn.TiltShiftBlurPixels") * VisualFxLab.Saturated(VisualFxLab.Intensity * 4f) : 0f);
         m.SetFloat("_JotunnFocusBand", ModConfig.F("Jotunn.TiltShiftFocusBand"));
-        float visualLimit = ModConfig.F("Visual.DistortionGain");
+        float distortionGain = ModConfig.F("Visual.DistortionGain");
         float blood = 0f;
         PlayerTranceState state = MushroomEffectManager.State;
         // The BloodDebtMax > 0 check keeps the division from dividing by zero; the ratio is
@@ -78,10 +78,10 @@ internal static class TranceScreenProfile
         if (Current == TranceType.Berserksgangr && state != null && state.BloodDebtMax > 0f)
             blood = Mathf.Clamp01(state.BloodDebt / state.BloodDebtMax);
 
-        m.SetFloat("_DistortionStrength", VisualFxLab.Value("Distortion") * visualLimit * blur);
-        m.SetFloat("_RadialWarp", VisualFxLab.Value("RadialWarp") * visualLimit * blur);
+        m.SetFloat("_DistortionStrength", VisualFxLab.Value("Distortion") * distortionGain * blur);
+        m.SetFloat("_RadialWarp", VisualFxLab.Value("RadialWarp") * distortionGain * blur);
         // The 0.2 floor keeps some breathing even when blur is 0, as in Eitr Overload.
-        m.SetFloat("_BreathingStrength", VisualFxLab.Value("RadialWarp") * visualLimit * Mathf.Max(0.2f, blur));
+        m.SetFloat("_BreathingStrength", VisualFxLab.Value("RadialWarp") * distortionGain * Mathf.Max(0.2f, blur));
         m.SetFloat("_RGBSplit", VisualFxLab.Value("RGBSplit") * 3f * visual);
         m.SetFloat("_ChromaticStrength", VisualFxLab.Value("Chromatic") * 3f * visual);
         // Capped at 0.4, e.g. Value 0.5 * 1.5 * Ash Body's 1.4 = 1.05, which is written as 0.4.
