@@ -237,11 +237,11 @@ internal static class TranceStatusHud
         // The trance's enum value minus 1 indexes PrefabRegistry; None has already returned above,
         // so the index is never -1.
         int index = (int)state.ActiveTrance - 1;
-        string key = ModConfig.S("Items." + PrefabRegistry.Keys[index] + "Prefab");
-        if (string.IsNullOrWhiteSpace(key)) key = PrefabRegistry.Defaults[index];
+        string prefabName = ModConfig.S("Items." + PrefabRegistry.Keys[index] + "Prefab");
+        if (string.IsNullOrWhiteSpace(prefabName)) prefabName = PrefabRegistry.Defaults[index];
         // Delirium always uses this fixed prefab, whatever was configured.
-        if (state.ActiveTrance == TranceType.Delirium) key = "VM_DeliriumSoup";
-        GameObject item = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(key) : null;
+        if (state.ActiveTrance == TranceType.Delirium) prefabName = "VM_DeliriumSoup";
+        GameObject item = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
         ItemDrop drop = item ? item.GetComponent<ItemDrop>() : null;
         if (Icon && drop) { Icon.sprite = drop.m_itemData.GetIcon(); Icon.color = Color.white; }
         // Rounds up and never goes below 0, e.g. 61.2 seconds show as "1:02".
