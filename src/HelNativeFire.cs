@@ -478,7 +478,7 @@ namespace VikingMushrooms.Systems
                 if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
                 if (r is SkinnedMeshRenderer s ? s.sharedMesh :
                     r is MeshRenderer && r.GetComponent<MeshFilter>() &&
-                    (bool)r.GetComponent<MeshFilter>().sharedMesh)
+                    r.GetComponent<MeshFilter>().sharedMesh)
                 {
                     targets.Add(r);
                 }
