@@ -269,8 +269,7 @@ namespace VikingMushrooms.Systems
 
             // Camera forward flattened onto the horizontal plane, with the player's facing used
             // when there is no main camera.
-            Vector3 toward = Vector3.ProjectOnPlane(Camera.main ? Camera.main.transform.forward : player.transform.forward, Vector3.up);
-            Vector3 direction = toward.normalized;
+            Vector3 direction = Vector3.ProjectOnPlane(Camera.main ? Camera.main.transform.forward : player.transform.forward, Vector3.up).normalized;
             // The probe point lies 40 m along that direction, turned by a random integer yaw from
             // -65 to 64 degrees, and is cast down from 15 m up for 40 m against three layers,
             // ignoring triggers.
@@ -301,8 +300,7 @@ namespace VikingMushrooms.Systems
                     : new Vector3((t - 0.5f) * 9f, 0, UnityEngine.Random.Range(-2.5f, 2.5f));
                 // The rotated layout point only supplies a bearing from the player; each fire is
                 // then placed by its own ray.
-                Vector3 toGround = Vector3.ProjectOnPlane(ground.point + Quaternion.LookRotation(direction) * layout - player.transform.position, Vector3.up);
-                Vector3 orbit = toGround.normalized;
+                Vector3 orbit = Vector3.ProjectOnPlane(ground.point + Quaternion.LookRotation(direction) * layout - player.transform.position, Vector3.up).normalized;
                 // Each fire sits 38 to 43 m from the player on that bearing, found by a ray cast
                 // down from 8 m up for 18 m; misses and slopes with normal.y under 0.5 (steeper
                 // than 60 degrees) are skipped, so fewer fires than parts may appear.
@@ -496,9 +494,8 @@ namespace VikingMushrooms.Systems
                 Weapons.Add(root);
                 WeaponEmissionGeometry geometry = WeaponEmissionGeometry.Create(root, item_renderer, data);
                 if (!geometry) { Weapons.Remove(root); UnityEngine.Object.Destroy(root); continue; }
-                Renderer surface = item_renderer;
                 // Tint index 0, with ground mode off.
-                Copy(source, root.transform, Vector3.zero, Quaternion.identity, surface, 0, false);
+                Copy(source, root.transform, Vector3.zero, Quaternion.identity, item_renderer, 0, false);
                 foreach (ParticleSystem system in root.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     // The copied object's default trigger layout is in its own
