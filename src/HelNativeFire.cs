@@ -353,10 +353,10 @@ namespace VikingMushrooms.Systems
             // HasProperty again.
             Color[] colours = new Color[materials.Count];
             Color[] emissions = new Color[materials.Count];
-            for (int color = 0; color < materials.Count; color++)
+            for (int i = 0; i < materials.Count; i++)
             {
-                colours[color] = materials[color] && materials[color].HasProperty("_Color") ? materials[color].GetColor("_Color") : Color.white;
-                emissions[color] = materials[color] && materials[color].HasProperty("_EmissionColor") ? materials[color].GetColor("_EmissionColor") : Color.black;
+                colours[i] = materials[i] && materials[i].HasProperty("_Color") ? materials[i].GetColor("_Color") : Color.white;
+                emissions[i] = materials[i] && materials[i].HasProperty("_EmissionColor") ? materials[i].GetColor("_EmissionColor") : Color.black;
             }
             // Each patch lives at most 60 s, and a successful spawn holds off the next one for 20
             // s unless Tick pulls the timer in.
