@@ -14,7 +14,7 @@ internal sealed class HelNativeVisual
     internal void Dispose()
     {
         if (Graph.IsValid()) Graph.Destroy();
-        if ((bool)Root) { Root.SetActive(false); UnityEngine.Object.Destroy(Root); }
+        if (Root) { Root.SetActive(false); UnityEngine.Object.Destroy(Root); }
     }
     private static Transform Copy(Transform source, Transform parent, Dictionary<Transform, Transform> map)
     {
@@ -27,29 +27,29 @@ internal sealed class HelNativeVisual
     }
     internal static HelNativeVisual Create(GameObject prefab, string branch, string clipName, Material material)
     {
-        if (!(bool)prefab) return null;
+        if (!prefab) return null;
         var source = string.IsNullOrEmpty(branch) ? prefab.transform : prefab.transform.Find(branch);
-        if (!(bool)source) return null;
+        if (!source) return null;
         var result = new HelNativeVisual { Root = new("VM.Hel." + prefab.name) };
         try
         {
             var map = new Dictionary<Transform, Transform>();
             var root = Copy(source, result.Root.transform, map);
             root.localPosition = Vector3.zero; root.localRotation = Quaternion.identity;
-            foreach (var skin in source.GetComponentsInChildren<SkinnedMeshRenderer>(true)) if ((bool)skin.sharedMesh)
+            foreach (var skin in source.GetComponentsInChildren<SkinnedMeshRenderer>(true)) if (skin.sharedMesh)
             {
                 var target = map[skin.transform].gameObject.AddComponent<SkinnedMeshRenderer>();
                 target.sharedMesh = skin.sharedMesh;
                 var bones = skin.bones;
                 for (int i = 0; i < bones.Length; i++) bones[i] = bones[i] && map.TryGetValue(bones[i], out var mapped) ? mapped : null;
                 target.bones = bones;
-                target.rootBone = (bool)skin.rootBone && map.TryGetValue(skin.rootBone, out var rootBone) ? rootBone : root;
+                target.rootBone = skin.rootBone && map.TryGetValue(skin.rootBone, out var rootBone) ? rootBone : root;
                 target.localBounds = skin.localBounds;
                 target.updateWhenOffscreen = true;
                 Setup(target, material, skin.sharedMesh.subMeshCount);
                 result.Renderers.Add(target);
             }
-            foreach (var filter in source.GetComponentsInChildren<MeshFilter>(true)) if ((bool)filter.sharedMesh)
+            foreach (var filter in source.GetComponentsInChildren<MeshFilter>(true)) if (filter.sharedMesh)
             {
                 var target = map[filter.transform].gameObject;
                 target.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
@@ -61,9 +61,9 @@ internal sealed class HelNativeVisual
             {
                 var sourceAnimator = source.GetComponentInChildren<Animator>(true);
                 AnimationClip clip = null;
-                if ((bool)sourceAnimator && (bool)sourceAnimator.runtimeAnimatorController)
-                    foreach (var candidate in sourceAnimator.runtimeAnimatorController.animationClips) if ((bool)candidate && candidate.name == clipName) { clip = candidate; break; }
-                if (!(bool)clip) throw new InvalidOperationException("Verified clip unavailable: " + prefab.name + "/" + clipName);
+                if (sourceAnimator && sourceAnimator.runtimeAnimatorController)
+                    foreach (var candidate in sourceAnimator.runtimeAnimatorController.animationClips) if (candidate && candidate.name == clipName) { clip = candidate; break; }
+                if (!clip) throw new InvalidOperationException("Verified clip unavailable: " + prefab.name + "/" + clipName);
                 var animator = map[sourceAnimator.transform].gameObject.AddComponent<Animator>();
                 animator.avatar = sourceAnimator.avatar; animator.fireEvents = false; animator.applyRootMotion = false; animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
                 result.Graph = UnityEngine.Playables.PlayableGraph.Create("VM.Hel." + clipName);
@@ -118,7 +118,7 @@ internal sealed class HelNativeVisual
             animation.animation = sourceAnimation.animation; animation.frameOverTime = sourceAnimation.frameOverTime; animation.startFrame = sourceAnimation.startFrame; animation.cycleCount = sourceAnimation.cycleCount;
         }
         var renderer = ps.GetComponent<ParticleSystemRenderer>(); var originalRenderer = original.GetComponent<ParticleSystemRenderer>();
-        if ((bool)originalRenderer)
+        if (originalRenderer)
         {
             renderer.sharedMaterial = originalRenderer.sharedMaterial; renderer.renderMode = originalRenderer.renderMode;
             if (originalRenderer.renderMode == ParticleSystemRenderMode.Mesh) renderer.mesh = originalRenderer.mesh;
@@ -134,10 +134,10 @@ internal static class HelPlayerSkeleton
     private static Transform HeadFit, HeadSource, JawFit, JawSource;
     internal static void Clear()
     {
-        if ((bool)HeadFit) UnityEngine.Object.Destroy(HeadFit.gameObject);
+        if (HeadFit) UnityEngine.Object.Destroy(HeadFit.gameObject);
         JawSource = null; JawFit = null; HeadSource = null; HeadFit = null;
-        if ((bool)Visual) { Visual.SetActive(false); UnityEngine.Object.Destroy(Visual); }
-        if ((bool)Material) UnityEngine.Object.Destroy(Material);
+        if (Visual) { Visual.SetActive(false); UnityEngine.Object.Destroy(Visual); }
+        if (Material) UnityEngine.Object.Destroy(Material);
         Visual = null; Renderer = null; Material = null; Owner = null; Attempted = false;
     }
     private static void FitSkull(SkinnedMeshRenderer source, SkinnedMeshRenderer body)
@@ -158,9 +158,9 @@ internal static class HelPlayerSkeleton
     }
     private static bool HeadBounds(SkinnedMeshRenderer renderer, out Bounds bounds)
     {
-        bounds = default; var mesh = renderer.sharedMesh; if (!(bool)mesh || !mesh.isReadable) return false;
+        bounds = default; var mesh = renderer.sharedMesh; if (!mesh || !mesh.isReadable) return false;
         var bones = renderer.bones; int head = -1;
-        for (int i = 0; i < bones.Length; i++) if ((bool)bones[i] && bones[i].name == "Head") { head = i; break; }
+        for (int i = 0; i < bones.Length; i++) if (bones[i] && bones[i].name == "Head") { head = i; break; }
         if (head < 0) return false;
         var vertices = mesh.vertices; var weights = mesh.boneWeights; var bind = mesh.bindposes;
         if (weights.Length != vertices.Length || head >= bind.Length) return false;
@@ -179,18 +179,18 @@ internal static class HelPlayerSkeleton
     internal static void Update(Player player, float intensity)
     {
         if (Attempted && Owner != player) Clear();
-        if (!(bool)Visual && !Attempted)
+        if (!Visual && !Attempted)
         {
             Attempted = true; Owner = player;
             var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Skeleton") : null;
             var source = prefab ? prefab.transform.Find("Visual/_skeleton_base/Skeleton")?.GetComponent<SkinnedMeshRenderer>() : null;
             var body = player.transform.Find("Visual/body")?.GetComponent<SkinnedMeshRenderer>();
             var shader = FxBundle.Load<Shader>("Assets/HelSpectral.shader");
-            if (!(bool)source || !(bool)source.sharedMesh || !(bool)body || !(bool)shader)
+            if (!source || !source.sharedMesh || !body || !shader)
             { Plugin.Log.LogWarning("Hel inner skeleton unavailable: native Skeleton or Player/body missing"); return; }
-            var playerBones = new Dictionary<string, Transform>(); foreach (var bone in body.bones) if ((bool)bone) playerBones[bone.name] = bone;
+            var playerBones = new Dictionary<string, Transform>(); foreach (var bone in body.bones) if (bone) playerBones[bone.name] = bone;
             var borrowed = source.bones;
-            for (int i = 0; i < borrowed.Length; i++) if (!(bool)borrowed[i] || !playerBones.TryGetValue(borrowed[i].name, out borrowed[i]))
+            for (int i = 0; i < borrowed.Length; i++) if (!borrowed[i] || !playerBones.TryGetValue(borrowed[i].name, out borrowed[i]))
             { Plugin.Log.LogWarning("Hel inner skeleton skipped: unmatched anatomical bone"); return; }
             Material = new(shader) { hideFlags = HideFlags.HideAndDontSave };
             Material.SetFloat("_VMHMode", 4f); Material.SetFloat("_VMHDepth", 8f);
@@ -215,20 +215,20 @@ internal static class HelPlayerSkeleton
                 }
             }
             Renderer = Visual.AddComponent<SkinnedMeshRenderer>(); Renderer.sharedMesh = source.sharedMesh; Renderer.bones = borrowed;
-            Renderer.rootBone = (bool)source.rootBone && playerBones.TryGetValue(source.rootBone.name, out var rootBone) ? rootBone : body.rootBone;
+            Renderer.rootBone = source.rootBone && playerBones.TryGetValue(source.rootBone.name, out var rootBone) ? rootBone : body.rootBone;
             Renderer.localBounds = source.localBounds; Renderer.updateWhenOffscreen = true;
             HelNativeVisual.Setup(Renderer, Material, source.sharedMesh.subMeshCount);
             Plugin.Log.LogInfo("Hel inner skeleton: " + borrowed.Length + " native bones following Player; private skull/jaw fitting; no independent animation");
         }
-        if ((bool)JawFit && (bool)JawSource && (bool)HeadSource)
+        if (JawFit && JawSource && HeadSource)
         {
             JawFit.localPosition = HeadSource.InverseTransformPoint(JawSource.position);
             JawFit.localRotation = Quaternion.Inverse(HeadSource.rotation) * JawSource.rotation;
             var jawScale = JawSource.lossyScale; var headScale = HeadSource.lossyScale;
             JawFit.localScale = new(jawScale.x / headScale.x, jawScale.y / headScale.y, jawScale.z / headScale.z);
         }
-        if ((bool)Material) Material.SetColor("_VMHColor", new Color(0.42f, 1.15f, 0.62f, intensity * (0.38f + 0.06f * Mathf.Sin(Time.time * 0.75f))));
-        if ((bool)Visual) Visual.SetActive((bool)player && !player.IsDead() && intensity > 0f);
+        if (Material) Material.SetColor("_VMHColor", new Color(0.42f, 1.15f, 0.62f, intensity * (0.38f + 0.06f * Mathf.Sin(Time.time * 0.75f))));
+        if (Visual) Visual.SetActive(player && !player.IsDead() && intensity > 0f);
     }
 }
 internal sealed class HelPoseEcho
@@ -274,6 +274,6 @@ internal sealed class HelPoseEcho
         else return false;
         End = Time.time + lifetime; Root.SetActive(true); return true;
     }
-    internal void Update(MaterialPropertyBlock block) { if (Time.time >= End) { Root.SetActive(false); return; } if ((bool)Renderer) Renderer.SetPropertyBlock(block); }
+    internal void Update(MaterialPropertyBlock block) { if (Time.time >= End) { Root.SetActive(false); return; } if (Renderer) Renderer.SetPropertyBlock(block); }
     internal void Dispose() { if (Root) { Root.SetActive(false); UnityEngine.Object.Destroy(Root); } }
 }
