@@ -63,7 +63,7 @@ internal static class HelPresentation
         Outline = Make(shader, 0, 8, new(1.5f, 1.1f, .25f, .25f)); Eye = Make(shader, 1, 8, Color.white);
         Spirit = Make(shader, 2, 4, new(0.8f, 1f, .45f, .2f)); Bird = Make(shader, 3, 4, new(.08f, .1f, .05f, .8f));
         Rune = Make(shader, 1, 4, new(1.2f, 1.15f, .45f, .4f)); Chain = Make(shader, 3, 4, new(.12f, .14f, .08f, .7f));
-        Bird.SetFloat("_VMHDstBlend", 10f); Chain.SetFloat("_VMHDstBlend", 10f);
+        Bird.SetFloat("_VMHDstBlend", (float)BlendMode.OneMinusSrcAlpha); Chain.SetFloat("_VMHDstBlend", (float)BlendMode.OneMinusSrcAlpha);
         Eye.SetTexture("_VMHTexture", VisualAssetCatalog.Texture("VM_Hel_RevealEye_Concept_01"));
         Quad = new() { name = "VM.Hel.Quad", vertices = [new(-.5f, -.5f, 0f), new(.5f, -.5f, 0f), new(.5f, .5f, 0f), new(-.5f, .5f, 0f)],
             uv = [Vector2.zero, Vector2.right, Vector2.one, Vector2.up], triangles = [0, 2, 1, 0, 3, 2] };
