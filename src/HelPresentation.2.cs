@@ -172,8 +172,8 @@ internal static class HelPresentation
     }
     private static bool Ground(Vector3 pos, out Vector3 ground)
     {
-        bool hit = Physics.Raycast(pos + Vector3.up * 25f, Vector3.down, out RaycastHit ray, 70f, LayerMask.GetMask("terrain", "static_solid", "piece"));
-        ground = ray.point; return hit;
+        bool ok = Physics.Raycast(pos + Vector3.up * 25f, Vector3.down, out RaycastHit hit, 70f, LayerMask.GetMask("terrain", "static_solid", "piece"));
+        ground = hit.point; return ok;
     }
     private static void SpawnNative(Player player, bool bird)
     {
@@ -257,7 +257,7 @@ internal static class HelPresentation
                         - rotation * (src.sharedMesh.bounds.center * scale);
                     link.transform.localScale = Vector3.one * scale; link.transform.localRotation = rotation;
                     link.GetComponent<MeshFilter>().sharedMesh = src.sharedMesh;
-                    MeshRenderer row = link.GetComponent<MeshRenderer>(); HelNativeVisual.Setup(row, Chain, src.sharedMesh.subMeshCount); r.Add(row);
+                    MeshRenderer renderer = link.GetComponent<MeshRenderer>(); HelNativeVisual.Setup(renderer, Chain, src.sharedMesh.subMeshCount); r.Add(renderer);
                 }
             e = new() { Root = g, Parts = r.ToArray(), Kind = 3 }; Events.Add(e);
         }
@@ -289,8 +289,8 @@ internal static class HelPresentation
         Outline.SetColor("_VMHColor", new Color(.65f, 2.1f, .5f, intensity * .55f));
         Spirit.SetColor("_VMHColor", new Color(.4f, 1.65f, .55f, intensity * .32f));
         HelPlayerSkeleton.Update(Player.m_localPlayer, intensity);
-        bool useShader = Time.time >= NextEcho && ModConfig.B("Visual.EnableAfterimages");
-        EchoBudget = useShader ? 2 : 0; if (useShader) NextEcho = Time.time + .4f;
+        bool capture = Time.time >= NextEcho && ModConfig.B("Visual.EnableAfterimages");
+        EchoBudget = capture ? 2 : 0; if (capture) NextEcho = Time.time + .4f;
         foreach (Mark mark in Marks)
         {
             if (!mark.Target || mark.Target.IsDead()) { mark.Eye.SetActive(false); continue; }
@@ -305,7 +305,7 @@ internal static class HelPresentation
             Block.Clear(); Block.SetFloat("_VMHBlink", alpha); Block.SetColor("_VMHColor", new Color(1.25f, 1.2f, .7f, intensity * Mathf.Lerp(.5f, .85f, gaze)));
             mark.Eye.GetComponent<Renderer>().SetPropertyBlock(Block);
             foreach (var part in mark.Parts) DrawNative(part, Outline);
-            if (useShader && distance > 3f && distance < 18f && (mark.Target.transform.position - mark.Previous).sqrMagnitude > .012f)
+            if (capture && distance > 3f && distance < 18f && (mark.Target.transform.position - mark.Previous).sqrMagnitude > .012f)
             {
                 Capture(mark.Parts, 1.1f); mark.Previous = mark.Target.transform.position;
             }
@@ -323,10 +323,10 @@ internal static class HelPresentation
             Block.Clear(); Block.SetColor("_VMHColor", color);
             foreach (var r in e.Parts) if (r) r.SetPropertyBlock(Block);
             if (e.Native != null) foreach (var p in e.Native.Particles) { var m = p.main; m.startColor = new Color(.4f, 1f, .55f, .38f * alpha * intensity); }
-            if (useShader && (e.Kind == 1 || ((e.Kind == 0) && (t < 2f || e.Duration - t < 2f))))
+            if (capture && (e.Kind == 1 || ((e.Kind == 0) && (t < 2f || e.Duration - t < 2f))))
                 Capture(e.Parts, e.Kind == 1 ? .7f : 1.7f);
         }
-        UpdateWeapon(useShader);
+        UpdateWeapon(capture);
         foreach (HelPoseEcho e in Echoes) { Block.Clear(); Block.SetColor("_VMHColor", new Color(.4f, 1.65f, .55f, Mathf.Clamp01((e.End - Time.time) / 1.2f) * intensity * .3f)); e.Update(Block); }
     }
     private static Vector3 MarkerPoint(Mark mark)
