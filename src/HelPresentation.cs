@@ -416,7 +416,6 @@ namespace VikingMushrooms.Systems
             {
                 if (!m.Target || m.Target.IsDead()) { m.Eye.SetActive(false); continue; }
                 float distance = Vector3.Distance(Player.m_localPlayer.transform.position, m.Target.transform.position);
-                Mathf.Clamp01(distance / 160f);
                 // Frame-rate independent smoothing toward head height. At 60 fps it closes about
                 // 15 percent of the gap each frame.
                 m.Anchor = Vector3.Lerp(m.Anchor, m.Target.transform.position + Vector3.up * m.Height, 1 - Mathf.Exp(-10 * Time.deltaTime));
