@@ -12,8 +12,8 @@ using UnityEngine.Rendering;
 namespace VikingMushrooms.Systems {
   internal static class DeliriumParticleMaterial {
     internal static Material Create(Material source,bool lightning) {
-      GameObject wisp=ZNetScene.instance ? ZNetScene.instance.GetPrefab("incinerator") : null;
-      Incinerator incinerator=wisp ? wisp.GetComponent<Incinerator>() : null;
+      GameObject prefab=ZNetScene.instance ? ZNetScene.instance.GetPrefab("incinerator") : null;
+      Incinerator incinerator=prefab ? prefab.GetComponent<Incinerator>() : null;
       GameObject aoe=incinerator ? incinerator.m_lightingAOEs : null;
       Material particle=null; Texture fogTexture=null;
       if(aoe) {
