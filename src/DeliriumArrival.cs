@@ -227,7 +227,7 @@ namespace VikingMushrooms.Systems
                 }
                 foreach (Bolt bolt in Bolts)
                 {
-                    // Each bolt is visible for two seconds after its delay. The last one (story 4,
+                    // Each bolt is visible for two seconds after its delay. The last one (bolt 4,
                     // layer 2, delay 0.74) ends at age 3.74.
                     float live = age - 1f - bolt.Delay;
                     bolt.Line.enabled = live >= 0f && live < 2f;
@@ -381,7 +381,7 @@ namespace VikingMushrooms.Systems
             {
                 // Five jittered vertical bolts, each drawn in three staggered
                 // echo layers.
-                for (int story = 0; story < 5; story++)
+                for (int bolt = 0; bolt < 5; bolt++)
                 {
                     Vector3[] points = new Vector3[33];
                     for (int index = 0; index < 33; index++)
@@ -399,19 +399,19 @@ namespace VikingMushrooms.Systems
                     // same shape with a different color, width, delay and offset.
                     for (int layer = 0; layer < 3; layer++)
                     {
-                        LineRenderer structure = Line("AstralBolt." + story + ".Echo." + layer, 33, layer == 0 ? 0.12f : 0.18f);
-                        structure.SetPositions(points);
+                        LineRenderer line = Line("AstralBolt." + bolt + ".Echo." + layer, 33, layer == 0 ? 0.12f : 0.18f);
+                        line.SetPositions(points);
                         // Stays hidden until Tick's time window for this bolt's delay opens.
-                        structure.enabled = false;
-                        // Hue steps by 0.2 per story and 0.11 per layer. Layer 0 is the brighter,
+                        line.enabled = false;
+                        // Hue steps by 0.2 per bolt and 0.11 per layer. Layer 0 is the brighter,
                         // narrower core at alpha 0.42.
-                        Color color = Color.HSVToRGB((story * 0.2f + layer * 0.11f) % 1f, 0.95f, 1f);
+                        Color color = Color.HSVToRGB((bolt * 0.2f + layer * 0.11f) % 1f, 0.95f, 1f);
                         color.a = layer == 0 ? 0.42f : 0.19f;
-                        // Delays run from 0 to 0.74 s. The story x offsets spread from -0.64 to
+                        // Delays run from 0 to 0.74 s. The bolt x offsets spread from -0.64 to
                         // 0.64 around the root.
-                        Bolts.Add(new Bolt { Line = structure, Color = color, Delay = story * 0.12f + layer * 0.13f,
-                            Offset = new Vector3((story - 2) * 0.32f + layer * 0.22f, 0f,
-                                Mathf.Sin(story * 2f) * 0.35f + layer * 0.14f) });
+                        Bolts.Add(new Bolt { Line = line, Color = color, Delay = bolt * 0.12f + layer * 0.13f,
+                            Offset = new Vector3((bolt - 2) * 0.32f + layer * 0.22f, 0f,
+                                Mathf.Sin(bolt * 2f) * 0.35f + layer * 0.14f) });
                     }
                 }
             }
