@@ -414,12 +414,12 @@ internal static class DeliriumWorldDirector
       if (!t.Visual.Root || Time.time >= t.End) { if (!t.Echo && !t.Gnome && t.Visual.Root) Place(t, center, t.Index); else { t.Encounter?.Dispose(); if (t.Gear != null) foreach (HelNativeVisual gear in t.Gear) gear.Dispose(); t.Visual.Dispose(); if (t.Mat) UnityEngine.Object.Destroy(t.Mat); Things.RemoveAt(i); } continue; }
       // The fade rises over 0.67 s after Start and falls over the last 0.5 s. At 0.3 s of age it
       // is 0.45.
-      float age = Mathf.Min(Mathf.Clamp01((Time.time - t.Start) * 1.5f), Mathf.Clamp01((t.End - Time.time) * 2f));
+      float fade = Mathf.Min(Mathf.Clamp01((Time.time - t.Start) * 1.5f), Mathf.Clamp01((t.End - Time.time) * 2f));
       if (t.Mat)
       {
         // Only alpha changes, through the property block. With a fade of 1 and intensity 0.5,
         // alpha is 0.575.
-        Color color = t.Mat.GetColor("_VMHColor"); color.a = age * Mathf.Lerp(.35f, .8f, intensity);
+        Color color = t.Mat.GetColor("_VMHColor"); color.a = fade * Mathf.Lerp(.35f, .8f, intensity);
         Block.SetColor("_VMHColor", color);
         foreach (Renderer renderer in t.Visual.Renderers) if (renderer) renderer.SetPropertyBlock(Block);
       }
@@ -554,9 +554,9 @@ internal static class DeliriumWorldDirector
     if (visual == null) { UnityEngine.Object.Destroy(mat); return; }
     // The flight vector is 5 m of horizontal facing plus 3 m up, starting from the player's center
     // point.
-    Vector3 forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized * 5f + Vector3.up * 3f, origin = player.GetCenterPoint();
-    visual.Root.transform.SetParent(Root.transform, false); visual.Root.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(-forward));
-    Things.Add(new() { Visual = visual, Mat = mat, Origin = origin, Velocity = forward, Start = Time.time, End = Time.time + 4.5f, Echo = true, Crow = true });
+    Vector3 velocity = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized * 5f + Vector3.up * 3f, origin = player.GetCenterPoint();
+    visual.Root.transform.SetParent(Root.transform, false); visual.Root.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(-velocity));
+    Things.Add(new() { Visual = visual, Mat = mat, Origin = origin, Velocity = velocity, Start = Time.time, End = Time.time + 4.5f, Echo = true, Crow = true });
     TranceAudio.OneShot("VM_Hel_Crow", .18f, native: true);
   }
   /// <summary>
