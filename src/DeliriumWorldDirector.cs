@@ -295,7 +295,7 @@ internal static class DeliriumWorldDirector
       Ground(spawn, out spawn);
       // Crossing the inward direction with up gives a tangent, so figures walk around the center
       // at 1.4 m/s.
-      Vector3 velocity = Vector3.Cross(((center - spawn).normalized), Vector3.up) * 1.4f;
+      Vector3 velocity = Vector3.Cross((center - spawn).normalized, Vector3.up) * 1.4f;
       visual.Root.transform.SetParent(Root.transform, false);
       visual.Root.transform.SetPositionAndRotation(spawn, Quaternion.LookRotation(velocity));
       visual.Root.transform.localScale = Vector3.one * .5f;
