@@ -616,7 +616,7 @@ namespace VikingMushrooms.Systems
                 }
                 // Near the end of the trance a projection that is not attacking is ended, and the
                 // Puke status effect is added if ObjectDB has one.
-                if (Active && Stage != ProjectionStage.Attacking && elapsed >= 0.925f)
+                if (Active && Stage != ProjectionStage.Attacking && elapsed >= DeliriumRules.AscensionDeadline)
                 {
                     Return();
                     StatusEffect puke = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect("Puke".GetStableHashCode()) : null;
@@ -625,7 +625,7 @@ namespace VikingMushrooms.Systems
                 }
                 // Starts the projection once per trance after 900 seconds, only before the 0.925
                 // cutoff and only while the player is free.
-                if (!Used && Time.time - s.StartedAt >= 900.0 && elapsed < 0.925f &&
+                if (!Used && Time.time - s.StartedAt >= DeliriumRules.AscensionSeconds && elapsed < DeliriumRules.AscensionDeadline &&
                     !player.IsAttached() && !player.InAttack() && !player.InDodge() && !player.IsTeleporting() && !player.InCutscene())
                 {
                     Used = true; Begin(player);
@@ -972,7 +972,7 @@ namespace VikingMushrooms.Systems
             if (Failed || Delivering || !player || !Enabled(player) || Time.time < NextEcho || hit == null ||
                 hit.GetAttacker() != player || !BaseAI.IsEnemy(player, target) || hit.GetTotalDamage() <= 0f) return;
             // Echoes have a 6.3 second cooldown after each accepted hit.
-            NextEcho = Time.time + 6.3f;
+            NextEcho = Time.time + DeliriumRules.EchoCooldown;
             // The integer Random.Range excludes its upper bound, so count is 1 or 2.
             int count = UnityEngine.Random.Range(1, 3);
             float palette = UnityEngine.Random.value;
