@@ -138,7 +138,7 @@ internal static class DeliriumWorldDirector
     Material probe = Material(ColorAt(0));
     if (!probe) return false;
     UnityEngine.Object.Destroy(probe);
-    Root = new("VM.Delirio.LocalVisuals"); Seed = UnityEngine.Random.value; NextGnome = Time.time + UnityEngine.Random.Range(120f, 300f);
+    Root = new("VM.Delirio.LocalVisuals"); Seed = UnityEngine.Random.value; NextGnome = Time.time + UnityEngine.Random.Range(DeliriumRules.GnomeMinCooldown, DeliriumRules.GnomeMaxCooldown);
     GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("vfx_ground_fog") : null;
     if (!prefab) prefab = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(item => !item.scene.IsValid() && item.name == "vfx_ground_fog");
     if (prefab)
@@ -274,8 +274,8 @@ internal static class DeliriumWorldDirector
   /// </summary>
   private static void Gnomes(Vector3 center, bool force = false)
   {
-    NextGnome = Time.time + UnityEngine.Random.Range(120f, 300f);
-    if (!force && UnityEngine.Random.value >= .65f) return;
+    NextGnome = Time.time + UnityEngine.Random.Range(DeliriumRules.GnomeMinCooldown, DeliriumRules.GnomeMaxCooldown);
+    if (!force && UnityEngine.Random.value >= DeliriumRules.GnomeChance) return;
     if (Things.Any(t => t.Gnome)) return;
     GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("DvergerMage") : null;
     if (!prefab) return;
