@@ -249,7 +249,7 @@ internal static class JotunnPresentation
         Block.SetColor("_VMHColor", value);
         foreach (Renderer renderer in renderers)
         {
-            if ((bool)renderer)
+            if (renderer)
             {
                 renderer.SetPropertyBlock(Block);
             }
@@ -281,7 +281,7 @@ internal static class JotunnPresentation
     /// </summary>
     private static ParticleSystem Particles(string name, string branch)
     {
-        GameObject prefab = (bool)ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+        GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
         ParticleSystem component = ((!prefab) ? null : (branch == null ? prefab.GetComponent<ParticleSystem>() : prefab.transform.Find(branch)?.GetComponent<ParticleSystem>()));
         if (!component)
         {
@@ -314,7 +314,7 @@ internal static class JotunnPresentation
         {
             return false;
         }
-        if ((bool)Root)
+        if (Root)
         {
             return true;
         }
@@ -328,7 +328,7 @@ internal static class JotunnPresentation
         // Same source as ImpactDust but a separate copy, so the giant smoke can be enlarged below
         // without affecting landing dust.
         GiantSmoke = Particles("vfx_troll_groundslam", "poff_ring");
-        if ((bool)GiantSmoke)
+        if (GiantSmoke)
         {
             ParticleSystem.MainModule main = GiantSmoke.main;
             main.maxParticles = 180;
@@ -350,8 +350,8 @@ internal static class JotunnPresentation
         Sound.pitch = 0.7f;
         // Takes the first non-empty clip list from the hit prefab's sound components and borrows
         // its mixer group, so the phantom sound plays through the same group as that prefab.
-        GameObject gameObject2 = ((bool)ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null);
-        if ((bool)gameObject2)
+        GameObject gameObject2 = (ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null);
+        if (gameObject2)
         {
             ZSFX[] componentsInChildren = gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true);
             ZSFX[] array = componentsInChildren;
@@ -364,7 +364,7 @@ internal static class JotunnPresentation
                 }
             }
             AudioSource componentInChildren = gameObject2.GetComponentInChildren<AudioSource>(includeInactive: true);
-            if ((bool)componentInChildren)
+            if (componentInChildren)
             {
                 Sound.outputAudioMixerGroup = componentInChildren.outputAudioMixerGroup;
             }
@@ -373,7 +373,7 @@ internal static class JotunnPresentation
         // For each name in order, the first zone location whose prefab name or name matches is
         // kept. Names with no match are skipped, and the log reports how many of the seven were
         // found.
-        if ((bool)ZoneSystem.instance)
+        if (ZoneSystem.instance)
         {
             string[] names = Names;
             foreach (string text in names)
@@ -400,7 +400,7 @@ internal static class JotunnPresentation
         // Assuming the player is grounded at start avoids a false landing impact on the first
         // Tick.
         WasGrounded = true;
-        Plugin.Log.LogInfo((object)("Jotunn native location references: " + Relics.Count + "/7. Visuals are local and render-only."));
+        Plugin.Log.LogInfo("Jotunn native location references: " + Relics.Count + "/7. Visuals are local and render-only.");
         return true;
     }
 
@@ -426,7 +426,7 @@ internal static class JotunnPresentation
         string[] array = new string[3] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" };
         foreach (string name in array)
         {
-            GameObject gameObject2 = (bool)ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+            GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
             if (!gameObject2)
             {
                 continue;
@@ -442,21 +442,21 @@ internal static class JotunnPresentation
                 AudioClip[] audioClips = zSFX.m_audioClips;
                 foreach (AudioClip audioClip in audioClips)
                 {
-                    if ((bool)audioClip && (!GiantClip || audioClip.name.IndexOf("Demolisher", StringComparison.OrdinalIgnoreCase) >= 0))
+                    if (audioClip && (!GiantClip || audioClip.name.IndexOf("Demolisher", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         GiantClip = audioClip;
                     }
                 }
             }
-            if ((bool)GiantClip)
+            if (GiantClip)
             {
                 AudioSource componentInChildren = gameObject2.GetComponentInChildren<AudioSource>(includeInactive: true);
-                if ((bool)componentInChildren)
+                if (componentInChildren)
                 {
                     GiantSound.outputAudioMixerGroup = componentInChildren.outputAudioMixerGroup;
                 }
                 GiantClip.LoadAudioData();
-                Plugin.Log.LogInfo((object)("Jotunn giant crash audio: " + name + " / " + GiantClip.name));
+                Plugin.Log.LogInfo("Jotunn giant crash audio: " + name + " / " + GiantClip.name);
                 break;
             }
         }
@@ -491,7 +491,7 @@ internal static class JotunnPresentation
         GiantHit = true;
         Giant.Root.SetActive(false);
         ImpactAt = Time.time;
-        if ((bool)GiantSmoke)
+        if (GiantSmoke)
         {
             GiantSmoke.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmittingAndClear);
             GiantSmoke.transform.position = impact;
@@ -515,7 +515,7 @@ internal static class JotunnPresentation
             colorOverLifetime.color = gradient;
             GiantSmoke.Emit(160);
         }
-        if ((bool)GiantSound && (bool)GiantClip && ModConfig.B("Visual.EnablePhantomAudio"))
+        if (GiantSound && GiantClip && ModConfig.B("Visual.EnablePhantomAudio"))
         {
             GiantSound.transform.position = impact;
             GiantSound.Stop();
@@ -552,12 +552,12 @@ internal static class JotunnPresentation
     private static bool TrySite(Player player, float min, float max, bool coastal, out Vector3 point)
     {
         point = Vector3.zero;
-        if (!Camera.main || ((Character)player).InInterior())
+        if (!Camera.main || player.InInterior())
         {
             return false;
         }
-        Vector3 normalized = Vector3.ProjectOnPlane(((Component)Camera.main).transform.forward, Vector3.up).normalized;
-        Vector3 vector = ((Component)player).transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(-55, 55), 0f) * normalized * UnityEngine.Random.Range(min, max) + Vector3.up * 90f;
+        Vector3 normalized = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized;
+        Vector3 vector = player.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(-55, 55), 0f) * normalized * UnityEngine.Random.Range(min, max) + Vector3.up * 90f;
         if (!Physics.Raycast(vector, Vector3.down, out var hitInfo, 180f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
         {
             return false;
@@ -570,7 +570,7 @@ internal static class JotunnPresentation
         point = hitInfo.point;
         // The line from the camera to 4 m above the point must be clear of terrain and building
         // pieces, so the vision appears in view rather than behind a hill or wall.
-        if (Physics.Linecast(((Component)Camera.main).transform.position, point + Vector3.up * 4f, LayerMask.GetMask("terrain", "piece"), QueryTriggerInteraction.Ignore))
+        if (Physics.Linecast(Camera.main.transform.position, point + Vector3.up * 4f, LayerMask.GetMask("terrain", "piece"), QueryTriggerInteraction.Ignore))
         {
             return false;
         }
@@ -581,7 +581,7 @@ internal static class JotunnPresentation
             // Coastal spots need the player within 35 m of water level height and the point within
             // 5 m of it. The point is then raised to the water surface, so a seabed hit at 27 with
             // water at 30 becomes 30.
-            if (Mathf.Abs(((Component)player).transform.position.y - num) > 35f || Mathf.Abs(point.y - num) > 5f)
+            if (Mathf.Abs(player.transform.position.y - num) > 35f || Mathf.Abs(point.y - num) > 5f)
             {
                 return false;
             }
@@ -612,7 +612,7 @@ internal static class JotunnPresentation
         int num = 0;
         foreach (Relic relic2 in Relics)
         {
-            if ((bool)relic2.Root && relic2.Root.activeSelf)
+            if (relic2.Root && relic2.Root.activeSelf)
             {
                 num++;
             }
@@ -626,7 +626,7 @@ internal static class JotunnPresentation
         // Cursor advances here, so a failure below that does not rewind it moves on to the next
         // relic next time.
         Relic relic = Relics[Cursor++ % Relics.Count];
-        if ((bool)relic.Root && relic.Root.activeSelf)
+        if (relic.Root && relic.Root.activeSelf)
         {
             return;
         }
@@ -688,7 +688,7 @@ internal static class JotunnPresentation
                     Renderer[] renderers = lODs[j].renderers;
                     foreach (Renderer renderer in renderers)
                     {
-                        if ((bool)renderer)
+                        if (renderer)
                         {
                             hashSet.Add(renderer);
                         }
@@ -701,7 +701,7 @@ internal static class JotunnPresentation
                 Renderer[] renderers2 = lODs[0].renderers;
                 foreach (Renderer renderer2 in renderers2)
                 {
-                    if ((bool)renderer2)
+                    if (renderer2)
                     {
                         hashSet.Remove(renderer2);
                     }
@@ -734,7 +734,7 @@ internal static class JotunnPresentation
                 list.Add(meshRenderer);
             }
             relic.Renderers = list.ToArray();
-            Plugin.Log.LogInfo((object)("Jotunn relic " + relic.Name + ": " + relic.Renderers.Length + " renderers"));
+            Plugin.Log.LogInfo("Jotunn relic " + relic.Name + ": " + relic.Renderers.Length + " renderers");
         }
         // Sunk 0.25 m and given a random yaw from 0 to 359 degrees.
         relic.Root.transform.SetPositionAndRotation(point - Vector3.up * 0.25f, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
@@ -809,7 +809,7 @@ internal static class JotunnPresentation
         float num2 = Mathf.Clamp(bounds.size.y * 0.85f / Mathf.Max(0.001f, num), 0.001f, 10f);
         Sword.Root.transform.localScale *= num2;
         CacheBladeTip(hand);
-        Plugin.Log.LogInfo((object)("Jotunn sword fitted to body: scale correction " + num2.ToString("F3")));
+        Plugin.Log.LogInfo("Jotunn sword fitted to body: scale correction " + num2.ToString("F3"));
     }
 
     /// <summary>
@@ -823,7 +823,7 @@ internal static class JotunnPresentation
         float num = -1f;
         foreach (Renderer renderer in Sword.Renderers)
         {
-            MeshFilter componentInChildren = ((Component)renderer).GetComponent<MeshFilter>();
+            MeshFilter componentInChildren = renderer.GetComponent<MeshFilter>();
             if (!componentInChildren || !componentInChildren.sharedMesh)
             {
                 continue;
@@ -834,12 +834,12 @@ internal static class JotunnPresentation
                 for (int k = -1; k <= 1; k += 2)
                 {
                     Vector3 vector = bounds.center;
-                    vector[j] += bounds.extents[j] * (float)k;
-                    float sqrMagnitude = (((Component)renderer).transform.TransformPoint(vector) - hand.position).sqrMagnitude;
+                    vector[j] += bounds.extents[j] * k;
+                    float sqrMagnitude = (renderer.transform.TransformPoint(vector) - hand.position).sqrMagnitude;
                     if (!(sqrMagnitude <= num))
                     {
                         num = sqrMagnitude;
-                        BladeTransform = ((Component)renderer).transform;
+                        BladeTransform = renderer.transform;
                         BladeTip = vector;
                     }
                 }
@@ -909,7 +909,7 @@ internal static class JotunnPresentation
             }
             if (Giant == null)
             {
-                Giant = HelNativeVisual.Create((bool)ZNetScene.instance ? ZNetScene.instance.GetPrefab("Charred_Melee_Dyrnwyn") : null, "Visual", "Attack Swing Greatsword", Stone);
+                Giant = HelNativeVisual.Create(ZNetScene.instance ? ZNetScene.instance.GetPrefab("Charred_Melee_Dyrnwyn") : null, "Visual", "Attack Swing Greatsword", Stone);
                 if (Giant == null)
                 {
                     return;
@@ -929,7 +929,7 @@ internal static class JotunnPresentation
                     }
                 }
                 Sword = HelNativeVisual.Create(ZNetScene.instance.GetPrefab("charred_dyrnwyn_greatsword_swing"), "attach", null, Stone);
-                if ((bool)transform && Sword != null)
+                if (transform && Sword != null)
                 {
                     Sword.Root.transform.SetParent(transform, false);
                     Sword.Root.transform.localPosition = Vector3.zero;
@@ -942,14 +942,14 @@ internal static class JotunnPresentation
                     Sword = null;
                     Giant.Dispose();
                     Giant = null;
-                    Plugin.Log.LogWarning((object)"Jotunn vision skipped: native sword attachment unavailable.");
+                    Plugin.Log.LogWarning("Jotunn vision skipped: native sword attachment unavailable.");
                     return;
                 }
             }
             GiantParts = Giant.Renderers.ToArray();
             SwordParts = Sword.Renderers.ToArray();
             // Buried 4 m, turned to face the player on the horizontal plane, and scaled by 27.
-            Giant.Root.transform.SetPositionAndRotation(point - Vector3.up * 4f, Quaternion.LookRotation(Vector3.ProjectOnPlane(((Component)player).transform.position - point, Vector3.up)));
+            Giant.Root.transform.SetPositionAndRotation(point - Vector3.up * 4f, Quaternion.LookRotation(Vector3.ProjectOnPlane(player.transform.position - point, Vector3.up)));
             Giant.Root.transform.localScale = Vector3.one * 27f;
             GiantBorn = Time.time;
             // Lifetime is the animation played at 0.22 speed plus 9 s, so a 2.2 s clip gives 10 +
@@ -960,7 +960,7 @@ internal static class JotunnPresentation
             Tint(GiantParts, 0f);
             Tint(SwordParts, 0f);
             Giant.Root.SetActive(true);
-            Plugin.Log.LogInfo((object)("Jotunn giant vision visible at " + Vector3.Distance(((Component)player).transform.position, point).ToString("F0") + " m"));
+            Plugin.Log.LogInfo("Jotunn giant vision visible at " + Vector3.Distance(player.transform.position, point).ToString("F0") + " m");
         }
         if (Giant == null || !Giant.Root.activeSelf)
         {
@@ -990,18 +990,18 @@ internal static class JotunnPresentation
     /// </summary>
     internal static void Impact(Vector3 point, float ratio, bool heavy)
     {
-        if (!(bool)Root || Time.time < NextImpact)
+        if (!Root || Time.time < NextImpact)
         {
             return;
         }
         NextImpact = Time.time + 0.4f;
         ImpactAt = Time.time;
-        if ((bool)ImpactDust)
+        if (ImpactDust)
         {
             ImpactDust.transform.position = point;
             ImpactDust.Emit(Mathf.RoundToInt(8f + ratio * (heavy ? 32 : 14)));
         }
-        if ((bool)HitClip && (bool)Sound && ModConfig.B("Visual.EnablePhantomAudio"))
+        if (HitClip && Sound && ModConfig.B("Visual.EnablePhantomAudio"))
         {
             Sound.transform.position = point;
             Sound.PlayOneShot(HitClip, ModConfig.F("Audio.Volume") * (heavy ? 0.65f : 0.35f));
@@ -1016,7 +1016,7 @@ internal static class JotunnPresentation
     /// </summary>
     internal static void Tick(Player player, float intensity)
     {
-        if (!player || ((Character)player).IsDead() || intensity <= 0f || TranceScreenProfile.Current != VikingMushrooms.Model.TranceType.JotunnBlood)
+        if (!player || player.IsDead() || intensity <= 0f || TranceScreenProfile.Current != VikingMushrooms.Model.TranceType.JotunnBlood)
         {
             Clear();
             return;
@@ -1035,30 +1035,30 @@ internal static class JotunnPresentation
             // Presence climbs at 0.25 per second toward 1.
             Presence = Mathf.MoveTowards(Presence, 1f, Time.deltaTime * 0.25f);
             JotunnRunes.Tick(player, intensity);
-            bool flag = ((Character)player).IsOnGround();
+            bool flag = player.IsOnGround();
             if (!flag)
             {
                 // While airborne the peak height is kept; on landing, a drop over 1.5 m, such as
                 // from 12 to 10, triggers a heavy impact scaled by Momentum.
-                HighestY = Mathf.Max(HighestY, ((Component)player).transform.position.y);
+                HighestY = Mathf.Max(HighestY, player.transform.position.y);
             }
             else
             {
-                if (!WasGrounded && HighestY - ((Component)player).transform.position.y > 1.5f)
+                if (!WasGrounded && HighestY - player.transform.position.y > 1.5f)
                 {
-                    Impact(((Component)player).transform.position, Momentum, heavy: true);
+                    Impact(player.transform.position, Momentum, heavy: true);
                 }
-                HighestY = ((Component)player).transform.position.y;
+                HighestY = player.transform.position.y;
             }
             WasGrounded = flag;
             // Running dust needs ground contact, a speed above 1 m/s, Momentum above 0.4 and a 0.6
             // s gap; Momentum 1 emits 10 particles.
-            if (flag && ((Character)player).IsRunning() && ((Character)player).GetVelocity().sqrMagnitude > 1f && Momentum > 0.4f && Time.time >= NextStep)
+            if (flag && player.IsRunning() && player.GetVelocity().sqrMagnitude > 1f && Momentum > 0.4f && Time.time >= NextStep)
             {
                 NextStep = Time.time + 0.6f;
-                if ((bool)Dust)
+                if (Dust)
                 {
-                    Dust.transform.position = ((Component)player).transform.position;
+                    Dust.transform.position = player.transform.position;
                     Dust.Emit(Mathf.RoundToInt(3f + Momentum * 7f));
                 }
             }
@@ -1080,7 +1080,7 @@ internal static class JotunnPresentation
             }
             foreach (Relic relic in Relics)
             {
-                if ((bool)relic.Root && relic.Root.activeSelf)
+                if (relic.Root && relic.Root.activeSelf)
                 {
                     float num = Time.time - relic.Born;
                     if (num >= relic.Life || !ModConfig.B("Visual.EnablePhantomSilhouettes"))
@@ -1100,7 +1100,7 @@ internal static class JotunnPresentation
         {
             Clear();
             Failed = true;
-            Plugin.Log.LogWarning((object)("Jotunn presentation stopped until reset: " + ex));
+            Plugin.Log.LogWarning("Jotunn presentation stopped until reset: " + ex);
         }
     }
 
@@ -1110,7 +1110,7 @@ internal static class JotunnPresentation
     /// </summary>
     internal static void LateTick()
     {
-        if ((bool)Root && (bool)Stone && TranceScreenProfile.Current == VikingMushrooms.Model.TranceType.JotunnBlood)
+        if (Root && Stone && TranceScreenProfile.Current == VikingMushrooms.Model.TranceType.JotunnBlood)
         {
             JotunnAura.Tick(Player.m_localPlayer, Stone, BodyScale, Momentum, VisualFxLab.Saturated(VisualFxLab.Intensity * 3f));
         }
@@ -1139,7 +1139,7 @@ internal static class JotunnPresentation
         GiantParts = null;
         foreach (Relic relic in Relics)
         {
-            if ((bool)relic.Root)
+            if (relic.Root)
             {
                 relic.Root.SetActive(false);
                 UnityEngine.Object.Destroy(relic.Root);
@@ -1150,12 +1150,12 @@ internal static class JotunnPresentation
             }
         }
         Relics.Clear();
-        if ((bool)Root)
+        if (Root)
         {
             Root.SetActive(false);
             UnityEngine.Object.Destroy(Root);
         }
-        if ((bool)Stone)
+        if (Stone)
         {
             UnityEngine.Object.Destroy(Stone);
         }
