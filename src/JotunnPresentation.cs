@@ -71,7 +71,7 @@ internal static class JotunnPresentation
     /// Relics, so Relics.Count ranges from 0 to 7, and names starting with FrozenShip are placed at
     /// the shoreline.
     /// </summary>
-    private static readonly string[] Names = new string[7]
+    private static readonly string[] Names = new[]
     {
         "Mistlands_Giant1",
         "Mistlands_Giant2",
@@ -282,7 +282,7 @@ internal static class JotunnPresentation
     private static ParticleSystem Particles(string name, string branch)
     {
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
-        ParticleSystem component = ((!prefab) ? null : (branch == null ? prefab.GetComponent<ParticleSystem>() : prefab.transform.Find(branch)?.GetComponent<ParticleSystem>()));
+        ParticleSystem component = !prefab ? null : (branch == null ? prefab.GetComponent<ParticleSystem>() : prefab.transform.Find(branch)?.GetComponent<ParticleSystem>());
         if (!component)
         {
             return null;
@@ -350,7 +350,7 @@ internal static class JotunnPresentation
         Sound.pitch = 0.7f;
         // Takes the first non-empty clip list from the hit prefab's sound components and borrows
         // its mixer group, so the phantom sound plays through the same group as that prefab.
-        GameObject gameObject2 = (ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null);
+        GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null;
         if (gameObject2)
         {
             ZSFX[] componentsInChildren = gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true);
@@ -423,7 +423,7 @@ internal static class JotunnPresentation
         // Pitch 0.5 plays the clip at half speed: an octave lower and twice as long.
         GiantSound.pitch = 0.5f;
         GiantSound.dopplerLevel = 0f;
-        string[] array = new string[3] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" };
+        string[] array = new[] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" };
         foreach (string name in array)
         {
             GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
@@ -502,11 +502,11 @@ internal static class JotunnPresentation
             main.startColor = new Color(0.52f, 0.55f, 0.58f, 0.85f * VisualFxLab.Potency);
             ParticleSystem.ColorOverLifetimeModule colorOverLifetime = GiantSmoke.colorOverLifetime;
             Gradient gradient = new Gradient();
-            gradient.SetKeys(new GradientColorKey[2]
+            gradient.SetKeys(new[]
             {
                 new GradientColorKey(UnityEngine.Color.white, 0f),
                 new GradientColorKey(UnityEngine.Color.white, 1f)
-            }, new GradientAlphaKey[3]
+            }, new[]
             {
                 new GradientAlphaKey(1f, 0f),
                 new GradientAlphaKey(0.7f, 0.55f),
@@ -575,7 +575,7 @@ internal static class JotunnPresentation
             return false;
         }
         // Uses 30 as the water level when no zone system exists.
-        float num = (ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f);
+        float num = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
         if (coastal)
         {
             // Coastal spots need the player within 35 m of water level height and the point within
@@ -769,12 +769,12 @@ internal static class JotunnPresentation
                 continue;
             }
             MeshFilter component = renderer.GetComponent<MeshFilter>();
-            Bounds bounds = ((!(renderer is SkinnedMeshRenderer skinnedMeshRenderer)) ? ((!component || !component.sharedMesh) ? renderer.localBounds : component.sharedMesh.bounds) : skinnedMeshRenderer.localBounds);
+            Bounds bounds = !(renderer is SkinnedMeshRenderer skinnedMeshRenderer) ? (!component || !component.sharedMesh ? renderer.localBounds : component.sharedMesh.bounds) : skinnedMeshRenderer.localBounds;
             for (int i = 0; i < 8; i++)
             {
                 // Bits 0, 1 and 2 of i choose minus or plus on x, y and z, so i from 0 to 7 visits
                 // every corner; i = 5 gives (+x, −y, +z).
-                Vector3 vector = Vector3.Scale(bounds.extents, new Vector3(((i & 1) == 0) ? (-1) : 1, ((i & 2) == 0) ? (-1) : 1, ((i & 4) == 0) ? (-1) : 1));
+                Vector3 vector = Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 Vector3 point = renderer.localToWorldMatrix.MultiplyPoint3x4(bounds.center + vector);
                 if (!flag)
                 {
@@ -864,7 +864,7 @@ internal static class JotunnPresentation
         // The ray starts 100 m above the tip, so a tip already under the surface still finds the
         // ground; with no hit, the clearance is infinite.
         bool flag = Physics.Raycast(position + Vector3.up * 100f, Vector3.down, out var hitInfo, 500f, mask, QueryTriggerInteraction.Ignore);
-        float groundClearance = (flag ? (position.y - hitInfo.point.y) : float.PositiveInfinity);
+        float groundClearance = flag ? position.y - hitInfo.point.y : float.PositiveInfinity;
         bool movingDown = BladeSampled && position.y < PreviousBlade.y - 0.0001f;
         if (BladeArmed && movingDown)
         {
@@ -956,7 +956,7 @@ internal static class JotunnPresentation
             // 9 = 19 s.
             GiantLife = Giant.ClipLength / 0.22f + 9f;
             GiantHit = false;
-            BladeSampled = (BladeArmed = false);
+            BladeSampled = BladeArmed = false;
             Tint(GiantParts, 0f);
             Tint(SwordParts, 0f);
             Giant.Root.SetActive(true);
@@ -1029,7 +1029,7 @@ internal static class JotunnPresentation
             }
             if (PreviewRequested)
             {
-                NextGiant = (NextRelic = Time.time);
+                NextGiant = NextRelic = Time.time;
                 PreviewRequested = false;
             }
             // Presence climbs at 0.25 per second toward 1.
@@ -1128,7 +1128,7 @@ internal static class JotunnPresentation
     internal static void Clear()
     {
         BladeTransform = null;
-        BladeSampled = (BladeArmed = false);
+        BladeSampled = BladeArmed = false;
         JotunnRunes.Clear();
         JotunnAura.Clear();
         Giant?.Dispose();
@@ -1172,7 +1172,7 @@ internal static class JotunnPresentation
         Cursor = 0;
         Presence = 0f;
         ImpactAt = -100f;
-        HighestY = (NextStep = (NextImpact = 0f));
+        HighestY = NextStep = NextImpact = 0f;
         PreviewRequested = false;
     }
 }
