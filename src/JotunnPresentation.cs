@@ -353,9 +353,7 @@ internal static class JotunnPresentation
         GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null;
         if (gameObject2)
         {
-            ZSFX[] componentsInChildren = gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true);
-            ZSFX[] array = componentsInChildren;
-            foreach (ZSFX zSFX in array)
+            foreach (ZSFX zSFX in gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true))
             {
                 if (zSFX.m_audioClips != null && zSFX.m_audioClips.Length != 0)
                 {
@@ -375,11 +373,9 @@ internal static class JotunnPresentation
         // found.
         if (ZoneSystem.instance)
         {
-            string[] names = Names;
-            foreach (string text in names)
+            foreach (string text in Names)
             {
-                ZoneSystem.ZoneLocation[] locations = ZoneSystem.instance.m_locations;
-                foreach (ZoneSystem.ZoneLocation zoneLocation in locations)
+                foreach (ZoneSystem.ZoneLocation zoneLocation in ZoneSystem.instance.m_locations)
                 {
                     if (zoneLocation.m_prefabName == text || zoneLocation.m_name == text)
                     {
@@ -423,24 +419,20 @@ internal static class JotunnPresentation
         // Pitch 0.5 plays the clip at half speed: an octave lower and twice as long.
         GiantSound.pitch = 0.5f;
         GiantSound.dopplerLevel = 0f;
-        string[] array = new[] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" };
-        foreach (string name in array)
+        foreach (string name in new[] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" })
         {
             GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
             if (!gameObject2)
             {
                 continue;
             }
-            ZSFX[] componentsInChildren = gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true);
-            ZSFX[] array2 = componentsInChildren;
-            foreach (ZSFX zSFX in array2)
+            foreach (ZSFX zSFX in gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true))
             {
                 if (zSFX.m_audioClips == null)
                 {
                     continue;
                 }
-                AudioClip[] audioClips = zSFX.m_audioClips;
-                foreach (AudioClip audioClip in audioClips)
+                foreach (AudioClip audioClip in zSFX.m_audioClips)
                 {
                     if (audioClip && (!GiantClip || audioClip.name.IndexOf("Demolisher", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
@@ -678,15 +670,12 @@ internal static class JotunnPresentation
             // Collects the renderers of lower LOD levels, then removes any also used in LOD 0.
             // Only the highest-detail meshes are copied, and a mesh is never taken twice across
             // levels.
-            LODGroup[] componentsInChildren = asset.GetComponentsInChildren<LODGroup>(includeInactive: true);
-            LODGroup[] array = componentsInChildren;
-            foreach (LODGroup lODGroup in array)
+            foreach (LODGroup lODGroup in asset.GetComponentsInChildren<LODGroup>(includeInactive: true))
             {
                 LOD[] lODs = lODGroup.GetLODs();
                 for (int j = 1; j < lODs.Length; j++)
                 {
-                    Renderer[] renderers = lODs[j].renderers;
-                    foreach (Renderer renderer in renderers)
+                    foreach (Renderer renderer in lODs[j].renderers)
                     {
                         if (renderer)
                         {
@@ -698,8 +687,7 @@ internal static class JotunnPresentation
                 {
                     continue;
                 }
-                Renderer[] renderers2 = lODs[0].renderers;
-                foreach (Renderer renderer2 in renderers2)
+                foreach (Renderer renderer2 in lODs[0].renderers)
                 {
                     if (renderer2)
                     {
@@ -707,9 +695,7 @@ internal static class JotunnPresentation
                     }
                 }
             }
-            MeshFilter[] componentsInChildren2 = asset.GetComponentsInChildren<MeshFilter>(includeInactive: true);
-            MeshFilter[] array2 = componentsInChildren2;
-            foreach (MeshFilter meshFilter in array2)
+            foreach (MeshFilter meshFilter in asset.GetComponentsInChildren<MeshFilter>(includeInactive: true))
             {
                 MeshRenderer component = meshFilter.GetComponent<MeshRenderer>();
                 // Skips meshes with no renderer, lower-LOD meshes, empty meshes and objects named
@@ -918,9 +904,7 @@ internal static class JotunnPresentation
                 Giant.Root.transform.SetParent(Root.transform, false);
                 Transform transform = null;
                 // The first transform named Attach.r serves as the sword's hand.
-                Transform[] componentsInChildren = Giant.Root.GetComponentsInChildren<Transform>(includeInactive: true);
-                Transform[] array = componentsInChildren;
-                foreach (Transform transform2 in array)
+                foreach (Transform transform2 in Giant.Root.GetComponentsInChildren<Transform>(includeInactive: true))
                 {
                     if (transform2.name == "Attach.r")
                     {
