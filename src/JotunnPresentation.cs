@@ -282,12 +282,12 @@ internal static class JotunnPresentation
     private static ParticleSystem Particles(string name, string branch)
     {
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
-        ParticleSystem component = !prefab ? null : (branch == null ? prefab.GetComponent<ParticleSystem>() : prefab.transform.Find(branch)?.GetComponent<ParticleSystem>());
-        if (!component)
+        ParticleSystem source = !prefab ? null : (branch == null ? prefab.GetComponent<ParticleSystem>() : prefab.transform.Find(branch)?.GetComponent<ParticleSystem>());
+        if (!source)
         {
             return null;
         }
-        ParticleSystem particleSystem = HelNativeVisual.CopyParticles(component, Root.transform, fog: false);
+        ParticleSystem particleSystem = HelNativeVisual.CopyParticles(source, Root.transform, fog: false);
         particleSystem.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmittingAndClear);
         ParticleSystem.MainModule main = particleSystem.main;
         main.loop = false;
@@ -339,9 +339,9 @@ internal static class JotunnPresentation
             ParticleSystem.ShapeModule shape = GiantSmoke.shape;
             shape.radius = 3f;
         }
-        GameObject gameObject = new GameObject("VM.Jotunn.ImpactAudio");
-        gameObject.transform.SetParent(Root.transform, false);
-        Sound = gameObject.AddComponent<AudioSource>();
+        GameObject impactAudio = new GameObject("VM.Jotunn.ImpactAudio");
+        impactAudio.transform.SetParent(Root.transform, false);
+        Sound = impactAudio.AddComponent<AudioSource>();
         Sound.playOnAwake = false;
         Sound.spatialBlend = 1f;
         Sound.minDistance = 5f;
@@ -350,21 +350,21 @@ internal static class JotunnPresentation
         Sound.pitch = 0.7f;
         // Takes the first non-empty clip list from the hit prefab's sound components and borrows
         // its mixer group, so the phantom sound plays through the same group as that prefab.
-        GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null;
-        if (gameObject2)
+        GameObject hitPrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("sfx_stonegolem_attack_hit") : null;
+        if (hitPrefab)
         {
-            foreach (ZSFX zSFX in gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true))
+            foreach (ZSFX sfx in hitPrefab.GetComponentsInChildren<ZSFX>(includeInactive: true))
             {
-                if (zSFX.m_audioClips != null && zSFX.m_audioClips.Length != 0)
+                if (sfx.m_audioClips != null && sfx.m_audioClips.Length != 0)
                 {
-                    HitClip = zSFX.m_audioClips[0];
+                    HitClip = sfx.m_audioClips[0];
                     break;
                 }
             }
-            AudioSource componentInChildren = gameObject2.GetComponentInChildren<AudioSource>(includeInactive: true);
-            if (componentInChildren)
+            AudioSource prefabSource = hitPrefab.GetComponentInChildren<AudioSource>(includeInactive: true);
+            if (prefabSource)
             {
-                Sound.outputAudioMixerGroup = componentInChildren.outputAudioMixerGroup;
+                Sound.outputAudioMixerGroup = prefabSource.outputAudioMixerGroup;
             }
         }
         PrepareGiantSound();
@@ -373,15 +373,15 @@ internal static class JotunnPresentation
         // found.
         if (ZoneSystem.instance)
         {
-            foreach (string text in Names)
+            foreach (string name in Names)
             {
                 foreach (ZoneSystem.ZoneLocation zoneLocation in ZoneSystem.instance.m_locations)
                 {
-                    if (zoneLocation.m_prefabName == text || zoneLocation.m_name == text)
+                    if (zoneLocation.m_prefabName == name || zoneLocation.m_name == name)
                     {
                         Relics.Add(new Relic
                         {
-                            Name = text,
+                            Name = name,
                             Asset = zoneLocation.m_prefab
                         });
                         break;
@@ -408,9 +408,9 @@ internal static class JotunnPresentation
     /// </summary>
     private static void PrepareGiantSound()
     {
-        GameObject gameObject = new GameObject("VM.Jotunn.GiantCrash");
-        gameObject.transform.SetParent(Root.transform, false);
-        GiantSound = gameObject.AddComponent<AudioSource>();
+        GameObject crash = new GameObject("VM.Jotunn.GiantCrash");
+        crash.transform.SetParent(Root.transform, false);
+        GiantSound = crash.AddComponent<AudioSource>();
         GiantSound.playOnAwake = false;
         GiantSound.spatialBlend = 0.8f;
         GiantSound.minDistance = 90f;
@@ -421,18 +421,18 @@ internal static class JotunnPresentation
         GiantSound.dopplerLevel = 0f;
         foreach (string name in new[] { "fx_sledge_demolisher_hit", "sfx_sledge_iron_hit", "sfx_stonegolem_attack_hit" })
         {
-            GameObject gameObject2 = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
-            if (!gameObject2)
+            GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+            if (!prefab)
             {
                 continue;
             }
-            foreach (ZSFX zSFX in gameObject2.GetComponentsInChildren<ZSFX>(includeInactive: true))
+            foreach (ZSFX sfx in prefab.GetComponentsInChildren<ZSFX>(includeInactive: true))
             {
-                if (zSFX.m_audioClips == null)
+                if (sfx.m_audioClips == null)
                 {
                     continue;
                 }
-                foreach (AudioClip audioClip in zSFX.m_audioClips)
+                foreach (AudioClip audioClip in sfx.m_audioClips)
                 {
                     if (audioClip && (!GiantClip || audioClip.name.IndexOf("Demolisher", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
@@ -442,10 +442,10 @@ internal static class JotunnPresentation
             }
             if (GiantClip)
             {
-                AudioSource componentInChildren = gameObject2.GetComponentInChildren<AudioSource>(includeInactive: true);
-                if (componentInChildren)
+                AudioSource prefabSource = prefab.GetComponentInChildren<AudioSource>(includeInactive: true);
+                if (prefabSource)
                 {
-                    GiantSound.outputAudioMixerGroup = componentInChildren.outputAudioMixerGroup;
+                    GiantSound.outputAudioMixerGroup = prefabSource.outputAudioMixerGroup;
                 }
                 GiantClip.LoadAudioData();
                 Plugin.Log.LogInfo("Jotunn giant crash audio: " + name + " / " + GiantClip.name);
@@ -454,12 +454,12 @@ internal static class JotunnPresentation
         }
         // The echo, reverb and 2200 Hz low-pass filters process this source only; dryMix 1 and
         // dryLevel 0 keep the direct signal at full level alongside the effects.
-        AudioEchoFilter audioEchoFilter = gameObject.AddComponent<AudioEchoFilter>();
+        AudioEchoFilter audioEchoFilter = crash.AddComponent<AudioEchoFilter>();
         audioEchoFilter.delay = 320f;
         audioEchoFilter.decayRatio = 0.42f;
         audioEchoFilter.wetMix = 0.35f;
         audioEchoFilter.dryMix = 1f;
-        AudioReverbFilter audioReverbFilter = gameObject.AddComponent<AudioReverbFilter>();
+        AudioReverbFilter audioReverbFilter = crash.AddComponent<AudioReverbFilter>();
         audioReverbFilter.reverbPreset = AudioReverbPreset.User;
         audioReverbFilter.dryLevel = 0f;
         audioReverbFilter.room = -1000f;
@@ -468,7 +468,7 @@ internal static class JotunnPresentation
         audioReverbFilter.decayHFRatio = 0.4f;
         audioReverbFilter.reflectionsLevel = -1800f;
         audioReverbFilter.reverbLevel = -800f;
-        AudioLowPassFilter audioLowPassFilter = gameObject.AddComponent<AudioLowPassFilter>();
+        AudioLowPassFilter audioLowPassFilter = crash.AddComponent<AudioLowPassFilter>();
         audioLowPassFilter.cutoffFrequency = 2200f;
         audioLowPassFilter.lowpassResonanceQ = 1f;
     }
@@ -548,9 +548,9 @@ internal static class JotunnPresentation
         {
             return false;
         }
-        Vector3 normalized = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized;
-        Vector3 vector = player.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(-55, 55), 0f) * normalized * UnityEngine.Random.Range(min, max) + Vector3.up * 90f;
-        if (!Physics.Raycast(vector, Vector3.down, out var hitInfo, 180f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
+        Vector3 forward = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized;
+        Vector3 origin = player.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(-55, 55), 0f) * forward * UnityEngine.Random.Range(min, max) + Vector3.up * 90f;
+        if (!Physics.Raycast(origin, Vector3.down, out var hitInfo, 180f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
         {
             return false;
         }
@@ -567,19 +567,19 @@ internal static class JotunnPresentation
             return false;
         }
         // Uses 30 as the water level when no zone system exists.
-        float num = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
+        float waterLevel = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
         if (coastal)
         {
             // Coastal spots need the player within 35 m of water level height and the point within
             // 5 m of it. The point is then raised to the water surface, so a seabed hit at 27 with
             // water at 30 becomes 30.
-            if (Mathf.Abs(player.transform.position.y - num) > 35f || Mathf.Abs(point.y - num) > 5f)
+            if (Mathf.Abs(player.transform.position.y - waterLevel) > 35f || Mathf.Abs(point.y - waterLevel) > 5f)
             {
                 return false;
             }
-            point.y = Mathf.Max(point.y, num);
+            point.y = Mathf.Max(point.y, waterLevel);
         }
-        else if (point.y < num + 0.5f)
+        else if (point.y < waterLevel + 0.5f)
         {
             return false;
         }
@@ -601,17 +601,17 @@ internal static class JotunnPresentation
     /// </summary>
     private static void RelicTick(Player player)
     {
-        int num = 0;
-        foreach (Relic relic2 in Relics)
+        int shown = 0;
+        foreach (Relic r in Relics)
         {
-            if (relic2.Root && relic2.Root.activeSelf)
+            if (r.Root && r.Root.activeSelf)
             {
-                num++;
+                shown++;
             }
         }
         // Stops when the number of active copies reaches the configured maximum, or when no
         // location was found.
-        if (num >= ModConfig.F("Jotunn.MaxLocalHallucinations") || Relics.Count == 0)
+        if (shown >= ModConfig.F("Jotunn.MaxLocalHallucinations") || Relics.Count == 0)
         {
             return;
         }
@@ -623,8 +623,8 @@ internal static class JotunnPresentation
             return;
         }
         // Ships search from 30 m out to the coastal range; other relics search from 18 to 55 m.
-        bool flag = relic.Name.StartsWith("FrozenShip");
-        if (!Site(player, flag ? 30 : 18, flag ? ModConfig.F("Jotunn.CoastalVisionRange") : 55f, flag, out var point))
+        bool ship = relic.Name.StartsWith("FrozenShip");
+        if (!Site(player, ship ? 30 : 18, ship ? ModConfig.F("Jotunn.CoastalVisionRange") : 55f, ship, out var point))
         {
             // With no site found, the next try comes in 3 s instead of the full interval, and it
             // goes to the next relic.
@@ -665,66 +665,66 @@ internal static class JotunnPresentation
             relic.Root = new GameObject("VM.Jotunn." + relic.Name);
             relic.Root.SetActive(false);
             relic.Root.transform.SetParent(Root.transform, false);
-            List<Renderer> list = new List<Renderer>();
-            HashSet<Renderer> hashSet = new HashSet<Renderer>();
+            List<Renderer> copies = new List<Renderer>();
+            HashSet<Renderer> lowerLod = new HashSet<Renderer>();
             // Collects the renderers of lower LOD levels, then removes any also used in LOD 0.
             // Only the highest-detail meshes are copied, and a mesh is never taken twice across
             // levels.
-            foreach (LODGroup lODGroup in asset.GetComponentsInChildren<LODGroup>(includeInactive: true))
+            foreach (LODGroup lodGroup in asset.GetComponentsInChildren<LODGroup>(includeInactive: true))
             {
-                LOD[] lODs = lODGroup.GetLODs();
-                for (int j = 1; j < lODs.Length; j++)
+                LOD[] lods = lodGroup.GetLODs();
+                for (int j = 1; j < lods.Length; j++)
                 {
-                    foreach (Renderer renderer in lODs[j].renderers)
+                    foreach (Renderer renderer in lods[j].renderers)
                     {
                         if (renderer)
                         {
-                            hashSet.Add(renderer);
+                            lowerLod.Add(renderer);
                         }
                     }
                 }
-                if (lODs.Length == 0)
+                if (lods.Length == 0)
                 {
                     continue;
                 }
-                foreach (Renderer renderer2 in lODs[0].renderers)
+                foreach (Renderer renderer in lods[0].renderers)
                 {
-                    if (renderer2)
+                    if (renderer)
                     {
-                        hashSet.Remove(renderer2);
+                        lowerLod.Remove(renderer);
                     }
                 }
             }
             foreach (MeshFilter meshFilter in asset.GetComponentsInChildren<MeshFilter>(includeInactive: true))
             {
-                MeshRenderer component = meshFilter.GetComponent<MeshRenderer>();
+                MeshRenderer sourceRenderer = meshFilter.GetComponent<MeshRenderer>();
                 // Skips meshes with no renderer, lower-LOD meshes, empty meshes and objects named
                 // Cube.
-                if (!component || hashSet.Contains(component) || !meshFilter.sharedMesh || meshFilter.name == "Cube")
+                if (!sourceRenderer || lowerLod.Contains(sourceRenderer) || !meshFilter.sharedMesh || meshFilter.name == "Cube")
                 {
                     continue;
                 }
-                GameObject gameObject = new GameObject(meshFilter.name, typeof(MeshFilter), typeof(MeshRenderer));
-                gameObject.transform.SetParent(relic.Root.transform, false);
+                GameObject copy = new GameObject(meshFilter.name, typeof(MeshFilter), typeof(MeshRenderer));
+                copy.transform.SetParent(relic.Root.transform, false);
                 // Position, rotation and scale are taken relative to the asset root, so the copy
                 // keeps the prefab's layout whatever its root transform is. Scale is the per-axis
                 // ratio of lossy scales: a child at 2 under a root at 0.5 becomes 4.
-                gameObject.transform.localPosition = asset.transform.InverseTransformPoint(meshFilter.transform.position);
-                gameObject.transform.localRotation = Quaternion.Inverse(asset.transform.rotation) * meshFilter.transform.rotation;
-                Vector3 lossyScale = asset.transform.lossyScale;
-                Vector3 lossyScale2 = meshFilter.transform.lossyScale;
-                gameObject.transform.localScale = new Vector3(lossyScale2.x / lossyScale.x, lossyScale2.y / lossyScale.y, lossyScale2.z / lossyScale.z);
-                gameObject.GetComponent<MeshFilter>().sharedMesh = meshFilter.sharedMesh;
-                MeshRenderer meshRenderer = gameObject.GetComponent<MeshRenderer>();
+                copy.transform.localPosition = asset.transform.InverseTransformPoint(meshFilter.transform.position);
+                copy.transform.localRotation = Quaternion.Inverse(asset.transform.rotation) * meshFilter.transform.rotation;
+                Vector3 rootScale = asset.transform.lossyScale;
+                Vector3 partScale = meshFilter.transform.lossyScale;
+                copy.transform.localScale = new Vector3(partScale.x / rootScale.x, partScale.y / rootScale.y, partScale.z / rootScale.z);
+                copy.GetComponent<MeshFilter>().sharedMesh = meshFilter.sharedMesh;
+                MeshRenderer meshRenderer = copy.GetComponent<MeshRenderer>();
                 HelNativeVisual.Setup(meshRenderer, Stone, meshFilter.sharedMesh.subMeshCount);
-                list.Add(meshRenderer);
+                copies.Add(meshRenderer);
             }
-            relic.Renderers = list.ToArray();
+            relic.Renderers = copies.ToArray();
             Plugin.Log.LogInfo("Jotunn relic " + relic.Name + ": " + relic.Renderers.Length + " renderers");
         }
         // Sunk 0.25 m and given a random yaw from 0 to 359 degrees.
         relic.Root.transform.SetPositionAndRotation(point - Vector3.up * 0.25f, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
-        if (flag && relic.Renderers.Length != 0)
+        if (ship && relic.Renderers.Length != 0)
         {
             // Ships are lifted by half the gap between 0.15 m above the site and their lowest
             // rendered point. With the site at 30 and the hull bottom at 28, the lift is (30.15 −
@@ -747,25 +747,25 @@ internal static class JotunnPresentation
     private static Bounds RenderBounds(IEnumerable<Renderer> renderers)
     {
         Bounds result = default(Bounds);
-        bool flag = false;
+        bool any = false;
         foreach (Renderer renderer in renderers)
         {
             if (!renderer)
             {
                 continue;
             }
-            MeshFilter component = renderer.GetComponent<MeshFilter>();
-            Bounds bounds = !(renderer is SkinnedMeshRenderer skinnedMeshRenderer) ? (!component || !component.sharedMesh ? renderer.localBounds : component.sharedMesh.bounds) : skinnedMeshRenderer.localBounds;
+            MeshFilter filter = renderer.GetComponent<MeshFilter>();
+            Bounds bounds = !(renderer is SkinnedMeshRenderer skinnedMeshRenderer) ? (!filter || !filter.sharedMesh ? renderer.localBounds : filter.sharedMesh.bounds) : skinnedMeshRenderer.localBounds;
             for (int i = 0; i < 8; i++)
             {
                 // Bits 0, 1 and 2 of i choose minus or plus on x, y and z, so i from 0 to 7 visits
                 // every corner; i = 5 gives (+x, −y, +z).
-                Vector3 vector = Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                Vector3 point = renderer.localToWorldMatrix.MultiplyPoint3x4(bounds.center + vector);
-                if (!flag)
+                Vector3 offset = Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                Vector3 point = renderer.localToWorldMatrix.MultiplyPoint3x4(bounds.center + offset);
+                if (!any)
                 {
                     result = new Bounds(point, Vector3.zero);
-                    flag = true;
+                    any = true;
                 }
                 else
                 {
@@ -789,13 +789,13 @@ internal static class JotunnPresentation
     private static void FitSword(Transform hand)
     {
         Giant.PoseTime(0f);
-        Bounds bounds = VisualBounds(Giant);
-        Bounds bounds2 = VisualBounds(Sword);
-        float num = Mathf.Max(bounds2.size.x, Mathf.Max(bounds2.size.y, bounds2.size.z));
-        float num2 = Mathf.Clamp(bounds.size.y * 0.85f / Mathf.Max(0.001f, num), 0.001f, 10f);
-        Sword.Root.transform.localScale *= num2;
+        Bounds giantBounds = VisualBounds(Giant);
+        Bounds swordBounds = VisualBounds(Sword);
+        float swordLength = Mathf.Max(swordBounds.size.x, Mathf.Max(swordBounds.size.y, swordBounds.size.z));
+        float correction = Mathf.Clamp(giantBounds.size.y * 0.85f / Mathf.Max(0.001f, swordLength), 0.001f, 10f);
+        Sword.Root.transform.localScale *= correction;
         CacheBladeTip(hand);
-        Plugin.Log.LogInfo("Jotunn sword fitted to body: scale correction " + num2.ToString("F3"));
+        Plugin.Log.LogInfo("Jotunn sword fitted to body: scale correction " + correction.ToString("F3"));
     }
 
     /// <summary>
@@ -806,27 +806,27 @@ internal static class JotunnPresentation
     private static void CacheBladeTip(Transform hand)
     {
         BladeTransform = null;
-        float num = -1f;
+        float farthest = -1f;
         foreach (Renderer renderer in Sword.Renderers)
         {
-            MeshFilter componentInChildren = renderer.GetComponent<MeshFilter>();
-            if (!componentInChildren || !componentInChildren.sharedMesh)
+            MeshFilter filter = renderer.GetComponent<MeshFilter>();
+            if (!filter || !filter.sharedMesh)
             {
                 continue;
             }
-            Bounds bounds = componentInChildren.sharedMesh.bounds;
+            Bounds bounds = filter.sharedMesh.bounds;
             for (int j = 0; j < 3; j++)
             {
                 for (int k = -1; k <= 1; k += 2)
                 {
-                    Vector3 vector = bounds.center;
-                    vector[j] += bounds.extents[j] * k;
-                    float sqrMagnitude = (renderer.transform.TransformPoint(vector) - hand.position).sqrMagnitude;
-                    if (!(sqrMagnitude <= num))
+                    Vector3 candidate = bounds.center;
+                    candidate[j] += bounds.extents[j] * k;
+                    float sqrMagnitude = (renderer.transform.TransformPoint(candidate) - hand.position).sqrMagnitude;
+                    if (!(sqrMagnitude <= farthest))
                     {
-                        num = sqrMagnitude;
+                        farthest = sqrMagnitude;
                         BladeTransform = renderer.transform;
-                        BladeTip = vector;
+                        BladeTip = candidate;
                     }
                 }
             }
@@ -849,25 +849,25 @@ internal static class JotunnPresentation
         int mask = LayerMask.GetMask("terrain", "static_solid", "piece");
         // The ray starts 100 m above the tip, so a tip already under the surface still finds the
         // ground; with no hit, the clearance is infinite.
-        bool flag = Physics.Raycast(position + Vector3.up * 100f, Vector3.down, out var hitInfo, 500f, mask, QueryTriggerInteraction.Ignore);
-        float groundClearance = flag ? position.y - hitInfo.point.y : float.PositiveInfinity;
+        bool hasGround = Physics.Raycast(position + Vector3.up * 100f, Vector3.down, out var hitInfo, 500f, mask, QueryTriggerInteraction.Ignore);
+        float groundClearance = hasGround ? position.y - hitInfo.point.y : float.PositiveInfinity;
         bool movingDown = BladeSampled && position.y < PreviousBlade.y - 0.0001f;
         if (BladeArmed && movingDown)
         {
-            Vector3 vector = position - PreviousBlade;
+            Vector3 path = position - PreviousBlade;
             // Sweeping the segment catches fast swings that pass through the ground between two
             // frames.
-            if (Physics.Raycast(PreviousBlade, vector.normalized, out var hitInfo2, vector.magnitude, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(PreviousBlade, path.normalized, out var sweepHit, path.magnitude, mask, QueryTriggerInteraction.Ignore))
             {
-                FinishGiant(hitInfo2.point);
+                FinishGiant(sweepHit.point);
             }
-            else if (flag && JotunnMath.BladeContact(BladeArmed, PreviousBlade.y, position.y, groundClearance))
+            else if (hasGround && JotunnMath.BladeContact(BladeArmed, PreviousBlade.y, position.y, groundClearance))
             {
                 FinishGiant(hitInfo.point);
             }
         }
         // Arming happens after the checks, so the frame that arms the blade cannot also strike.
-        if (flag && groundClearance > 0.3f)
+        if (hasGround && groundClearance > 0.3f)
         {
             BladeArmed = true;
         }
@@ -902,23 +902,23 @@ internal static class JotunnPresentation
                 }
                 Giant.Root.SetActive(false);
                 Giant.Root.transform.SetParent(Root.transform, false);
-                Transform transform = null;
+                Transform hand = null;
                 // The first transform named Attach.r serves as the sword's hand.
-                foreach (Transform transform2 in Giant.Root.GetComponentsInChildren<Transform>(includeInactive: true))
+                foreach (Transform bone in Giant.Root.GetComponentsInChildren<Transform>(includeInactive: true))
                 {
-                    if (transform2.name == "Attach.r")
+                    if (bone.name == "Attach.r")
                     {
-                        transform = transform2;
+                        hand = bone;
                         break;
                     }
                 }
                 Sword = HelNativeVisual.Create(ZNetScene.instance.GetPrefab("charred_dyrnwyn_greatsword_swing"), "attach", null, Stone);
-                if (transform && Sword != null)
+                if (hand && Sword != null)
                 {
-                    Sword.Root.transform.SetParent(transform, false);
+                    Sword.Root.transform.SetParent(hand, false);
                     Sword.Root.transform.localPosition = Vector3.zero;
                     Sword.Root.transform.localRotation = Quaternion.identity;
-                    FitSword(transform);
+                    FitSword(hand);
                 }
                 else
                 {
@@ -950,20 +950,20 @@ internal static class JotunnPresentation
         {
             return;
         }
-        float num = Time.time - GiantBorn;
-        if (num >= GiantLife)
+        float age = Time.time - GiantBorn;
+        if (age >= GiantLife)
         {
             Giant.Root.SetActive(false);
             return;
         }
         // Animation time advances at 0.22 of real time and holds the last pose once the clip ends.
-        float time = Mathf.Clamp(num, 0f, Giant.ClipLength / 0.22f) * 0.22f;
+        float time = Mathf.Clamp(age, 0f, Giant.ClipLength / 0.22f) * 0.22f;
         Giant.PoseTime(time);
         // Fades in over 2.5 s and out over the last 4 s; 1.25 s after spawning, the factor is
         // smoothstep(0.5) = 0.5.
-        float num2 = Mathf.SmoothStep(0f, 1f, Mathf.Min(num / 2.5f, (GiantLife - num) / 4f));
-        Tint(GiantParts, num2 * 0.7f * VisualFxLab.Potency);
-        Tint(SwordParts, num2 * 0.8f * VisualFxLab.Potency);
+        float fade = Mathf.SmoothStep(0f, 1f, Mathf.Min(age / 2.5f, (GiantLife - age) / 4f));
+        Tint(GiantParts, fade * 0.7f * VisualFxLab.Potency);
+        Tint(SwordParts, fade * 0.8f * VisualFxLab.Potency);
         CheckBladeContact();
     }
 
@@ -1019,8 +1019,8 @@ internal static class JotunnPresentation
             // Presence climbs at 0.25 per second toward 1.
             Presence = Mathf.MoveTowards(Presence, 1f, Time.deltaTime * 0.25f);
             JotunnRunes.Tick(player, intensity);
-            bool flag = player.IsOnGround();
-            if (!flag)
+            bool grounded = player.IsOnGround();
+            if (!grounded)
             {
                 // While airborne the peak height is kept; on landing, a drop over 1.5 m, such as
                 // from 12 to 10, triggers a heavy impact scaled by Momentum.
@@ -1034,10 +1034,10 @@ internal static class JotunnPresentation
                 }
                 HighestY = player.transform.position.y;
             }
-            WasGrounded = flag;
+            WasGrounded = grounded;
             // Running dust needs ground contact, a speed above 1 m/s, Momentum above 0.4 and a 0.6
             // s gap; Momentum 1 emits 10 particles.
-            if (flag && player.IsRunning() && player.GetVelocity().sqrMagnitude > 1f && Momentum > 0.4f && Time.time >= NextStep)
+            if (grounded && player.IsRunning() && player.GetVelocity().sqrMagnitude > 1f && Momentum > 0.4f && Time.time >= NextStep)
             {
                 NextStep = Time.time + 0.6f;
                 if (Dust)
@@ -1066,8 +1066,8 @@ internal static class JotunnPresentation
             {
                 if (relic.Root && relic.Root.activeSelf)
                 {
-                    float num = Time.time - relic.Born;
-                    if (num >= relic.Life || !ModConfig.B("Visual.EnablePhantomSilhouettes"))
+                    float age = Time.time - relic.Born;
+                    if (age >= relic.Life || !ModConfig.B("Visual.EnablePhantomSilhouettes"))
                     {
                         relic.Root.SetActive(false);
                     }
@@ -1075,7 +1075,7 @@ internal static class JotunnPresentation
                     {
                         // Each relic fades over 7 s at both ends, peaks at 0.75 and is scaled by
                         // the saturated intensity.
-                        Tint(relic.Renderers, Mathf.SmoothStep(0f, 1f, Mathf.Min(num / 7f, (relic.Life - num) / 7f)) * 0.75f * VisualFxLab.Saturated(intensity * 4f));
+                        Tint(relic.Renderers, Mathf.SmoothStep(0f, 1f, Mathf.Min(age / 7f, (relic.Life - age) / 7f)) * 0.75f * VisualFxLab.Saturated(intensity * 4f));
                     }
                 }
             }
