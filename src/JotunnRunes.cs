@@ -86,7 +86,7 @@ internal static class JotunnRunes
             Quad.RecalculateNormals();
             Quad.RecalculateBounds();
         }
-        Rune r2 = new()
+        Rune rune = new()
         {
             Root = new GameObject("VM.Jotunn.StoneRune", typeof(MeshFilter), typeof(MeshRenderer)),
             Material = new Material(shader),
@@ -96,20 +96,20 @@ internal static class JotunnRunes
         };
         // Placed 4–8 units ahead of the camera, up to 4 units to either side and a little above
         // the player's center; the velocity below then lifts it 0.12 units per second.
-        r2.Origin = player.GetCenterPoint() + camera.transform.forward * Random.Range(4f, 8f) + camera.transform.right * Random.Range(-4f, 4f) + Vector3.up * Random.Range(-.2f, 1.5f);
-        r2.Velocity = camera.transform.forward * Random.Range(-0.3f, 0.3f) + Vector3.up * 0.12f;
-        r2.Material.SetTexture("_MainTex", texture);
-        r2.Material.SetFloat("_UseTexture", 1);
-        r2.Material.SetFloat("_VM_JotunnRuneGlow", 1);
-        r2.Material.SetFloat("_Shell", 0);
-        r2.Material.SetFloat("_VM_AuraOnly", 0);
+        rune.Origin = player.GetCenterPoint() + camera.transform.forward * Random.Range(4f, 8f) + camera.transform.right * Random.Range(-4f, 4f) + Vector3.up * Random.Range(-.2f, 1.5f);
+        rune.Velocity = camera.transform.forward * Random.Range(-0.3f, 0.3f) + Vector3.up * 0.12f;
+        rune.Material.SetTexture("_MainTex", texture);
+        rune.Material.SetFloat("_UseTexture", 1);
+        rune.Material.SetFloat("_VM_JotunnRuneGlow", 1);
+        rune.Material.SetFloat("_Shell", 0);
+        rune.Material.SetFloat("_VM_AuraOnly", 0);
         // Starts fully transparent; the next Tick pass sets the faded color.
-        r2.Material.SetColor("_Color", Color.clear);
-        r2.Root.GetComponent<MeshFilter>().sharedMesh = Quad;
-        HelNativeVisual.Setup(r2.Root.GetComponent<MeshRenderer>(), r2.Material, 1);
-        r2.Root.transform.SetPositionAndRotation(r2.Origin, camera.transform.rotation);
-        r2.Root.transform.localScale = Vector3.one * Random.Range(.9f, 1.6f);
-        Active.Add(r2);
+        rune.Material.SetColor("_Color", Color.clear);
+        rune.Root.GetComponent<MeshFilter>().sharedMesh = Quad;
+        HelNativeVisual.Setup(rune.Root.GetComponent<MeshRenderer>(), rune.Material, 1);
+        rune.Root.transform.SetPositionAndRotation(rune.Origin, camera.transform.rotation);
+        rune.Root.transform.localScale = Vector3.one * Random.Range(.9f, 1.6f);
+        Active.Add(rune);
     }
 
     internal static void Clear()
