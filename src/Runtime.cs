@@ -99,7 +99,7 @@ internal sealed class HelNativeVisual
         var scale = parent.lossyScale;
         go.transform.localScale = new(1f / Mathf.Max(0.001f, Mathf.Abs(scale.x)), 1f / Mathf.Max(0.001f, Mathf.Abs(scale.y)),
             1f / Mathf.Max(0.001f, Mathf.Abs(scale.z)));
-        var main = original.main; var m = ps.main; m.loop = true; m.playOnAwake = false; m.simulationSpace = ParticleSystemSimulationSpace.World;
+        var m = ps.main; m.loop = true; m.playOnAwake = false; m.simulationSpace = ParticleSystemSimulationSpace.World;
         m.maxParticles = fog ? 60 : 35; m.startLifetime = fog ? new(8f, 14f) : new(1.4f, 3.2f); m.startSpeed = new(0.05f, 0.15f);
         m.startSize = fog ? new(5f, 9f) : new(0.22f, 0.65f); m.startColor = new Color(0.4f, 1f, 0.55f, fog ? 0.13f : 0.38f);
         var emission = ps.emission; emission.enabled = true; emission.rateOverTime = fog ? 4f : 10f;
